@@ -22,7 +22,7 @@ namespace SelnoVan.ValheimSpawner
         {
             float y = 0f;
             HudSection(left, T("ONLINE PLAYERS", "ИГРОКИ В СЕТИ"), ref y);
-            Text onlineCount = HudLabel(left, T("Loading…", "Загрузка…"));
+            Text onlineCount = HudLabel(left, T("Loading…", "Загрузка…"), 15);
             HudPlace(onlineCount, 0f, y, 280f, 30f);
             HudButton(
                 left,
@@ -107,7 +107,8 @@ namespace SelnoVan.ValheimSpawner
             previousOnlinePage.interactable = _onlinePlayerPage > 0;
             Text onlinePageText = HudLabel(
                 left,
-                (_onlinePlayerPage + 1) + "/" + onlineTotalPages
+                (_onlinePlayerPage + 1) + "/" + onlineTotalPages,
+                14
             );
             onlinePageText.alignment = TextAnchor.MiddleCenter;
             HudPlace(onlinePageText, 70f, y, 294f, 30f);
@@ -510,7 +511,7 @@ namespace SelnoVan.ValheimSpawner
             // unloaded and is requested again on the next HUD rebuild, because the build page
             // compares loaded and wanted pages.
             if (_pendingActions.Values.Any(
-                action => action.Kind != AdminAction.None
+                action => action.Kind != AdminAction.Poll
             ))
             {
                 return;

@@ -497,6 +497,7 @@ namespace SelnoVan.ValheimSpawner
             // The static instance is set before patches are installed, so patch code can reach
             // this plugin as soon as it runs.
             _activeInstance = this;
+            _harmony = new Harmony(PluginGuid);
             InstallInputGuards();
             InstallInventoryTrashPatch();
             InstallNetworkPatches();

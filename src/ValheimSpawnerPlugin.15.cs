@@ -8,7 +8,6 @@ using Jotunn.Utils;
 using HarmonyLib;
 using System;
 using System.Linq;
-using SelnoVan.ValheimSpawner.GuiCommon;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -151,7 +150,7 @@ namespace SelnoVan.ValheimSpawner
         {
             // While any server action is pending, the whole window shows only a wait message, so
             // no second request can be started from here.
-            if (_pendingActions.Values.Any(p => p.Kind != PendingActionKind.None))
+            if (_pendingActions.Values.Any(p => p.Kind != AdminAction.Poll))
             {
                 GUILayout.Label(T("Waiting for the server. Escape closes the window.", "Ожидание сервера. Escape закрывает окно."));
                 return;

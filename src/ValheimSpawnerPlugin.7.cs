@@ -194,7 +194,7 @@ namespace SelnoVan.ValheimSpawner
                     "Очистить все выброшенные предметы"), 0f,
                     244f, 434f, 40f, delegate {
                         RequestWorldAction(
-                            AdminAction.ClearDroppedItems);
+                            AdminAction.ClearDroppedItems, null);
                     });
                 // A separate y is used so the paragraph below the button does not move the shared
                 // layout cursor.

@@ -20,7 +20,7 @@ namespace SelnoVan.ValheimSpawner
             // Only one non-query action may be in flight; while any is pending the page request is
             // dropped, not queued, and the next HUD rebuild will ask again because the loaded page
             // still differs.
-            if (_pendingActions.Values.Any(p => p.Kind != PendingActionKind.Query)) return;
+            if (_pendingActions.Values.Any(p => p.Kind != AdminAction.Poll)) return;
             // The page number is captured now so the request writes the page that was current when
             // it was sent, even if the field changes before the writer runs.
             var page = _locationPage;
@@ -170,7 +170,7 @@ namespace SelnoVan.ValheimSpawner
 
         private void RequestAuditPage()
         {
-            if (_pendingActions.Values.Any(p => p.Kind != PendingActionKind.Query)) return;
+            if (_pendingActions.Values.Any(p => p.Kind != AdminAction.Poll)) return;
             var page = _auditPage;
             RequestWorldAction(AdminAction.Audit, w => w.Write(page), response =>
             {

@@ -196,7 +196,7 @@ namespace SelnoVan.ValheimSpawner
                 // Each button captures its own copy of the loop index. Capturing i directly would
                 // leave every button holding the final value.
                 int section = i;
-                UI.Button sectionButton = HudButton(body, sections[i], i * 266f, 0f, 254f, 34f, () =>
+                UI.Button sectionButton = HudButton(body, sections[i], i * 212f, 0f, 204f, 34f, () =>
                 {
                     _toolsSection = section;
                     // The report page is reset on every section change because Diagnostics and
@@ -206,6 +206,11 @@ namespace SelnoVan.ValheimSpawner
                 });
                 HudHighlight(sectionButton, i == _toolsSection);
             }
+            HudButton(body, T("Legacy tools window", "Старое окно инструментов"), 848f, 0f, 204f, 34f, () =>
+            {
+                _legacyToolsOpen = true;
+                _mainTab = 7;
+            });
             // Section indices follow the order of the sections array. Any index outside 0–2 falls
             // through to Radar.
             if (_toolsSection == 1) BuildKitsPage(body);

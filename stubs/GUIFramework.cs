@@ -1,0 +1,1 @@
+namespace GUIFramework { internal static class Placeholder { } }
