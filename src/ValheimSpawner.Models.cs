@@ -24,4 +24,9 @@ namespace SelnoVan.ValheimSpawner
     [System.Serializable]
     internal sealed class NexusCatalogueRecord
     { public string Id = string.Empty, Signature = string.Empty; }
+
+    /// <summary>
+    /// Every creature that is not a boss is Regular. The name goes into radar signatures.
+    /// </summary>
+    internal enum CreatureCategory { Regular, Boss }
 }
