@@ -168,17 +168,8 @@ namespace BepInEx.Configuration
         public override object BoxedValue => _value;
         public override object DefaultBoxedValue => DefaultValue;
 
-        /// <summary>Setting a different value saves the file when ConfigFile.SaveOnConfigSet is on (the default).</summary>
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                if (EqualityComparer<T>.Default.Equals(_value, value)) return;
-                _value = value;
-                ConfigFile.OnEntryChanged();
-            }
-        }
+        /// <summary>The value; the file is written by ConfigFile.Save().</summary>
+        public T Value { get => _value; set => _value = value; }
 
         internal override string GetSerializedValue() => ConfigFile.Serialize(typeof(T), _value);
 
@@ -193,7 +184,7 @@ namespace BepInEx.Configuration
     /// <summary>
     /// A settings file. Loaded on creation if it exists; Bind returns the same entry for the same
     /// section and key; Save writes every bound entry and every loaded key nobody bound.
-    /// Value types: string, bool, int, long, float, double (invariant culture) and enums (by name).
+    /// Value types: string, bool, int, float (invariant culture) and enums (by name).
     /// </summary>
     public class ConfigFile
     {
@@ -210,15 +201,11 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>When true (the default), a changed entry value or a newly bound entry writes the file at once.</summary>
-        public bool SaveOnConfigSet { get; set; } = true;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (string.IsNullOrWhiteSpace(section)) throw new ArgumentException("The section must not be empty.", nameof(section));
             if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("The key must not be empty.", nameof(key));
             if (!IsSupported(typeof(T))) throw new ArgumentException("Settings of type " + typeof(T).Name + " are not supported.");
-            bool created;
             ConfigEntry<T> result;
             lock (_sync)
             {
@@ -235,9 +222,7 @@ namespace BepInEx.Configuration
                     _orphans.Remove(id);
                 }
                 _entries.Add(id, result);
-                created = true;
             }
-            if (created && SaveOnConfigSet) Save();
             return result;
         }
 
@@ -303,21 +288,15 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnEntryChanged()
-        {
-            if (SaveOnConfigSet) Save();
-        }
-
         private static bool IsSupported(Type type) =>
-            type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(long)
-            || type == typeof(float) || type == typeof(double) || type.IsEnum;
+            type == typeof(string) || type == typeof(bool) || type == typeof(int)
+            || type == typeof(float) || type.IsEnum;
 
         internal static string Serialize(Type type, object value)
         {
             if (value == null) return string.Empty;
             if (type == typeof(bool)) return (bool)value ? "true" : "false";
             if (type == typeof(float)) return ((float)value).ToString("R", CultureInfo.InvariantCulture);
-            if (type == typeof(double)) return ((double)value).ToString("R", CultureInfo.InvariantCulture);
             if (value is IFormattable formattable) return formattable.ToString(null, CultureInfo.InvariantCulture);
             return value.ToString();
         }
@@ -338,20 +317,10 @@ namespace BepInEx.Configuration
                 if (!int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) return false;
                 value = i; return true;
             }
-            if (type == typeof(long))
-            {
-                if (!long.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l)) return false;
-                value = l; return true;
-            }
             if (type == typeof(float))
             {
                 if (!float.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) return false;
                 value = f; return true;
-            }
-            if (type == typeof(double))
-            {
-                if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return false;
-                value = d; return true;
             }
             if (type.IsEnum)
             {
