@@ -90,7 +90,24 @@ namespace ValheimSpawner.Example
             ZoneSystem.instance.m_locations.Add(new ZoneLocation { m_prefabName = "Eikthyrnir", m_name = "Eikthyr's altar", m_unique = true });
             ZoneSystem.instance.m_locations.Add(new ZoneLocation { m_prefabName = "Vendor_BlackForest", m_name = "Trader", m_unique = true });
             ZoneSystem.instance.GenerateLocations(42);
+            // A chest and a wall placed in the world, and items lying on the ground.
+            Placed(Prefab("piece_chest_wood", typeof(Container), typeof(Piece)), new Vector3(4f, 0f, 2f));
+            Placed(Prefab("woodwall", typeof(Piece)), new Vector3(-4f, 0f, 2f));
+            ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData, 10, new Vector3(2f, 0f, 3f), Quaternion.identity);
+            ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData, 25, new Vector3(-2f, 0f, 3f), Quaternion.identity);
         }
+
+        private GameObject Prefab(string prefab, params Type[] components)
+        {
+            var go = new GameObject(prefab);
+            go.transform.SetParent(_prefabs.transform, false);
+            go.AddComponent<ZNetView>();
+            foreach (Type type in components) go.AddComponent(type);
+            ZNetScene.instance.m_prefabs.Add(go);
+            return go;
+        }
+
+        private static void Placed(GameObject prefab, Vector3 position) => UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
 
         private void Creature(string prefab, string name, float health, bool boss, bool tameable)
         {
@@ -300,7 +317,9 @@ namespace ValheimSpawner.Example
             var sb = new StringBuilder();
             var env = EnvMan.instance;
             float fraction = env.GetDayFraction();
-            int minutes = (int)(fraction * 24f * 60f) % (24 * 60);
+            // The raw fraction as the clock shows it: 0.15 is 06:00, 0.5 noon, 0.85 18:00.
+            double clock = fraction < 0.15f ? fraction / 0.15 * 0.25 : fraction <= 0.85f ? 0.25 + (fraction - 0.15) / 0.7 * 0.5 : 0.75 + (fraction - 0.85) / 0.15 * 0.25;
+            int minutes = (int)(clock * 24.0 * 60.0) % (24 * 60);
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "day {0} {1:00}:{2:00}; weather {3}{4}; raid {5}",
                 env.GetDay(), minutes / 60, minutes % 60, env.GetCurrentEnvironment()?.m_name ?? "-",
                 string.IsNullOrEmpty(env.GetForceEnvironment()) ? "" : " (forced)", RandEventSystem.instance.GetActiveEvent()?.m_name ?? "none"));
@@ -322,6 +341,8 @@ namespace ValheimSpawner.Example
             }
             foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid);
             foreach (string ban in Network.Banned) sb.AppendLine("banned " + ban);
+            foreach (GameObject go in EngineHost.AllGameObjects.Where(g => g.transform.parent == null && g.GetComponent<Piece>() != null))
+                sb.AppendLine("piece " + ZNetScene.GetPrefabName(go) + (go.GetComponent<Container>() != null ? " (container)" : "") + " at " + V(go.transform.position));
             foreach (ItemDrop drop in ItemDrop.GetAllItemDrops().Where(d => d.transform.parent == null))
                 sb.AppendLine("ground " + ZNetScene.GetPrefabName(drop.gameObject) + " x" + drop.m_itemData.m_stack + " at " + V(drop.transform.position));
             return sb.ToString();

@@ -269,7 +269,7 @@ public class ZNet : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (ZDOMan.instance == null) new ZDOMan();
+        new ZDOMan(); // each session starts with its own objects
         m_clock.Tick();
     }
 
