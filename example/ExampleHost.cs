@@ -151,7 +151,8 @@ namespace ValheimSpawner.Example
             var player = go.AddComponent<Player>();
             player.m_maxEitr = 40f;
             player.AddEitr(40f);
-            player.SetPlayerName(name);
+            // The character's id comes from its profile, so it is the same at every start.
+            player.SetPlayerID(name.GetStableHashCode() & 0x7fffffffL, name);
             player.SetLocalPlayer();
             return player;
         }
