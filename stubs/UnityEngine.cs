@@ -304,7 +304,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    /// <summary>Keyboard state from <see cref="EngineHost.PressKey"/>: a press is down (and held) for one frame, up the frame after. There is no mouse.</summary>
+    /// <summary>Keyboard state from <see cref="EngineHost.PressKey"/>: a press is down (and held) for one frame, up the frame after. There is no mouse but the scroll wheel the host sets.</summary>
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Pending = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Released = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
@@ -314,7 +314,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
+        public static Vector2 mouseScrollDelta { get; set; }
     }
 
     public static class Cursor
@@ -900,6 +900,7 @@ namespace UnityEngine
             Input.Down.Clear();
             Input.Released.Clear();
             Input.Up.Clear();
+            Input.mouseScrollDelta = Vector2.zero;
             Cursor.visible = true;
             Cursor.lockState = CursorLockMode.None;
             EventSystem.current = null;
