@@ -136,6 +136,11 @@ namespace ValheimSpawner.Example
             player.AddEitr(40f);
             player.SetPlayerName(name);
             player.SetLocalPlayer();
+            // The game's camera rides with the player: 2 m up, looking down onto the ground 10 m ahead.
+            var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
+            camera.transform.SetParent(go.transform, false);
+            camera.transform.localPosition = new Vector3(0f, 2f, 0f);
+            camera.transform.localRotation = Quaternion.Euler((float)(Math.Atan(0.2) * 180.0 / Math.PI), 0f, 0f);
             return player;
         }
 

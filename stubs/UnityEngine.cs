@@ -335,13 +335,17 @@ namespace UnityEngine
         public static void OpenURL(string url) => System.Console.WriteLine("OpenURL: " + url);
     }
 
-    /// <summary>There is no physics scene in this stand-in: no ray ever hits, so Raycast always returns false.</summary>
+    /// <summary>There is no physics scene in this stand-in: its terrain is the flat ground plane y = 0, the only thing a ray can hit.</summary>
     public static class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            if (ray.direction.y == 0f) return false;
+            float distance = -ray.origin.y / ray.direction.y;
+            if (distance < 0f || distance > maxDistance) return false;
+            hitInfo = new RaycastHit { point = ray.GetPoint(distance), normal = Vector3.up, distance = distance };
+            return true;
         }
     }
 
