@@ -155,6 +155,11 @@ namespace ValheimSpawner.Example
             // The character's id comes from its profile, so it is the same at every start.
             player.SetPlayerID(name.GetStableHashCode() & 0x7fffffffL, name);
             player.SetLocalPlayer();
+            // The game's camera rides with the player: 2 m up, looking down onto the ground 10 m ahead.
+            var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
+            camera.transform.SetParent(go.transform, false);
+            camera.transform.localPosition = new Vector3(0f, 2f, 0f);
+            camera.transform.localRotation = Quaternion.Euler((float)(Math.Atan(0.2) * 180.0 / Math.PI), 0f, 0f);
             return player;
         }
 
