@@ -61,7 +61,6 @@ namespace ValheimSpawner.Example
             game.AddComponent<ZoneSystem>();
             game.AddComponent<MessageHud>();
             game.AddComponent<InventoryGui>();
-            game.AddComponent<GameCamera>();
             BuildWorld();
             Player = SpawnPlayer(PlayerName);
             // The mod loader's part: a GameObject carrying the plug-in component.
