@@ -24,7 +24,7 @@ namespace SelnoVan.ValheimSpawner
         public List<NexusKit> Kits = new List<NexusKit>();
         public List<NexusHistoryRecord> History = new List<NexusHistoryRecord>();
         public List<NexusCatalogueRecord> Snapshot = new List<NexusCatalogueRecord>();
-        public string SnapshotUtc = string.Empty;
+        public string SnapshotUtc;
 
         internal static JsonSerializerOptions JsonOptions { get { return Options; } }
 
@@ -37,7 +37,8 @@ namespace SelnoVan.ValheimSpawner
         /// <summary>
         /// Empty text, invalid JSON, a non-object root and an unknown Format give false with the
         /// reason. Missing lists become empty, null rows are dropped and null strings become empty,
-        /// so a loaded state never holds a null the panels would trip over.
+        /// so a loaded state never holds a null the panels would trip over. Only SnapshotUtc stays
+        /// null while there is no snapshot: the radar page shows "—" for it.
         /// </summary>
         public static bool TryLoad(string json, out NexusAdvancedData data, out string reason)
         {
@@ -74,7 +75,7 @@ namespace SelnoVan.ValheimSpawner
             parsed.Snapshot = parsed.Snapshot ?? new List<NexusCatalogueRecord>();
             parsed.Snapshot.RemoveAll(r => r == null);
             foreach (NexusCatalogueRecord r in parsed.Snapshot) { r.Id = r.Id ?? string.Empty; r.Signature = r.Signature ?? string.Empty; }
-            parsed.SnapshotUtc = parsed.SnapshotUtc ?? string.Empty;
+            parsed.SnapshotUtc = string.IsNullOrEmpty(parsed.SnapshotUtc) ? null : parsed.SnapshotUtc;
             data = parsed;
             return true;
         }
