@@ -134,7 +134,8 @@ namespace ValheimSpawner.Example
             var player = go.AddComponent<Player>();
             player.m_maxEitr = 40f;
             player.AddEitr(40f);
-            player.SetPlayerName(name);
+            // The game takes the player id from the character's profile, so it stays the same from start to start.
+            player.SetPlayerID(name.GetStableHashCode() & 0x7fffffffL, name);
             player.SetLocalPlayer();
             return player;
         }
@@ -231,6 +232,17 @@ namespace ValheimSpawner.Example
             var field = HudObjects().Select(go => go.GetComponent<InputField>())
                 .FirstOrDefault(f => f != null && Interactable(f) &&
                     (Hint(f).Contains(target, StringComparison.OrdinalIgnoreCase) || f.text.Contains(target, StringComparison.OrdinalIgnoreCase)));
+            string label = string.Empty;
+            // A field without a hint (Count, Quality …) is found by the label just before it, as a player reads it.
+            foreach (GameObject go in field == null ? HudObjects() : Enumerable.Empty<GameObject>())
+            {
+                if (go.GetComponent<InputField>() is InputField f)
+                {
+                    if (Interactable(f) && label.Contains(target, StringComparison.OrdinalIgnoreCase)) { field = f; break; }
+                    label = string.Empty;
+                }
+                else if (go.GetComponent<Text>() is Text t && go.GetComponentInParent<InputField>() == null && go.GetComponentInParent<Button>() == null) label = t.text;
+            }
             if (field != null)
             {
                 field.text = value;
@@ -254,6 +266,14 @@ namespace ValheimSpawner.Example
             Inventory inventory = Player.GetInventory();
             ItemDrop.ItemData item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
             if (item == null) return "No item: " + prefab + "\n";
+            if (target == "outside")
+            {
+                // Released outside every inventory window: the game's drop-outside.
+                InventoryGui.instance.SetupDragItem(item, inventory, item.m_stack);
+                InventoryGui.instance.OnDropOutside();
+                Frames(2);
+                return string.Empty;
+            }
             var handler = HudObjects().Where(go => go.name == target || (go.GetComponent<Button>() != null && Caption(go.GetComponent<Button>()).Contains(target, StringComparison.OrdinalIgnoreCase)))
                 .Select(go => go.GetComponent<UIDragHandler>()).FirstOrDefault(h => h != null);
             if (handler == null) return "No drop target: " + target + "\n";
@@ -310,6 +330,7 @@ namespace ValheimSpawner.Example
                     "player {0} at {1}; health {2:0}/{3:0}; stamina {4:0}/{5:0}; eitr {6:0}/{7:0}; carry {8:0}; fly {9}; ghost {10}",
                     p.GetPlayerName(), V(p.transform.position), p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(),
                     p.GetEitr(), p.GetMaxEitr(), p.GetMaxCarryWeight(), p.InDebugFlyMode(), p.InGhostMode()));
+            if (InventoryGui.IsVisible()) sb.AppendLine("inventory window open");
             foreach (ItemDrop.ItemData item in p?.GetInventory().GetAllItems() ?? new List<ItemDrop.ItemData>())
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "item {0} x{1} q{2} durability {3:0}{4} at {5},{6}{7}",
                     item.m_dropPrefab?.name, item.m_stack, item.m_quality, item.m_durability, item.m_equipped ? " equipped" : "",

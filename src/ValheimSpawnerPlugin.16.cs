@@ -48,9 +48,9 @@ namespace SelnoVan.ValheimSpawner
         {
             ValheimSpawnerPlugin plugin = _activeInstance;
             if (plugin == null) return true;
-            // This check runs before the open/closed checks, so the inventory close shortcut is
-            // swallowed whenever the native inventory shows, even with the window closed.
-            if (plugin.NativeInventoryIsVisible() && IsInventoryCloseShortcut(__originalMethod, __args))
+            // While the window is open, the inventory close shortcut is swallowed whenever the
+            // native inventory shows.
+            if (plugin._isOpen && plugin.NativeInventoryIsVisible() && IsInventoryCloseShortcut(__originalMethod, __args))
             {
                 // In a Harmony prefix, returning false skips the original method and the caller
                 // receives __result instead.
