@@ -409,7 +409,7 @@ namespace SelnoVan.ValheimSpawner
 	            else if (creatures) _creatureFavoritesOnly = !_creatureFavoritesOnly;
 	            else _itemFavoritesOnly = !_itemFavoritesOnly;
 	            _catalogPage = 0;
-	            _listDirty = true;
+	            RebuildNativeHud();
 	        }, true);
 	        HudButton(body, T("Refresh catalogues", "Обновить каталоги"), 870f, 44f, 182f, 34f, () =>
 	        {
