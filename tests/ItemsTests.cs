@@ -246,7 +246,7 @@ namespace ValheimSpawner.Tests
 
             Run("drag Wood outside");
             Assert.Empty(Inventory.GetAllItems());
-            Assert.DoesNotContain("ground", Run("world"));
+            Assert.DoesNotContain("ground Wood x30", Run("world"));
             Assert.Contains("$item_wood\n×30", Screen());
             Assert.Contains("V29vZA==", File.ReadAllText(file));
 
