@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace SelnoVan.ValheimSpawner
@@ -30,7 +28,7 @@ namespace SelnoVan.ValheimSpawner
             string prefab = entry.PrefabName;
             int count = Mathf.Clamp(_count, 1, 50);
             int level = Mathf.Clamp(_level, 1, 3);
-            string name = NexusAdvancedData.CleanName(_customName, 40);
+            string name = NexusAdvancedData.CleanName(_customName, MaxLocationNameLength);
             bool tamed = _spawnTamed;
             // Only the player's yaw is sent, so spawned creatures stand upright and face the way
             // the player faces.
@@ -57,37 +55,13 @@ namespace SelnoVan.ValheimSpawner
         {
             const float range = 28f;
             point = Vector3.zero;
-            if (_playerComponent == null) return false;
+            if (_playerComponent == null || GameCamera.instance == null) return false;
             Transform player = _playerComponent.transform;
-            Vector3 origin = player.position + Vector3.up * 1.6f, direction = player.forward;
-            Component camera = null;
-            try
-            {
-                // The game's camera controller sits on the camera object; Unity's main camera is
-                // the fallback.
-                Type gameCamera = FindType("GameCamera");
-                if (gameCamera != null)
-                    camera = (AccessTools.Field(gameCamera, "instance")?.GetValue(null) ?? AccessTools.Property(gameCamera, "instance")?.GetValue(null, null)) as Component;
-                Type unityCamera = camera == null ? typeof(Transform).Assembly.GetType("UnityEngine.Camera") : null;
-                if (unityCamera != null)
-                    camera = AccessTools.Property(unityCamera, "main")?.GetValue(null, null) as Component;
-            }
-            catch (Exception e) { Logger.LogDebug("Could not find the game camera: " + e.Message); }
-            if (camera != null)
-            {
-                origin = camera.transform.position;
-                direction = camera.transform.forward;
-            }
-            else if (ReadMember(_playerComponent, "m_lookDir") is Vector3 look && look.sqrMagnitude > 0.0001f)
-            {
-                // Without a camera the character's own look direction stands in for the view.
-                direction = look;
-            }
+            Transform camera = GameCamera.instance.transform;
             RaycastHit hit;
             // The camera may sit a few metres behind the player, so the ray reaches past the range
             // and the hit is then measured from the player.
-            if (!Physics.Raycast(new Ray(origin, direction), out hit, range + 30f)) return false;
-            if (!AdminRules.Finite(hit.point.x) || !AdminRules.Finite(hit.point.y) || !AdminRules.Finite(hit.point.z)) return false;
+            if (!Physics.Raycast(new Ray(camera.position, camera.forward), out hit, range + 30f)) return false;
             if ((hit.point - player.position).sqrMagnitude > range * range) return false;
             // Lifted like the ground probe, so markers and spawns sit just above the surface.
             point = hit.point + Vector3.up * 0.12f;
@@ -110,45 +84,24 @@ namespace SelnoVan.ValheimSpawner
         }
 
         /// <summary>
-        /// Server side, right after Instantiate: the game's Character.SetLevel (which also stores
-        /// the level in the creature's world data); the m_level field when the method is missing.
+        /// Server side, right after Instantiate: the game's Character.SetLevel, which also stores
+        /// the level in the creature's world data.
         /// </summary>
         private void ApplyLevel(GameObject creature, int level)
         {
             Character character = creature == null ? null : creature.GetComponent<Character>();
-            if (character == null) return;
-            level = Mathf.Clamp(level, 1, 3);
-            try
-            {
-                MethodInfo setLevel = AccessTools.Method(character.GetType(), "SetLevel", new[] { typeof(int) });
-                if (setLevel != null) { setLevel.Invoke(character, new object[] { level }); return; }
-                FieldInfo field = AccessTools.Field(character.GetType(), "m_level");
-                if (field != null && field.FieldType == typeof(int)) field.SetValue(character, level);
-                else Logger.LogWarning("Creature level unavailable: Character.SetLevel was not found.");
-            }
-            catch (Exception e) { Logger.LogWarning("Could not set the creature level: " + e.Message); }
+            if (character != null) character.SetLevel(Mathf.Clamp(level, 1, 3));
         }
 
         /// <summary>
-        /// Tames only creatures that can be tamed (those with a Tameable component), through the
-        /// character's SetTamed, else Tameable.Tame. Both store the tamed flag in the creature's
-        /// world data (ZDOVars.s_tamed), which the cleanup rules read.
+        /// Tames only creatures that can be tamed (those with a Tameable component). The tamed flag
+        /// goes to the creature's world data (ZDOVars.s_tamed), which the cleanup rules read.
         /// </summary>
         private void TryTameCreature(GameObject creature)
         {
             Character character = creature == null ? null : creature.GetComponent<Character>();
-            if (character == null || character.IsTamed()) return;
-            Type tameableType = FindType("Tameable");
-            Component tameable = tameableType == null ? null : creature.GetComponent(tameableType);
-            if (tameable == null) { Logger.LogInfo("Spawn tamed skipped: " + creature.name + " cannot be tamed."); return; }
-            try
-            {
-                MethodInfo setTamed = AccessTools.Method(character.GetType(), "SetTamed", new[] { typeof(bool) });
-                if (setTamed != null) setTamed.Invoke(character, new object[] { true });
-                else AccessTools.Method(tameable.GetType(), "Tame", Type.EmptyTypes)?.Invoke(tameable, null);
-                if (!character.IsTamed()) Logger.LogWarning("Could not tame " + creature.name + ".");
-            }
-            catch (Exception e) { Logger.LogWarning("Could not tame the creature: " + e.Message); }
+            if (character == null || creature.GetComponent<Tameable>() == null) return;
+            character.SetTamed(true);
         }
 
         /// <summary>
@@ -157,27 +110,17 @@ namespace SelnoVan.ValheimSpawner
         /// </summary>
         private void ApplyCustomName(GameObject creature, string name)
         {
-            string clean = NexusAdvancedData.CleanName(name, 48);
+            string clean = NexusAdvancedData.CleanName(name, MaxLocationNameLength);
             ZNetView view = creature == null ? null : creature.GetComponent<ZNetView>();
-            if (clean.Length == 0 || view == null || !view.IsValid()) return;
-            ZDO zdo = view.GetZDO();
-            try
-            {
-                MethodInfo set = zdo == null ? null : AccessTools.Method(zdo.GetType(), "Set", new[] { typeof(string), typeof(string) });
-                if (set != null) set.Invoke(zdo, new object[] { "VCS_CustomName", clean });
-                else Logger.LogWarning("Creature names unavailable: ZDO.Set(string, string) was not found.");
-            }
-            catch (Exception e) { Logger.LogWarning("Could not name the creature: " + e.Message); }
+            if (clean.Length > 0 && view != null && view.IsValid()) view.GetZDO().Set("VCS_CustomName", clean);
         }
 
         /// <summary>
-        /// The configured radius, kept to the 5-100 m the server accepts; a value that is not a
-        /// number gives the smallest radius.
+        /// The configured radius, kept to the 5-100 m the server accepts.
         /// </summary>
         private float GetKillRadius()
         {
-            float radius = _killRadius == null ? 5f : _killRadius.Value;
-            return AdminRules.Finite(radius) ? Mathf.Clamp(radius, 5f, 100f) : 5f;
+            return Mathf.Clamp(_killRadius.Value, 5f, 100f);
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace ValheimSpawner.Tests
             Run("type 0 99", "type Custom " + new string('x', 60), "key F7");
             Assert.Equal(51, Creatures("Greyling").Length);
             Assert.All(Creatures("Greyling"), c => Assert.Equal(3, c.GetLevel()));
-            Assert.Equal(40, Creatures("Greyling").Last().GetHoverName().Length);
+            Assert.Equal(48, Creatures("Greyling").Last().GetHoverName().Length);
             Run("click Eikthyr", "type 50 1", "click In front");
             Assert.Single(Creatures("Eikthyr"));
             // A focused text field or another tab: F7 and F8 do nothing.
