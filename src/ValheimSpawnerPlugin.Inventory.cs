@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using System.Reflection;
 using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace SelnoVan.ValheimSpawner
@@ -11,36 +9,15 @@ namespace SelnoVan.ValheimSpawner
     public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The local player's Inventory through the game's GetInventory, else its m_inventory
-        /// field; null without a player.
+        /// The local player's Inventory; null without a player.
         /// </summary>
-        private object GetPlayerInventory()
-        {
-            Component player = _playerComponent != null ? _playerComponent : Player.m_localPlayer;
-            if (player == null) return null;
-            try
-            {
-                MethodInfo getter = AccessTools.Method(player.GetType(), "GetInventory", Type.EmptyTypes);
-                if (getter != null && getter.Invoke(player, null) is Inventory inventory) return inventory;
-            }
-            catch (Exception e) { Logger.LogDebug("Could not read the player inventory: " + e.Message); }
-            return ReadMember(player, "m_inventory") as Inventory;
-        }
+        private object GetPlayerInventory() => Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
 
         /// <summary>
-        /// The inventory's live item list (GetAllItems); an empty list when it cannot be read.
+        /// The inventory's live item list (GetAllItems); an empty list without an inventory.
         /// </summary>
-        private IEnumerable GetInventoryItems(object inventory)
-        {
-            if (inventory is Inventory typed) return (IEnumerable)typed.GetAllItems() ?? Array.Empty<object>();
-            try
-            {
-                MethodInfo getter = inventory == null ? null : AccessTools.Method(inventory.GetType(), "GetAllItems", Type.EmptyTypes);
-                if (getter != null && getter.Invoke(inventory, null) is IEnumerable items) return items;
-            }
-            catch (Exception e) { Logger.LogDebug("Could not list inventory items: " + e.Message); }
-            return Array.Empty<object>();
-        }
+        private IEnumerable GetInventoryItems(object inventory) =>
+            inventory is Inventory typed ? typed.GetAllItems() : (IEnumerable)Array.Empty<object>();
 
         /// <summary>
         /// Adds count units of the entry's item, as fresh copies of the prefab's item data, in
@@ -79,13 +56,8 @@ namespace SelnoVan.ValheimSpawner
                 item.m_stack = amount;
                 item.m_quality = quality;
                 item.m_dropPrefab = entry.Prefab;
-                if (entry.UsesDurability)
-                {
-                    // The maximum depends on the quality, so it is read after the quality is set.
-                    float durability = ReadFloatMethod(item, "GetMaxDurability");
-                    if (durability <= 0f) durability = ReadFloatMember(ReadMember(item, "m_shared"), "m_maxDurability");
-                    if (durability > 0f) TrySetFloatMember(item, "m_durability", durability);
-                }
+                // The maximum depends on the quality, so it is read after the quality is set.
+                if (entry.UsesDurability) item.m_durability = item.GetMaxDurability();
                 if (stamped && !TryStampCustomItemName(item, name, description)) { result.Reason = T("Could not write the custom name.", "Не удалось записать своё имя."); break; }
                 if (!target.CanAddItem(item, amount) || !target.AddItem(item)) { result.Reason = T("Inventory is full.", "Инвентарь заполнен."); break; }
                 result.Added += amount;
@@ -146,17 +118,12 @@ namespace SelnoVan.ValheimSpawner
             object inventory = GetPlayerInventory();
             if (inventory == null) { _status = T("Inventory unavailable.", "Инвентарь недоступен."); return; }
             int repaired = 0;
-            foreach (object item in GetInventoryItems(inventory))
+            foreach (ItemDrop.ItemData item in GetInventoryItems(inventory))
             {
-                object shared = ReadMember(item, "m_shared");
-                if (item == null || ReadMember(shared, "m_useDurability") is bool uses && !uses) continue;
-                float maximum = ReadFloatMethod(item, "GetMaxDurability");
-                if (maximum <= 0f) maximum = ReadFloatMember(shared, "m_maxDurability");
-                if (maximum > 0f && ReadFloatMember(item, "m_durability") < maximum && TrySetFloatMember(item, "m_durability", maximum)) repaired++;
+                if (!item.m_shared.m_useDurability || item.m_durability >= item.GetMaxDurability()) continue;
+                item.m_durability = item.GetMaxDurability();
+                repaired++;
             }
-            // The game's Changed refreshes the weight and the inventory view after direct edits.
-            try { if (repaired > 0) AccessTools.Method(inventory.GetType(), "Changed", Type.EmptyTypes)?.Invoke(inventory, null); }
-            catch (Exception e) { Logger.LogDebug("Inventory change notice failed: " + e.Message); }
             _status = T("Items repaired: ", "Починено предметов: ") + repaired;
         }
 
@@ -169,16 +136,11 @@ namespace SelnoVan.ValheimSpawner
             object inventory = GetPlayerInventory();
             if (inventory == null) { _status = T("Inventory unavailable.", "Инвентарь недоступен."); return; }
             int filled = 0;
-            foreach (object entry in GetInventoryItems(inventory))
+            foreach (ItemDrop.ItemData item in GetInventoryItems(inventory))
             {
-                ItemDrop.ItemData item = entry as ItemDrop.ItemData;
-                if (item == null) continue;
-                int maximum = ReadIntMember(ReadMember(item, "m_shared"), "m_maxStackSize", 1);
+                int maximum = item.m_shared.m_maxStackSize;
                 if (maximum > 1 && item.m_stack < maximum) { item.m_stack = maximum; filled++; }
             }
-            // The game's Changed refreshes the weight and the inventory view after direct edits.
-            try { if (filled > 0) AccessTools.Method(inventory.GetType(), "Changed", Type.EmptyTypes)?.Invoke(inventory, null); }
-            catch (Exception e) { Logger.LogDebug("Inventory change notice failed: " + e.Message); }
             _status = T("Stacks filled: ", "Заполнено стаков: ") + filled;
         }
     }
