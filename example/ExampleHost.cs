@@ -27,6 +27,8 @@ namespace ValheimSpawner.Example
         public Player Player { get; private set; }
         public ValheimSpawnerPlugin Plugin { get; private set; }
         private GameObject _prefabs;
+        private static System.Net.Sockets.TcpListener _listener;
+        private readonly List<ZTcpSocket> _accepted = new List<ZTcpSocket>();
         private int _messagesShown;
 
         public static ExampleHost FromArgs(string[] args)
@@ -65,6 +67,8 @@ namespace ValheimSpawner.Example
             Player = SpawnPlayer(PlayerName);
             // The mod loader's part: a GameObject carrying the plug-in component.
             Plugin = new GameObject("BepInEx_Manager").AddComponent<ValheimSpawnerPlugin>();
+            Listen();
+            if (ConnectPort != 0) Network.AddPeer(new ZRpc(ZTcpSocket.Connect(ConnectPort, PlayerName)));
             Frames(3);
         }
 
@@ -139,9 +143,40 @@ namespace ValheimSpawner.Example
             return player;
         }
 
+        /// <summary>The host listens on 127.0.0.1:Port (0: a free port, written back to Port); a client does not.</summary>
+        private void Listen()
+        {
+            _listener?.Stop();
+            _listener = null;
+            if (ConnectPort != 0) return;
+            try
+            {
+                _listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Port);
+                _listener.Start();
+                Port = ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+            }
+            catch (System.Net.Sockets.SocketException ex)
+            {
+                _listener = null;
+                System.Console.WriteLine("Not listening on port " + Port + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>Accepts new connections; each becomes a peer once its name (the host name) has arrived.</summary>
+        private void PollConnections()
+        {
+            while (_listener != null && _listener.Pending()) _accepted.Add(new ZTcpSocket(_listener.AcceptTcpClient(), PlayerName));
+            foreach (ZTcpSocket socket in _accepted.ToArray())
+            {
+                if (!socket.HasHostName && socket.IsConnected()) continue;
+                _accepted.Remove(socket);
+                if (socket.IsConnected()) Network.AddPeer(new ZRpc(socket));
+            }
+        }
+
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineHost.RunFrame(FrameSeconds);
+            for (int i = 0; i < count; i++) { PollConnections(); EngineHost.RunFrame(FrameSeconds); }
         }
 
         /// <summary>Carries out one typed command and returns what it prints.</summary>
@@ -320,7 +355,7 @@ namespace ValheimSpawner.Example
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "creature {0} level {1} tamed {2}{3} health {4:0} at {5}",
                     ZNetScene.GetPrefabName(c.gameObject), c.GetLevel(), c.IsTamed(), name.Length > 0 ? " name \"" + name + "\"" : "", c.GetHealth(), V(c.transform.position)));
             }
-            foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid);
+            foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid + " at " + V(peer.GetRefPos()));
             foreach (string ban in Network.Banned) sb.AppendLine("banned " + ban);
             foreach (ItemDrop drop in ItemDrop.GetAllItemDrops().Where(d => d.transform.parent == null))
                 sb.AppendLine("ground " + ZNetScene.GetPrefabName(drop.gameObject) + " x" + drop.m_itemData.m_stack + " at " + V(drop.transform.position));

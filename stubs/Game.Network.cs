@@ -132,6 +132,85 @@ public sealed class ZLinkedSocket : ISocket
 }
 
 /// <summary>
+/// Stand-in only: a TCP connection end on 127.0.0.1. Each package goes as one frame (int length,
+/// then the bytes). Each end first sends its own name as a frame, which the other end's
+/// GetHostName() then returns (the identity the admin and ban lists hold). A reader thread queues
+/// arrived frames; Recv() is polled on the main thread.
+/// </summary>
+public sealed class ZTcpSocket : ISocket
+{
+    private readonly System.Net.Sockets.TcpClient m_client;
+    private readonly System.Net.Sockets.NetworkStream m_stream;
+    private readonly ConcurrentQueue<byte[]> m_inbox = new ConcurrentQueue<byte[]>();
+    private readonly object m_sendLock = new object();
+    private volatile bool m_open = true;
+    private volatile string m_remoteHostName;
+
+    public ZTcpSocket(System.Net.Sockets.TcpClient client, string localName)
+    {
+        m_client = client;
+        m_client.NoDelay = true;
+        m_stream = client.GetStream();
+        SendFrame(Encoding.UTF8.GetBytes(localName ?? string.Empty));
+        new System.Threading.Thread(ReadLoop) { IsBackground = true, Name = "ZTcpSocket" }.Start();
+    }
+
+    /// <summary>Connects to 127.0.0.1:port.</summary>
+    public static ZTcpSocket Connect(int port, string localName) =>
+        new ZTcpSocket(new System.Net.Sockets.TcpClient("127.0.0.1", port), localName);
+
+    /// <summary>True once the other end's name has arrived.</summary>
+    public bool HasHostName => m_remoteHostName != null;
+    /// <summary>Connected while open or while arrived frames wait to be received.</summary>
+    public bool IsConnected() => m_open || !m_inbox.IsEmpty;
+    public string GetHostName() => m_remoteHostName ?? string.Empty;
+    public void Send(ZPackage pkg) { if (m_open && pkg != null) SendFrame(pkg.GetArray()); }
+    public ZPackage Recv() => m_inbox.TryDequeue(out byte[] data) ? new ZPackage(data) : null;
+
+    public void Close()
+    {
+        if (!m_open) return;
+        m_open = false;
+        try { m_client.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send); } catch (Exception) { }
+        try { m_client.Close(); } catch (Exception) { }
+    }
+
+    private void SendFrame(byte[] data)
+    {
+        try
+        {
+            lock (m_sendLock)
+            {
+                m_stream.Write(BitConverter.GetBytes(data.Length), 0, 4);
+                m_stream.Write(data, 0, data.Length);
+            }
+        }
+        catch (Exception) { m_open = false; }
+    }
+
+    private void ReadLoop()
+    {
+        try
+        {
+            var header = new byte[4];
+            while (m_open)
+            {
+                m_stream.ReadExactly(header, 0, 4);
+                int length = BitConverter.ToInt32(header, 0);
+                if (length < 0 || length > 1 << 20) break;
+                var data = new byte[length];
+                m_stream.ReadExactly(data, 0, length);
+                if (m_remoteHostName == null) m_remoteHostName = Encoding.UTF8.GetString(data);
+                else m_inbox.Enqueue(data);
+            }
+        }
+        catch (Exception) { }
+        m_open = false;
+        try { m_client.Close(); } catch (Exception) { }
+    }
+}
+
+/// <summary>
 /// Named remote calls over an ISocket. Invoke frames the name and the arguments into one package
 /// and sends it; the other end's Update() hands each arrived frame to its handler registered under
 /// that name, with the receiving end's ZRpc and the argument (a ZPackage comes at position 0).
