@@ -65,6 +65,8 @@ namespace ValheimSpawner.Example
             game.AddComponent<InventoryGui>();
             BuildWorld();
             Player = SpawnPlayer(PlayerName);
+            // A client starts away from the host's spot (one per name), so positions tell the players apart.
+            if (ConnectPort != 0) Player.transform.position = new Vector3(10f + (PlayerName.GetStableHashCode() & 15), 0f, 10f);
             // The mod loader's part: a GameObject carrying the plug-in component.
             Plugin = new GameObject("BepInEx_Manager").AddComponent<ValheimSpawnerPlugin>();
             Listen();

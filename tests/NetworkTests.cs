@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using ValheimSpawner.Example;
+using Xunit;
+
+namespace ValheimSpawner.Tests
+{
+    /// <summary>A server's reply as the plug-in lays it out (SN_Nexus_Reply185).</summary>
+    public sealed class NexusReply
+    {
+        public int Id, Kind; public bool Granted, Ok; public string Message, Weather; public bool RaidsDisabled;
+        public List<ZDOID> Ghosts = new List<ZDOID>(), Frozen = new List<ZDOID>();
+        public ZPackage Extra;
+
+        public static NexusReply Read(ZPackage p)
+        {
+            var r = new NexusReply();
+            Assert.Equal(185, p.ReadInt());
+            r.Id = p.ReadInt(); r.Kind = p.ReadInt(); r.Granted = p.ReadBool(); r.Ok = p.ReadBool(); r.Message = p.ReadString();
+            for (int n = p.ReadInt(); n > 0; n--) r.Ghosts.Add(p.ReadZDOID());
+            for (int n = p.ReadInt(); n > 0; n--) r.Frozen.Add(p.ReadZDOID());
+            r.Weather = p.ReadString(); r.RaidsDisabled = p.ReadBool(); r.Extra = p;
+            return r;
+        }
+    }
+
+    /// <summary>
+    /// Plays a client's part against the in-process host: an in-process ZRpc pair added to the host's
+    /// ZNet, the handshake, and the plug-in's own request layout (SN_Nexus_Request185).
+    /// </summary>
+    public sealed class TestClient
+    {
+        public const int Poll = 0, Time = 2, Spawn = 3, PlayerRoster = 14, FreezePlayer = 20, PlayerReturn = 22, PlayerReturnDismiss = 23;
+        public readonly ZRpc Rpc;
+        public readonly long Uid;
+        public readonly ZDOID Character;
+        public readonly List<NexusReply> Replies = new List<NexusReply>();
+        public readonly List<ZPackage> Targets = new List<ZPackage>(), Cleanups = new List<ZPackage>();
+        public int ErrorCode;
+        public int NextId = 1;
+
+        public TestClient(ExampleHost host, string name, long uid, Vector3 position)
+        {
+            ZRpc.CreateLinkedPair(host.PlayerName, name, out ZRpc server, out Rpc);
+            Uid = uid; Character = new ZDOID(uid, 1u);
+            Rpc.Register<ZPackage>("SN_Nexus_Reply185", (r, p) => Replies.Add(NexusReply.Read(p)));
+            Rpc.Register<ZPackage>("SN_Nexus_Target185", (r, p) => Targets.Add(p));
+            Rpc.Register<ZPackage>("SN_Nexus_CleanupOwner185", (r, p) => Cleanups.Add(p));
+            Rpc.Register<ZPackage>("Error", (r, p) => ErrorCode = p.ReadInt());
+            host.Network.AddPeer(server);
+            var info = new ZPackage();
+            info.Write(uid); info.Write(name); info.Write(Character); info.Write(position);
+            Rpc.Invoke("PeerInfo", info);
+        }
+
+        public void Send(int kind, Action<ZPackage> write = null, int id = 0)
+        {
+            var p = new ZPackage();
+            p.Write(185); p.Write(id != 0 ? id : NextId++); p.Write(kind);
+            write?.Invoke(p);
+            Rpc.Invoke("SN_Nexus_Request185", p);
+        }
+
+        public void SendPoll(int modes = 0) => Send(Poll, p => { p.Write(modes); p.Write(1f); p.Write(1f); });
+
+        public NexusReply Last => Replies.LastOrDefault();
+    }
+
+    public class NetworkTests : HostTest
+    {
+        private readonly List<TestClient> _clients = new List<TestClient>();
+
+        private TestClient Join(string name, long uid, Vector3 position)
+        {
+            var client = new TestClient(Host, name, uid, position);
+            _clients.Add(client);
+            Step();
+            return client;
+        }
+
+        /// <summary>Runs frames on the host, handing what the host sent to the test clients.</summary>
+        private void Step(float seconds = 0.3f)
+        {
+            for (float t = 0f; t < seconds; t += ExampleHost.FrameSeconds)
+            {
+                Host.Frames(1);
+                foreach (TestClient c in _clients) c.Rpc.Update();
+            }
+        }
+
+        [Fact]
+        public void AdminClientIsGrantedOthersAreRefusedAndRequestsAreRateLimited()
+        {
+            StartEnglish("--admin", "Alice");
+            TestClient alice = Join("Alice", 111, new Vector3(20f, 0f, 20f)), bob = Join("Bob", 222, new Vector3(-20f, 0f, 5f));
+            Assert.Contains("peer Alice uid 111 at (20.0, 0.0, 20.0)", Run("world"));
+            alice.SendPoll(); bob.SendPoll(); Step();
+            Assert.True(alice.Last.Granted && alice.Last.Ok);
+            Assert.False(bob.Last.Granted || bob.Last.Ok);
+            Action<ZPackage> boar = p => { p.Write("Boar"); p.Write(1); p.Write(1); p.Write(""); p.Write(false); p.Write(new Vector3(-20f, 0f, 7f)); p.Write(0f); };
+            bob.Send(TestClient.Spawn, boar); Step();
+            Assert.Equal("Administrator access required", bob.Last.Message);
+            Assert.DoesNotContain("creature Boar", Run("world"));
+            // Two actions within 0.25 s: the second is answered "busy"; so is a used id later on.
+            alice.Send(TestClient.Time, p => { p.Write(6); p.Write(0); });
+            alice.Send(TestClient.Time, p => { p.Write(7); p.Write(0); });
+            Step();
+            alice.Send(TestClient.Time, p => { p.Write(8); p.Write(0); }, id: alice.NextId - 1); Step();
+            Assert.Equal(new[] { "", "busy", "busy" }, alice.Replies.Skip(1).Select(r => r.Message));
+            Assert.StartsWith("day 0 03:3", Run("world")); // 06:00 is the raw day fraction 0.15
+        }
+
+        [Fact]
+        public void ClientAdminActionsRunOnTheServerAtTheClientsPosition()
+        {
+            StartEnglish("--admin", "Alice");
+            TestClient alice = Join("Alice", 111, new Vector3(20f, 0f, 20f));
+            alice.SendPoll(); Step();
+            // The client's position reaches the server (RefPos every second).
+            var moved = new ZPackage(); moved.Write(new Vector3(30f, 0f, 40f)); moved.Write(alice.Character);
+            alice.Rpc.Invoke("RefPos", moved); Step();
+            alice.Send(TestClient.Spawn, p => { p.Write("Boar"); p.Write(2); p.Write(2); p.Write("Pig"); p.Write(false); p.Write(new Vector3(30f, 0f, 43f)); p.Write(90f); });
+            Step();
+            Assert.True(alice.Last.Ok, alice.Last.Message);
+            string world = Run("world");
+            Assert.Equal(2, world.Split('\n').Count(l => l.StartsWith("creature Boar level 2 tamed False name \"Pig\"")));
+            Assert.Contains("\"Pig\" health 20 at (30.0, 0.0, 43.0)", world);
+            // A spawn point more than 30 m from the requester is refused and changes nothing.
+            alice.Send(TestClient.Spawn, p => { p.Write("Boar"); p.Write(1); p.Write(1); p.Write(""); p.Write(false); p.Write(new Vector3(0f, 0f, 0f)); p.Write(0f); });
+            Step();
+            Assert.False(alice.Last.Ok);
+            Assert.Equal("Invalid action parameters", alice.Last.Message);
+            alice.Send(TestClient.Time, p => { p.Write(12); p.Write(0); }); Step();
+            Assert.True(alice.Last.Ok);
+            Assert.StartsWith("day 0 12:0", Run("world"));
+        }
+    }
+}
