@@ -81,6 +81,14 @@ namespace ValheimSpawner.Tests
             return client;
         }
 
+        /// <summary>Typed commands on the host; then the test clients take what the host sent.</summary>
+        private new string Run(params string[] commands)
+        {
+            string output = base.Run(commands);
+            foreach (TestClient c in _clients) c.Rpc.Update();
+            return output;
+        }
+
         /// <summary>Runs frames on the host, handing what the host sent to the test clients.</summary>
         private void Step(float seconds = 0.3f)
         {
@@ -136,6 +144,53 @@ namespace ValheimSpawner.Tests
             alice.Send(TestClient.Time, p => { p.Write(12); p.Write(0); }); Step();
             Assert.True(alice.Last.Ok);
             Assert.StartsWith("day 0 12:0", Run("world"));
+        }
+
+        [Fact]
+        public void PlayersPageListsPagesAndModeratesClients()
+        {
+            StartEnglish();
+            TestClient bob = Join("Bob", 222, new Vector3(-20f, 0f, 5f));
+            var others = Enumerable.Range(1, 6).Select(i => Join("P" + i, 300 + i, Vector3.zero)).ToList();
+            string page = Run("key F6", "click Admin", "click Players", "wait 0.3", "screen");
+            Assert.Contains("Online players: 8\n[Refresh]\n[Bob]\n[Host]\n[P1]\n[P2]\n[P3]\n[P4]\n(◀)\n1/2\n[▶]", page);
+            Assert.Contains("[P5]\n[P6]\n(—)", Run("click ▶", "wait 0.3", "screen"));
+            // A player can't target themselves.
+            page = Run("click ◀", "click Host", "wait 0.3", "screen");
+            Assert.Contains("(Teleport to player)\n(Bring player to me)", page);
+            Assert.Contains("(Kick)\n(Permanent ban)", page);
+
+            Run("click Bob", "click Bring player to me");
+            ZPackage target = bob.Targets.Single();
+            Assert.Equal(185, target.ReadInt()); Assert.Equal(1, target.ReadByte()); Assert.Equal(222L, target.ReadLong());
+            Assert.Equal(new Vector3(0f, 1.5f, 0f), target.ReadVector3()); Assert.Equal("Host", target.ReadString());
+
+            Assert.Contains("[Bob  ·  FROZEN]", Run("click Freeze selected", "wait 0.3", "screen"));
+            target = bob.Targets.Last(); target.ReadInt(); Assert.Equal(2, target.ReadByte());
+            bob.SendPoll(); Step();
+            Assert.Equal(new[] { bob.Character }, bob.Last.Frozen);
+            Assert.DoesNotContain("FROZEN", Run("click Unfreeze selected", "wait 0.3", "screen"));
+
+            Run("click Kick"); Step();
+            Assert.Equal(1, bob.ErrorCode);
+            Assert.DoesNotContain("peer Bob", Run("world"));
+
+            Run("click P1", "click Permanent ban"); Step();
+            Assert.Equal(2, others[0].ErrorCode);
+            TestClient again = Join("P1", 401, Vector3.zero);
+            Assert.Equal(2, again.ErrorCode);
+            Assert.DoesNotContain("peer P1", Run("world"));
+
+            Assert.Contains("Enter a value in 1–8760", Run("click P2", "type 24 9000", "wait 0.3", "screen"));
+            Run("type 24 2", "click Ban 2");
+            page = Run("click P2", "wait 0.3", "screen");
+            Assert.Contains("Banned entries: 2\nP2  ·  ", page);
+            Assert.DoesNotContain("P2  ·  permanent", page);
+            Assert.Contains("TimedBans = v1;UDI=,", File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", "com.selnovan.valheimspawner.cfg")));
+            Run("click P1", "click Unban selected");
+            string world = Run("world");
+            Assert.DoesNotContain("banned P1", world);
+            Assert.Contains("banned P2", world);
         }
     }
 }
