@@ -69,6 +69,16 @@ namespace ValheimSpawner.Tests
         public NexusReply Last => Replies.LastOrDefault();
     }
 
+    internal static class TargetCommand
+    {
+        /// <summary>A teleport command's destination (SN_Nexus_Target185: 185, command 1, uid, position, admin name).</summary>
+        public static Vector3 ReadVector3WithHeader(this ZPackage p)
+        {
+            Assert.Equal(185, p.ReadInt()); Assert.Equal(1, p.ReadByte()); p.ReadLong();
+            return p.ReadVector3();
+        }
+    }
+
     public class NetworkTests : HostTest
     {
         private readonly List<TestClient> _clients = new List<TestClient>();
@@ -191,6 +201,90 @@ namespace ValheimSpawner.Tests
             string world = Run("world");
             Assert.DoesNotContain("banned P1", world);
             Assert.Contains("banned P2", world);
+        }
+
+        [Fact]
+        public void EveryReplyCarriesWeatherRaidsGhostsAndAGhostAdminIsIgnoredByMobs()
+        {
+            StartEnglish("--admin", "Alice");
+            TestClient alice = Join("Alice", 111, new Vector3(5f, 0f, 0f)), bob = Join("Bob", 222, new Vector3(6f, 0f, 0f));
+            // The clients' characters as the server has them.
+            Player Avatar(TestClient c)
+            {
+                var go = new GameObject("Player"); go.AddComponent<ZNetView>();
+                var avatar = go.AddComponent<Player>();
+                var pos = new ZPackage(); pos.Write(new Vector3(5f, 0f, 0f)); pos.Write(avatar.GetComponent<ZNetView>().GetZDO().m_uid);
+                c.Rpc.Invoke("RefPos", pos);
+                return avatar;
+            }
+            Player aliceAvatar = Avatar(alice), bobAvatar = Avatar(bob);
+            Run("key F6", "click Boar", "click In front", "click Admin", "click ▶", "click Stop raid");
+            Character boar = Character.GetAllCharacters().Single(c => !c.IsPlayer());
+            alice.SendPoll(128); bob.SendPoll(128); Step(1.2f);
+            alice.SendPoll(128); bob.SendPoll(128); Step();
+            foreach (NexusReply reply in new[] { alice.Last, bob.Last })
+            {
+                Assert.Equal("Clear", reply.Weather);
+                Assert.True(reply.RaidsDisabled);
+                Assert.Equal(new[] { aliceAvatar.GetComponent<ZNetView>().GetZDO().m_uid }, reply.Ghosts);
+            }
+            Assert.True(aliceAvatar.InGhostMode());
+            Assert.False(BaseAI.IsEnemy(boar, aliceAvatar));
+            Assert.True(BaseAI.IsEnemy(boar, bobAvatar)); // a non-admin's modes count as none
+            Step(0.6f); alice.SendPoll(0); Step(); // at most one poll per 0.5 s is answered
+            Assert.Empty(alice.Last.Ghosts);
+            Assert.True(BaseAI.IsEnemy(boar, aliceAvatar));
+        }
+
+        [Fact]
+        public void AMovedPlayerGetsTheReturnPromptReturnsOnceOrDismisses()
+        {
+            StartEnglish("--admin", "Alice");
+            TestClient alice = Join("Alice", 111, new Vector3(20f, 0f, 20f)), bob = Join("Bob", 222, new Vector3(-20f, 0f, 5f));
+            alice.SendPoll(); Step();
+            long hostUid = Host.Player.GetPlayerID();
+            alice.Send(16, p => p.Write(hostUid)); Step();
+            Assert.True(alice.Last.Ok, alice.Last.Message);
+            Assert.Contains("player Host at (20.0, 1.5, 20.0)", Run("world"));
+            string screen = Run("screen");
+            Assert.Contains("** You were teleported by Host.", screen);
+            Assert.Contains("An admin saved your previous position\n[×]\n[Return to previous position]", screen);
+            Run("click Return to previous position");
+            Assert.Contains("player Host at (0.0, 1.0, 0.0)", Run("world"));
+            Assert.Contains("No button", Run("click Return to previous position"));
+            Run("wait 0.3");
+            alice.Send(16, p => p.Write(hostUid)); Step();
+            Assert.Contains("Return to previous position", Run("screen"));
+            Assert.DoesNotContain("Return to previous position", Run("click ×", "screen"));
+            Assert.Contains("at (20.0, 1.5, 20.0)", Run("world"));
+
+            // A client without admin rights returns through the server, once.
+            Run("wait 0.3");
+            alice.Send(16, p => p.Write(bob.Uid)); Step();
+            Assert.Equal(new Vector3(20f, 1.5f, 20f), bob.Targets.Single().ReadVector3WithHeader());
+            bob.Send(TestClient.PlayerReturn); Step();
+            Assert.True(bob.Last.Ok && !bob.Last.Granted);
+            Assert.Equal(new Vector3(-20f, 1f, 5f), bob.Last.Extra.ReadVector3());
+            Run("wait 0.3");
+            bob.Send(TestClient.PlayerReturn); Step();
+            Assert.Equal("No saved return point", bob.Last.Message);
+        }
+
+        [Fact]
+        public void KillNearbyOnAClientOwnedCreatureGoesToItsOwner()
+        {
+            StartEnglish();
+            TestClient bob = Join("Bob", 222, new Vector3(6f, 0f, 0f));
+            Run("key F6", "click Boar", "click In front");
+            ZDO boar = Character.GetAllCharacters().Single(c => !c.IsPlayer()).GetComponent<ZNetView>().GetZDO();
+            boar.SetOwner(bob.Uid);
+            string screen = Run("click Admin", "click Inventory", "click Kill nearby creatures", "wait 0.3", "screen");
+            Assert.Contains("Creature cleanup sent: 1. Excluded: 1", screen); // the host's own player is excluded
+            ZPackage order = bob.Cleanups.Single();
+            Assert.Equal(185, order.ReadInt()); Assert.Equal(Vector3.zero, order.ReadVector3());
+            order.ReadSingle(); order.ReadBool(); order.ReadBool();
+            Assert.Equal(1, order.ReadInt()); Assert.Equal(boar.m_uid, order.ReadZDOID());
+            Assert.Contains("creature Boar", Run("world")); // only its owner removes it
         }
     }
 }
