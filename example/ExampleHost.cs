@@ -23,6 +23,7 @@ namespace ValheimSpawner.Example
         public int Port = 2456;
         public int ConnectPort;
         public readonly List<string> Admins = new List<string>();
+        public readonly List<string> Bans = new List<string>();
         public ZNet Network { get; private set; }
         public Player Player { get; private set; }
         public ValheimSpawnerPlugin Plugin { get; private set; }
@@ -40,6 +41,7 @@ namespace ValheimSpawner.Example
                 else if (args[i] == "--port") host.Port = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
                 else if (args[i] == "--connect") host.ConnectPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
                 else if (args[i] == "--admin") host.Admins.Add(args[i + 1]);
+                else if (args[i] == "--ban") host.Bans.Add(args[i + 1]);
                 else throw new ArgumentException("Unknown option " + args[i]);
             }
             return host;
@@ -56,6 +58,7 @@ namespace ValheimSpawner.Example
             Network = game.AddComponent<ZNet>();
             Network.SetServer(ConnectPort == 0, "Midgard", 0x5EED5EEDL);
             foreach (string admin in Admins) Network.AddAdmin(admin);
+            foreach (string ban in Bans) Network.Ban(ban);
             game.AddComponent<ZNetScene>();
             game.AddComponent<ObjectDB>();
             game.AddComponent<EnvMan>();

@@ -286,5 +286,120 @@ namespace ValheimSpawner.Tests
             Assert.Equal(1, order.ReadInt()); Assert.Equal(boar.m_uid, order.ReadZDOID());
             Assert.Contains("creature Boar", Run("world")); // only its owner removes it
         }
+
+        [Fact]
+        public void TimedBansExpireAndOnlyExpiredOnesAreLifted()
+        {
+            string config = Path.Combine(Folder, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "com.selnovan.valheimspawner.cfg"),
+                "[General]\nDisplayLanguage = English\n[ServerModeration.000000005EED5EED]\nTimedBans = v1;T2xk,1;TGF0ZXI=,99999999999\n");
+            Start("--ban", "Old", "--ban", "Later", "--ban", "Forever");
+            string world = Run("wait 6", "world");
+            Assert.DoesNotContain("banned Old", world);
+            Assert.Contains("banned Later\nbanned Forever", world);
+            Assert.Contains("TimedBans = v1;TGF0ZXI=,99999999999\n", File.ReadAllText(Path.Combine(config, "com.selnovan.valheimspawner.cfg")));
+        }
+    }
+
+    /// <summary>
+    /// Plays the server's part for the in-process example started as a client (--connect): it
+    /// listens on 127.0.0.1 over the example's TCP socket, answers the handshake and polls, and
+    /// replies to other requests only when the test says so.
+    /// </summary>
+    public sealed class TestServer
+    {
+        public readonly System.Net.Sockets.TcpListener Listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        public ZRpc Rpc;
+        public bool Grant = true;
+        public int Polls;
+        public readonly List<(int id, int kind, ZPackage payload)> Requests = new List<(int, int, ZPackage)>();
+        public int Port => ((System.Net.IPEndPoint)Listener.LocalEndpoint).Port;
+
+        public TestServer() { Listener.Start(); }
+
+        public void Accept()
+        {
+            Rpc = new ZRpc(new ZTcpSocket(Listener.AcceptTcpClient(), "Server"));
+            Rpc.Register<ZPackage>("PeerInfo", (r, p) =>
+            {
+                var info = new ZPackage();
+                info.Write(999L); info.Write("Server"); info.Write(new ZDOID(999L, 1u)); info.Write(Vector3.zero);
+                info.Write(0x5EED5EEDL); info.Write("Midgard"); info.Write(100.0);
+                r.Invoke("PeerInfo", info);
+            });
+            Rpc.Register<ZPackage>("SN_Nexus_Request185", (r, p) =>
+            {
+                p.ReadInt(); int id = p.ReadInt(), kind = p.ReadInt();
+                if (kind == 0) { Polls++; Reply(id, 0, Grant, Grant, ""); } else Requests.Add((id, kind, p));
+            });
+        }
+
+        public void Reply(int id, int kind, bool granted, bool ok, string message)
+        {
+            var p = new ZPackage();
+            p.Write(185); p.Write(id); p.Write(kind); p.Write(granted); p.Write(ok); p.Write(message);
+            p.Write(0); p.Write(0); p.Write(""); p.Write(false);
+            Rpc.Invoke("SN_Nexus_Reply185", p);
+        }
+
+        public void Send(string name, Action<ZPackage> write) { var p = new ZPackage(); write(p); Rpc.Invoke(name, p); }
+    }
+
+    public class ClientTests : HostTest
+    {
+        private readonly TestServer _server = new TestServer();
+
+        /// <summary>Runs frames (real time passes for the TCP socket) until the condition holds.</summary>
+        private void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 400 && !condition(); i++) { Host.Frames(1); _server.Rpc?.Update(); System.Threading.Thread.Sleep(5); }
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void ClientFollowsTheServersAnswersAndCommands()
+        {
+            StartEnglish("--name", "Alice", "--connect", _server.Port.ToString());
+            _server.Accept(); _server.Grant = false;
+            Until(() => _server.Polls > 1);
+            Assert.Contains("peer Server uid 999", Run("world"));
+            Assert.Contains("Administrator rights are required.", Run("key F6", "screen"));
+            _server.Grant = true;
+            int polls = _server.Polls; Until(() => _server.Polls > polls + 1);
+            Assert.Contains("Waiting for server…", Run("key F6", "click Admin", "click 12:00", "click Set time", "screen"));
+            Until(() => _server.Requests.Count == 1);
+            var (id, kind, payload) = _server.Requests[0];
+            Assert.Equal((2, 12, 0), (kind, payload.ReadInt(), payload.ReadInt()));
+            _server.Reply(id, kind, true, false, "Wait for the current sleep/time skip to finish");
+            Until(() => Run("wait 0.3", "screen").Contains("Wait for the current sleep/time skip to finish"));
+            Run("click Set time"); Until(() => _server.Requests.Count == 2);
+            Until(() => Run("screen").Contains("Server request timed out; no automatic retry.")); // after 6 s
+
+            // Commands from the server: teleport (with the return prompt), freeze, kill an owned creature.
+            _server.Send("SN_Nexus_Target185", p => { p.Write(185); p.Write((byte)1); p.Write(ZNet.GetUID()); p.Write(new Vector3(50f, 1.5f, 50f)); p.Write("Bob"); });
+            Until(() => Host.Player.transform.position.x == 50f);
+            Assert.Contains("An admin saved your previous position\n[×]\n[Return to previous position]\n** You were teleported by Bob.", Run("key Escape", "screen"));
+            _server.Send("SN_Nexus_Target185", p => { p.Write(185); p.Write((byte)2); p.Write(ZNet.GetUID()); p.Write(Vector3.zero); p.Write("Bob"); });
+            Until(() => MessageHud.instance.GetCenterMessage() == "You were frozen by Bob.");
+            Host.Player.Jump(); Host.Player.StartDodge(Vector3.forward); Host.Player.SetMoveDir(Vector3.forward); Run("wait 0.5");
+            Assert.Contains("player Alice at (50.0, 1.5, 50.0)", Run("world"));
+            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(55f, 0f, 50f), Quaternion.identity);
+            _server.Send("SN_Nexus_CleanupOwner185", p =>
+            {
+                p.Write(185); p.Write(new Vector3(50f, 0f, 50f)); p.Write(30f); p.Write(false); p.Write(false);
+                p.Write(1); p.Write(boar.GetComponent<ZNetView>().GetZDO().m_uid);
+            });
+            Until(() => boar.GetComponent<Character>().IsDead());
+
+            // A reconnect drops access until the new connection's poll is granted.
+            _server.Rpc.GetSocket().Close();
+            Until(() => Host.Network.GetServerPeer() == null);
+            Host.Network.AddPeer(new ZRpc(ZTcpSocket.Connect(_server.Port, "Alice")));
+            _server.Accept(); _server.Grant = false;
+            Until(() => _server.Polls > 0);
+            Assert.Contains("Administrator rights are required.", Run("key F6", "screen"));
+            _server.Listener.Stop();
+        }
     }
 }
