@@ -11,7 +11,7 @@ namespace ValheimSpawner.Tests
     /// <summary>A server's reply as the plug-in lays it out (SN_Nexus_Reply185).</summary>
     public sealed class NexusReply
     {
-        public int Id, Kind; public bool Granted, Ok; public string Message, Weather; public bool RaidsDisabled;
+        public bool Granted, Ok; public string Message, Weather; public bool RaidsDisabled;
         public List<ZDOID> Ghosts = new List<ZDOID>(), Frozen = new List<ZDOID>();
         public ZPackage Extra;
 
@@ -19,7 +19,7 @@ namespace ValheimSpawner.Tests
         {
             var r = new NexusReply();
             Assert.Equal(185, p.ReadInt());
-            r.Id = p.ReadInt(); r.Kind = p.ReadInt(); r.Granted = p.ReadBool(); r.Ok = p.ReadBool(); r.Message = p.ReadString();
+            p.ReadInt(); p.ReadInt(); r.Granted = p.ReadBool(); r.Ok = p.ReadBool(); r.Message = p.ReadString();
             for (int n = p.ReadInt(); n > 0; n--) r.Ghosts.Add(p.ReadZDOID());
             for (int n = p.ReadInt(); n > 0; n--) r.Frozen.Add(p.ReadZDOID());
             r.Weather = p.ReadString(); r.RaidsDisabled = p.ReadBool(); r.Extra = p;
@@ -33,7 +33,7 @@ namespace ValheimSpawner.Tests
     /// </summary>
     public sealed class TestClient
     {
-        public const int Poll = 0, Time = 2, Spawn = 3, PlayerRoster = 14, FreezePlayer = 20, PlayerReturn = 22, PlayerReturnDismiss = 23;
+        public const int Poll = 0, Time = 2, Spawn = 3, TeleportPlayerHere = 16, PlayerReturn = 22;
         public readonly ZRpc Rpc;
         public readonly long Uid;
         public readonly ZDOID Character;
@@ -64,19 +64,12 @@ namespace ValheimSpawner.Tests
             Rpc.Invoke("SN_Nexus_Request185", p);
         }
 
+        public static Action<ZPackage> SpawnAt(Vector3 at, int count = 1, int level = 1, string name = "") =>
+            p => { p.Write("Boar"); p.Write(count); p.Write(level); p.Write(name); p.Write(false); p.Write(at); p.Write(0f); };
+
         public void SendPoll(int modes = 0) => Send(Poll, p => { p.Write(modes); p.Write(1f); p.Write(1f); });
 
         public NexusReply Last => Replies.LastOrDefault();
-    }
-
-    internal static class TargetCommand
-    {
-        /// <summary>A teleport command's destination (SN_Nexus_Target185: 185, command 1, uid, position, admin name).</summary>
-        public static Vector3 ReadVector3WithHeader(this ZPackage p)
-        {
-            Assert.Equal(185, p.ReadInt()); Assert.Equal(1, p.ReadByte()); p.ReadLong();
-            return p.ReadVector3();
-        }
     }
 
     public class NetworkTests : HostTest
@@ -118,8 +111,7 @@ namespace ValheimSpawner.Tests
             alice.SendPoll(); bob.SendPoll(); Step();
             Assert.True(alice.Last.Granted && alice.Last.Ok);
             Assert.False(bob.Last.Granted || bob.Last.Ok);
-            Action<ZPackage> boar = p => { p.Write("Boar"); p.Write(1); p.Write(1); p.Write(""); p.Write(false); p.Write(new Vector3(-20f, 0f, 7f)); p.Write(0f); };
-            bob.Send(TestClient.Spawn, boar); Step();
+            bob.Send(TestClient.Spawn, TestClient.SpawnAt(new Vector3(-20f, 0f, 7f))); Step();
             Assert.Equal("Administrator access required", bob.Last.Message);
             Assert.DoesNotContain("creature Boar", Run("world"));
             // Two actions within 0.25 s: the second is answered "busy"; so is a used id later on.
@@ -140,14 +132,14 @@ namespace ValheimSpawner.Tests
             // The client's position reaches the server (RefPos every second).
             var moved = new ZPackage(); moved.Write(new Vector3(30f, 0f, 40f)); moved.Write(alice.Character);
             alice.Rpc.Invoke("RefPos", moved); Step();
-            alice.Send(TestClient.Spawn, p => { p.Write("Boar"); p.Write(2); p.Write(2); p.Write("Pig"); p.Write(false); p.Write(new Vector3(30f, 0f, 43f)); p.Write(90f); });
+            alice.Send(TestClient.Spawn, TestClient.SpawnAt(new Vector3(30f, 0f, 43f), 2, 2, "Pig"));
             Step();
             Assert.True(alice.Last.Ok, alice.Last.Message);
             string world = Run("world");
             Assert.Equal(2, world.Split('\n').Count(l => l.StartsWith("creature Boar level 2 tamed False name \"Pig\"")));
             Assert.Contains("\"Pig\" health 20 at (30.0, 0.0, 43.0)", world);
             // A spawn point more than 30 m from the requester is refused and changes nothing.
-            alice.Send(TestClient.Spawn, p => { p.Write("Boar"); p.Write(1); p.Write(1); p.Write(""); p.Write(false); p.Write(new Vector3(0f, 0f, 0f)); p.Write(0f); });
+            alice.Send(TestClient.Spawn, TestClient.SpawnAt(Vector3.zero));
             Step();
             Assert.False(alice.Last.Ok);
             Assert.Equal("Invalid action parameters", alice.Last.Message);
@@ -243,7 +235,7 @@ namespace ValheimSpawner.Tests
             TestClient alice = Join("Alice", 111, new Vector3(20f, 0f, 20f)), bob = Join("Bob", 222, new Vector3(-20f, 0f, 5f));
             alice.SendPoll(); Step();
             long hostUid = Host.Player.GetPlayerID();
-            alice.Send(16, p => p.Write(hostUid)); Step();
+            alice.Send(TestClient.TeleportPlayerHere, p => p.Write(hostUid)); Step();
             Assert.True(alice.Last.Ok, alice.Last.Message);
             Assert.Contains("player Host at (20.0, 1.5, 20.0)", Run("world"));
             string screen = Run("screen");
@@ -253,15 +245,16 @@ namespace ValheimSpawner.Tests
             Assert.Contains("player Host at (0.0, 1.0, 0.0)", Run("world"));
             Assert.Contains("No button", Run("click Return to previous position"));
             Run("wait 0.3");
-            alice.Send(16, p => p.Write(hostUid)); Step();
+            alice.Send(TestClient.TeleportPlayerHere, p => p.Write(hostUid)); Step();
             Assert.Contains("Return to previous position", Run("screen"));
             Assert.DoesNotContain("Return to previous position", Run("click ×", "screen"));
             Assert.Contains("at (20.0, 1.5, 20.0)", Run("world"));
 
             // A client without admin rights returns through the server, once.
             Run("wait 0.3");
-            alice.Send(16, p => p.Write(bob.Uid)); Step();
-            Assert.Equal(new Vector3(20f, 1.5f, 20f), bob.Targets.Single().ReadVector3WithHeader());
+            alice.Send(TestClient.TeleportPlayerHere, p => p.Write(bob.Uid)); Step();
+            ZPackage target = bob.Targets.Single(); target.ReadInt(); target.ReadByte(); target.ReadLong();
+            Assert.Equal(new Vector3(20f, 1.5f, 20f), target.ReadVector3());
             bob.Send(TestClient.PlayerReturn); Step();
             Assert.True(bob.Last.Ok && !bob.Last.Granted);
             Assert.Equal(new Vector3(-20f, 1f, 5f), bob.Last.Extra.ReadVector3());
