@@ -362,6 +362,7 @@ namespace ValheimSpawner.Example
             }
             foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid + " at " + V(peer.GetRefPos()));
             foreach (string ban in Network.Banned) sb.AppendLine("banned " + ban);
+            if (Network.m_disconnectReason.Length > 0) sb.AppendLine("disconnected: " + Network.m_disconnectReason);
             foreach (ItemDrop drop in ItemDrop.GetAllItemDrops().Where(d => d.transform.parent == null))
                 sb.AppendLine("ground " + ZNetScene.GetPrefabName(drop.gameObject) + " x" + drop.m_itemData.m_stack + " at " + V(drop.transform.position));
             return sb.ToString();
