@@ -23,10 +23,13 @@ namespace ValheimSpawner.Example
         public int Port = 2456;
         public int ConnectPort;
         public readonly List<string> Admins = new List<string>();
+        public readonly List<string> Bans = new List<string>();
         public ZNet Network { get; private set; }
         public Player Player { get; private set; }
         public ValheimSpawnerPlugin Plugin { get; private set; }
         private GameObject _prefabs;
+        private static System.Net.Sockets.TcpListener _listener;
+        private readonly List<ZTcpSocket> _accepted = new List<ZTcpSocket>();
         private int _messagesShown;
 
         public static ExampleHost FromArgs(string[] args)
@@ -38,6 +41,7 @@ namespace ValheimSpawner.Example
                 else if (args[i] == "--port") host.Port = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
                 else if (args[i] == "--connect") host.ConnectPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
                 else if (args[i] == "--admin") host.Admins.Add(args[i + 1]);
+                else if (args[i] == "--ban") host.Bans.Add(args[i + 1]);
                 else throw new ArgumentException("Unknown option " + args[i]);
             }
             return host;
@@ -54,6 +58,7 @@ namespace ValheimSpawner.Example
             Network = game.AddComponent<ZNet>();
             Network.SetServer(ConnectPort == 0, "Midgard", 0x5EED5EEDL);
             foreach (string admin in Admins) Network.AddAdmin(admin);
+            foreach (string ban in Bans) Network.Ban(ban);
             game.AddComponent<ZNetScene>();
             game.AddComponent<ObjectDB>();
             game.AddComponent<EnvMan>();
@@ -63,8 +68,12 @@ namespace ValheimSpawner.Example
             game.AddComponent<InventoryGui>();
             BuildWorld();
             Player = SpawnPlayer(PlayerName);
+            // A client starts away from the host's spot (one per name), so positions tell the players apart.
+            if (ConnectPort != 0) Player.transform.position = new Vector3(10f + (PlayerName.GetStableHashCode() & 15), 0f, 10f);
             // The mod loader's part: a GameObject carrying the plug-in component.
             Plugin = new GameObject("BepInEx_Manager").AddComponent<ValheimSpawnerPlugin>();
+            Listen();
+            if (ConnectPort != 0) Network.AddPeer(new ZRpc(ZTcpSocket.Connect(ConnectPort, PlayerName)));
             Frames(3);
         }
 
@@ -162,9 +171,40 @@ namespace ValheimSpawner.Example
             return player;
         }
 
+        /// <summary>The host listens on 127.0.0.1:Port (0: a free port, written back to Port); a client does not.</summary>
+        private void Listen()
+        {
+            _listener?.Stop();
+            _listener = null;
+            if (ConnectPort != 0) return;
+            try
+            {
+                _listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Port);
+                _listener.Start();
+                Port = ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+            }
+            catch (System.Net.Sockets.SocketException ex)
+            {
+                _listener = null;
+                System.Console.WriteLine("Not listening on port " + Port + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>Accepts new connections; each becomes a peer once its name (the host name) has arrived.</summary>
+        private void PollConnections()
+        {
+            while (_listener != null && _listener.Pending()) _accepted.Add(new ZTcpSocket(_listener.AcceptTcpClient(), PlayerName));
+            foreach (ZTcpSocket socket in _accepted.ToArray())
+            {
+                if (!socket.HasHostName && socket.IsConnected()) continue;
+                _accepted.Remove(socket);
+                if (socket.IsConnected()) Network.AddPeer(new ZRpc(socket));
+            }
+        }
+
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineHost.RunFrame(FrameSeconds);
+            for (int i = 0; i < count; i++) { PollConnections(); EngineHost.RunFrame(FrameSeconds); }
         }
 
         /// <summary>Carries out one typed command and returns what it prints.</summary>
@@ -365,8 +405,9 @@ namespace ValheimSpawner.Example
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "creature {0} level {1} tamed {2}{3} health {4:0} at {5}",
                     ZNetScene.GetPrefabName(c.gameObject), c.GetLevel(), c.IsTamed(), name.Length > 0 ? " name \"" + name + "\"" : "", c.GetHealth(), V(c.transform.position)));
             }
-            foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid);
+            foreach (ZNetPeer peer in Network.GetPeers()) sb.AppendLine("peer " + peer.m_playerName + " uid " + peer.m_uid + " at " + V(peer.GetRefPos()));
             foreach (string ban in Network.Banned) sb.AppendLine("banned " + ban);
+            if (Network.m_disconnectReason.Length > 0) sb.AppendLine("disconnected: " + Network.m_disconnectReason);
             foreach (GameObject go in EngineHost.AllGameObjects.Where(g => g.transform.parent == null && g.GetComponent<Piece>() != null))
                 sb.AppendLine("piece " + ZNetScene.GetPrefabName(go) + (go.GetComponent<Container>() != null ? " (container)" : "") + " at " + V(go.transform.position));
             foreach (ItemDrop drop in ItemDrop.GetAllItemDrops().Where(d => d.transform.parent == null))
