@@ -120,7 +120,7 @@ namespace ValheimSpawner.Tests
             Step();
             alice.Send(TestClient.Time, p => { p.Write(8); p.Write(0); }, id: alice.NextId - 1); Step();
             Assert.Equal(new[] { "", "busy", "busy" }, alice.Replies.Skip(1).Select(r => r.Message));
-            Assert.StartsWith("day 0 03:3", Run("world")); // 06:00 is the raw day fraction 0.15
+            Assert.StartsWith("day 0 06:00", Run("world"));
         }
 
         [Fact]
