@@ -366,8 +366,12 @@ namespace ValheimSpawner.Tests
             Assert.Equal((2, 12, 0), (kind, payload.ReadInt(), payload.ReadInt()));
             _server.Reply(id, kind, true, false, "Wait for the current sleep/time skip to finish");
             Until(() => Run("wait 0.3", "screen").Contains("Wait for the current sleep/time skip to finish"));
-            Run("click Set time"); Until(() => _server.Requests.Count == 2);
+            // The legacy tools window shows only the wait message while a request is pending.
+            Run("click Tools", "click Legacy tools window", "click Kits", "type ValheimSpawner.KitName Starter", "click New Kit", "click Apply Kit");
+            Until(() => _server.Requests.Count == 2);
+            Assert.Contains("Waiting for the server. Escape closes the window.", Run("screen"));
             Until(() => Run("screen").Contains("Server request timed out; no automatic retry.")); // after 6 s
+            Run("click Back");
 
             // Commands from the server: teleport (with the return prompt), freeze, kill an owned creature.
             _server.Send("SN_Nexus_Target185", p => { p.Write(185); p.Write((byte)1); p.Write(ZNet.GetUID()); p.Write(new Vector3(50f, 1.5f, 50f)); p.Write("Bob"); });
