@@ -390,8 +390,11 @@ namespace ValheimSpawner.Tests
             Until(() => boar.GetComponent<Character>().IsDead());
 
             // A reconnect drops access until the new connection's poll is granted.
+            // The open HUD closes when access goes with the connection.
+            Assert.Contains("NEXUS ADMIN TOOLS", Run("key F6", "screen"));
             _server.Rpc.GetSocket().Close();
             Until(() => Host.Network.GetServerPeer() == null);
+            Assert.DoesNotContain("NEXUS ADMIN TOOLS", Run("screen"));
             Host.Network.AddPeer(new ZRpc(ZTcpSocket.Connect(_server.Port, "Alice")));
             _server.Accept(); _server.Grant = false;
             Until(() => _server.Polls > 0);
