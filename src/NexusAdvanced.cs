@@ -177,7 +177,7 @@ namespace SelnoVan.ValheimSpawner
         // The same limits the kit editors apply: ValheimSpawnerPlugin.ExtendedNonWeaponQualityCap
         // for quality, 25 kits of at most 100 rows.
         internal const int MaxNameLength = 40, MaxDescriptionLength = 480, MaxPrefabIdLength = 128,
-            MaxParts = 100, MaxCount = 9999, MaxQuality = 10, MaxImportLength = 262144;
+            MaxParts = 100, MaxCount = 9999, MaxQuality = ValheimSpawnerPlugin.ExtendedNonWeaponQualityCap, MaxImportLength = 262144;
 
         public static bool Validate(NexusKit kit, out string error)
         {
@@ -297,8 +297,6 @@ namespace SelnoVan.ValheimSpawner
     /// </summary>
     internal static class NexusItemTextRules
     {
-        internal const string NameKey = "com.selnovan.valheimnexus.itemname.v1";
-        internal const string DescriptionKey = "com.selnovan.valheimnexus.itemdescription.v1";
 
         /// <summary>
         /// Sets each key to its text, or removes it when the text is empty, so an item without
@@ -307,8 +305,8 @@ namespace SelnoVan.ValheimSpawner
         public static void Stamp(IDictionary<string, string> data, string name, string description)
         {
             if (data == null) return;
-            Set(data, NameKey, name);
-            Set(data, DescriptionKey, description);
+            Set(data, ValheimSpawnerPlugin.CustomItemNameKey, name);
+            Set(data, ValheimSpawnerPlugin.CustomItemDescriptionKey, description);
         }
 
         private static void Set(IDictionary<string, string> data, string key, string value)
@@ -317,9 +315,9 @@ namespace SelnoVan.ValheimSpawner
             else data[key] = value;
         }
 
-        public static string ReadName(IDictionary<string, string> data, string fallback) => Read(data, NameKey, fallback);
+        public static string ReadName(IDictionary<string, string> data, string fallback) => Read(data, ValheimSpawnerPlugin.CustomItemNameKey, fallback);
 
-        public static string ReadDescription(IDictionary<string, string> data, string fallback) => Read(data, DescriptionKey, fallback);
+        public static string ReadDescription(IDictionary<string, string> data, string fallback) => Read(data, ValheimSpawnerPlugin.CustomItemDescriptionKey, fallback);
 
         private static string Read(IDictionary<string, string> data, string key, string fallback)
         {

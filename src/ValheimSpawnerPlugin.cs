@@ -23,7 +23,7 @@ namespace SelnoVan.ValheimSpawner
         public const string PluginGuid = "com.selnovan.valheimspawner";
         public const string PluginName = "Nexus Admin Tools";
         public const string PluginVersion = "1.8.7";
-        private const int ExtendedNonWeaponQualityCap = 10;
+        internal const int ExtendedNonWeaponQualityCap = 10;
         private const int MaxUnstackableItemsPerAction = 100;
         private const int MaxStackBatchesPerAction = 200;
 
@@ -120,8 +120,8 @@ namespace SelnoVan.ValheimSpawner
         private ConfigEntry<bool> _savedCleanupTamed;
         private ConfigEntry<bool> _savedCleanupBosses;
         private ConfigEntry<int> _savedAdminSection;
-        private const string CustomItemNameKey = "com.selnovan.valheimnexus.itemname.v1";
-        private const string CustomItemDescriptionKey = "com.selnovan.valheimnexus.itemdescription.v1";
+        internal const string CustomItemNameKey = "com.selnovan.valheimnexus.itemname.v1";
+        internal const string CustomItemDescriptionKey = "com.selnovan.valheimnexus.itemdescription.v1";
         private ConfigEntry<string> _advancedDataConfig;
         private string _advancedDataPath;
         private bool _advancedSaveBlocked;
