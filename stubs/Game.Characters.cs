@@ -34,7 +34,6 @@ public class Character : MonoBehaviour
     private float m_localHealth = -1f;
     private float m_localMaxHealth = -1f;
     private bool m_dead;
-    private Character m_lastAttacker;
     private GameFrameClock m_clock;
 
     protected virtual void Awake()
@@ -132,19 +131,15 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
 
-    public Character GetLastAttacker() => m_lastAttacker;
-
     /// <summary>Applies the hit's total damage to health (owner only).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null || IsDead()) return;
-        m_lastAttacker = hit.GetAttacker();
         SetHealth(GetHealth() - hit.GetTotalDamage());
     }
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-    public void SetRun(bool run) => m_run = run;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateWalking(float dt)
@@ -326,7 +321,6 @@ public class Player : Humanoid
     /// <summary>Host: this is the player of this process (its id defaults to ZNet.GetUID()).</summary>
     public void SetLocalPlayer() { m_localPlayer = this; if (m_playerID == 0L) m_playerID = ZNet.GetUID(); }
     public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? string.Empty; }
-    public void SetPlayerName(string name) => m_playerName = name ?? string.Empty;
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID != 0L ? m_playerID : (this == m_localPlayer ? ZNet.GetUID() : 0L);
@@ -359,8 +353,6 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddAdrenaline(float v) => m_adrenaline = Mathf.Clamp(m_adrenaline + v, 0f, m_maxAdrenaline);
 
-    /// <summary>Queues an equip (EquipItem runs it at once in this stand-in unless removed first).</summary>
-    public void QueueEquipAction(ItemDrop.ItemData item) { if (item != null && !m_equipQueue.Contains(item)) m_equipQueue.Add(item); }
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
 
     /// <summary>Fails while the teleport cooldown (2 s) runs; otherwise moves the player there now.</summary>
@@ -403,7 +395,6 @@ public class BaseAI : MonoBehaviour
 /// <summary>Marks a creature that can be tamed.</summary>
 public class Tameable : MonoBehaviour
 {
-    public void Tame() { Character character = GetComponent<Character>(); if (character != null) character.SetTamed(true); }
     public bool IsTamed() { Character character = GetComponent<Character>(); return character != null && character.IsTamed(); }
 }
 
@@ -469,13 +460,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType) => GetSkill(skillType)?.m_level ?? 0f;
 
-    public List<Skill> GetSkillList()
-    {
-        var list = new List<Skill>();
-        foreach (SkillDef def in m_skills) { Skill skill = def == null ? null : GetSkill(def.m_skill); if (skill != null && !list.Contains(skill)) list.Add(skill); }
-        return list;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(SkillType skill, float factor = 1f)
     {
@@ -504,8 +488,6 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
     public ZDOID m_attacker = ZDOID.None;
     private Character m_attackerCharacter;
 

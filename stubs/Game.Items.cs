@@ -46,15 +46,10 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
-            public float m_foodBurnTime;
         }
 
         public SharedData m_shared = new SharedData();
@@ -83,9 +78,6 @@ public class ItemDrop : MonoBehaviour
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable
-            && m_shared.m_itemType != ItemType.Customization && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc
-            && m_shared.m_itemType != ItemType.Fish && m_shared.m_itemType != ItemType.AmmoNonEquipable;
 
         /// <summary>Writes the per-item state (not m_shared, not the prefab).</summary>
         public void Save(ZPackage pkg)
@@ -190,23 +182,13 @@ public class Inventory
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float GetTotalWeight() { float w = 0f; foreach (ItemDrop.ItemData item in m_inventory) w += item.GetWeight(); return w; }
     public void Changed() => m_onChanged?.Invoke();
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         foreach (ItemDrop.ItemData item in m_inventory) if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
         return null;
-    }
-
-    public int CountItems(string name)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory) if (item.m_shared.m_name == name) count += item.m_stack;
-        return count;
     }
 
     private static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
@@ -385,8 +367,6 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
         if (item != null) { m_dragGo = new GameObject("drag_item"); m_dragGo.transform.SetParent(transform, false); }
     }
-
-    public ItemDrop.ItemData GetDragItem() => m_dragItem;
 
     /// <summary>The drag was released outside every inventory window: the player drops it on the ground.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -86,7 +86,6 @@ public class ZPackage
 
     /// <summary>The package's length in bytes.</summary>
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public byte[] GetArray() => m_stream.ToArray();
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
@@ -237,8 +236,6 @@ public class ZRpc
         m_functions[name] = (rpc, frame) => f(rpc, (T)ReadArg(frame, typeof(T)));
     }
 
-    public void Unregister(string name) => m_functions.Remove(name);
-
     public void Invoke(string method, params object[] parameters)
     {
         if (!IsConnected()) return;
@@ -372,7 +369,6 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public long GetWorldUID() => m_worldUID;
-    public string GetWorldName() => m_worldName;
     public double GetTimeSeconds() => m_netTime;
 
     public void SetNetTime(double time)
@@ -538,7 +534,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ((int)ID * 397);
@@ -569,11 +564,9 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(int hash, float value) => m_floats[hash] = value;
@@ -623,8 +616,6 @@ public class ZDOMan
 
     /// <summary>This process's id (ZNet.GetUID(), the owner of what it creates).</summary>
     public static long GetSessionID() => s_sessionID;
-    /// <summary>Stand-in host hook: choose this process's id before the world is built.</summary>
-    public static void SetSessionID(long id) { if (id != 0L) s_sessionID = id; }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -636,7 +627,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    public int NrOfObjects() => m_objectsByID.Count;
 
     /// <summary>Only the owner destroys; the instance of the object goes with it.</summary>
     public void DestroyZDO(ZDO zdo)
@@ -716,7 +706,6 @@ public class ZNetView : MonoBehaviour
 {
     /// <summary>While true, new views get no ZDO (for building prefab templates).</summary>
     public static bool m_forceDisableInit;
-    public bool m_persistent = true;
     private ZDO m_zdo;
 
     private void Awake()
@@ -740,7 +729,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() => ZNetScene.GetPrefabName(gameObject);
     internal void ResetZDO() => m_zdo = null;
 }

@@ -37,7 +37,6 @@ public class EnvMan : MonoBehaviour
     public int GetDay(double time) => m_dayLengthSec < 1L ? 0 : (int)Math.Floor(time / m_dayLengthSec);
     /// <summary>The raw fraction of the day cycle (0 at midnight; 0.15 is 06:00, 0.5 noon, 0.85 18:00).</summary>
     public float GetDayFraction() => m_dayLengthSec < 1L ? 0f : (float)(Now % m_dayLengthSec / m_dayLengthSec);
-    public bool IsNight() { float f = GetDayFraction(); return f < 0.15f || f > 0.85f; }
 
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? string.Empty;
     public string GetForceEnvironment() => m_forceEnv;
@@ -121,7 +120,6 @@ public class RandEventSystem : MonoBehaviour
     public string GetForcedEvent() => m_forcedEventName;
     public void SetForcedEvent(string name) => m_forcedEventName = name ?? string.Empty;
     public RandomEvent GetActiveEvent() => m_forcedEvent ?? m_randomEvent;
-    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 
     public void ResetRandomEvent()
     {
@@ -275,7 +273,6 @@ public class Localization
     private static Localization s_instance;
     private static readonly Regex s_token = new Regex(@"\$[A-Za-z0-9_]+", RegexOptions.CultureInvariant);
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>(StringComparer.Ordinal);
-    private string m_language = "English";
 
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
@@ -290,9 +287,6 @@ public class Localization
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
         return s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
     }
-
-    public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language ?? "English";
 }
 
 /// <summary>On-screen messages: every centre (and top-left) message is kept, newest last.</summary>
@@ -348,7 +342,6 @@ public class Console : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void SetVisible(bool visible) => m_visible = visible;
 }
 
 /// <summary>The game's input: named buttons mapped to keys, read through UnityEngine.Input.</summary>
@@ -361,12 +354,6 @@ public static class ZInput
         { "Use", KeyCode.E },
         { "Jump", KeyCode.Space },
     };
-
-    /// <summary>Host: press the button's key for the next frame.</summary>
-    public static void PressButton(string name)
-    {
-        if (m_buttons.TryGetValue(name, out KeyCode key)) EngineHost.PressKey(key);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) => m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);

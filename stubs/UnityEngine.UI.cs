@@ -11,12 +11,10 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -37,11 +35,8 @@ namespace UnityEngine.UI
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
     }
 
     public struct ColorBlock
@@ -122,18 +117,14 @@ namespace UnityEngine.UI
         private string _text = string.Empty;
         private OnChangeEvent _onValueChanged = new OnChangeEvent();
         private SubmitEvent _onEndEdit = new SubmitEvent();
-        private SubmitEvent _onSubmit = new SubmitEvent();
 
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
-        public bool readOnly { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public OnChangeEvent onValueChanged { get => _onValueChanged; set => _onValueChanged = value; }
         public SubmitEvent onEndEdit { get => _onEndEdit; set => _onEndEdit = value; }
-        public SubmitEvent onSubmit { get => _onSubmit; set => _onSubmit = value; }
 
         public string text { get => _text; set => SetTextWithoutNotify(value); }
         public void SetTextWithoutNotify(string input)
@@ -147,30 +138,9 @@ namespace UnityEngine.UI
         }
 
         public bool isFocused => IsActive() && EventSystem.current != null && ReferenceEquals(EventSystem.current.currentSelectedGameObject, gameObject);
-        public void ActivateInputField() => Select();
-        public void DeactivateInputField()
-        {
-            if (isFocused) EventSystem.current.SetSelectedGameObject(null);
-        }
     }
 
-    public class Toggle : Selectable
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        private bool _isOn;
-        public Graphic graphic { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public bool isOn
-        {
-            get => _isOn;
-            set { if (_isOn == value) return; SetIsOnWithoutNotify(value); onValueChanged.Invoke(value); }
-        }
-        public void SetIsOnWithoutNotify(bool value)
-        {
-            _isOn = value;
-            if (graphic != null) graphic.enabled = value;
-        }
-    }
+    public class Toggle : Selectable { }
 
     public class Scrollbar : Selectable
     {
@@ -204,9 +174,7 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
@@ -224,8 +192,6 @@ namespace UnityEngine.UI
         }
         public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         private RectTransform ViewRect => viewport != null ? viewport : transform as RectTransform;
 
@@ -341,9 +307,6 @@ namespace UnityEngine.UI
         {
             public Sprite standard;
             public Sprite background;
-            public Sprite inputField;
-            public Sprite knob;
-            public Sprite checkmark;
             public Sprite dropdown;
             public Sprite mask;
         }
