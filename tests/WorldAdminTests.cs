@@ -33,6 +33,9 @@ namespace ValheimSpawner.Tests
             Assert.StartsWith("day 1 06:00;", Run("world"));
             Assert.Contains("TimeHour = 6", File.ReadAllText(ConfigFile));
             Assert.Empty(EngineHost.Exceptions);
+            // The choice comes back at the next start.
+            Start();
+            Assert.Contains("<6>\n:\n<0>", Page("World"));
         }
 
         [Fact]
