@@ -120,23 +120,18 @@ namespace ValheimSpawner.Example
 
         private void Creature(string prefab, string name, float health, bool boss, bool tameable)
         {
-            var go = new GameObject(prefab);
-            go.transform.SetParent(_prefabs.transform, false);
-            go.AddComponent<ZNetView>();
-            var character = go.AddComponent<Character>();
+            var go = Prefab(prefab, typeof(Character));
+            var character = go.GetComponent<Character>();
             character.m_name = name;
             character.m_health = health;
             character.m_boss = boss;
             if (tameable) go.AddComponent<Tameable>();
-            ZNetScene.instance.m_prefabs.Add(go);
         }
 
         private void Item(string prefab, string name, ItemDrop.ItemData.ItemType type, int maxStack, int maxQuality, bool durability, float weight)
         {
-            var go = new GameObject(prefab);
-            go.transform.SetParent(_prefabs.transform, false);
-            go.AddComponent<ZNetView>();
-            var drop = go.AddComponent<ItemDrop>();
+            var go = Prefab(prefab, typeof(ItemDrop));
+            var drop = go.GetComponent<ItemDrop>();
             var shared = drop.m_itemData.m_shared;
             shared.m_name = name;
             shared.m_itemType = type;
@@ -146,7 +141,6 @@ namespace ValheimSpawner.Example
             shared.m_maxDurability = 200f;
             shared.m_weight = weight;
             drop.m_itemData.m_dropPrefab = go;
-            ZNetScene.instance.m_prefabs.Add(go);
             ObjectDB.instance.m_items.Add(go);
         }
 
@@ -278,10 +272,16 @@ namespace ValheimSpawner.Example
                 return string.Empty;
             }
             EngineHost.QueueGuiClick(text, nth);
+            return LegacyWindowAnswered() ? string.Empty : "No button: " + text + "\n";
+        }
+
+        /// <summary>Runs the frame in which the legacy window takes what was queued, and one more; whether it was taken.</summary>
+        private bool LegacyWindowAnswered()
+        {
             Frames(1);
             bool matched = EngineHost.LastGuiQueueMatched;
             Frames(1);
-            return matched ? string.Empty : "No button: " + text + "\n";
+            return matched;
         }
 
         private static string Hint(InputField field) => (field.placeholder as Text)?.text ?? string.Empty;
@@ -314,10 +314,7 @@ namespace ValheimSpawner.Example
                 return string.Empty;
             }
             EngineHost.QueueGuiText(target, value);
-            Frames(1);
-            bool matched = EngineHost.LastGuiQueueMatched;
-            Frames(1);
-            return matched ? string.Empty : "No input field: " + target + "\n";
+            return LegacyWindowAnswered() ? string.Empty : "No input field: " + target + "\n";
         }
 
         private string Drag(string rest)

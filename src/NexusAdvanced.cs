@@ -297,7 +297,6 @@ namespace SelnoVan.ValheimSpawner
     /// </summary>
     internal static class NexusItemTextRules
     {
-
         /// <summary>
         /// Sets each key to its text, or removes it when the text is empty, so an item without
         /// custom text carries no leftover key.

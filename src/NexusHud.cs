@@ -76,31 +76,21 @@ namespace SelnoVan.ValheimSpawner
     }
 
     /// <summary>
-    /// The HUD's scroll view: dragging moves the content without momentum, and one wheel step
-    /// moves it 180 units.
+    /// The HUD's scroll view. HudScroll turns its momentum off and sets its wheel step to 180
+    /// units; this keeps each wheel event to one step.
     /// </summary>
     internal sealed class NexusScrollRect : UnityEngine.UI.ScrollRect
     {
-        private const float WheelStep = 180f;
-
-        protected override void Awake()
-        {
-            base.Awake();
-            inertia = false;
-            scrollSensitivity = WheelStep;
-        }
-
         /// <summary>
         /// Platforms report a wheel notch as 1, 3 or more; each axis is held to one step per event,
-        /// so a notch always moves WheelStep and a smaller (touchpad) delta moves proportionally
-        /// less. The event's own delta is put back for any later handler.
+        /// so a notch always moves scrollSensitivity and a smaller (touchpad) delta moves
+        /// proportionally less. The event's own delta is put back for any later handler.
         /// </summary>
         public override void OnScroll(PointerEventData data)
         {
             if (data == null) return;
             Vector2 reported = data.scrollDelta;
             data.scrollDelta = new Vector2(Step(reported.x), Step(reported.y));
-            scrollSensitivity = WheelStep;
             try { base.OnScroll(data); }
             finally { data.scrollDelta = reported; }
         }

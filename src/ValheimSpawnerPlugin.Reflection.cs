@@ -46,9 +46,10 @@ namespace SelnoVan.ValheimSpawner
         /// <summary>
         /// A float member (a double or int member is converted). Missing members read as 0.
         /// </summary>
-        private static float ReadFloatMember(object target, string name)
+        private static float ReadFloatMember(object target, string name) => AsFloat(ReadMember(target, name));
+
+        private static float AsFloat(object value)
         {
-            object value = ReadMember(target, name);
             if (value is float single) return single;
             if (value is double wide) return (float)wide;
             if (value is int number) return number;
@@ -66,11 +67,7 @@ namespace SelnoVan.ValheimSpawner
             try
             {
                 MethodInfo method = AccessTools.Method(target.GetType(), name, Type.EmptyTypes);
-                if (method == null || method.IsStatic) return 0f;
-                object value = method.Invoke(target, null);
-                if (value is float single) return single;
-                if (value is double wide) return (float)wide;
-                if (value is int number) return number;
+                if (method != null && !method.IsStatic) return AsFloat(method.Invoke(target, null));
             }
             catch { }
             return 0f;

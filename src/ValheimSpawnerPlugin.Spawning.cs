@@ -140,7 +140,7 @@ namespace SelnoVan.ValheimSpawner
             foreach (Character character in Character.GetAllCharacters())
             {
                 if (ids.Count >= MaxStackBatchesPerAction) break;
-                if (character == null || character.IsPlayer() || character.IsDead()) continue;
+                if (character == null || character.IsDead()) continue;
                 if (!NexusInteractionRules.CleanupTarget(character.IsPlayer(), character.IsBoss(), character.IsTamed(), includeBosses, includeTamed, (character.transform.position - origin).sqrMagnitude, radius)) continue;
                 ZNetView view = character.GetComponent<ZNetView>();
                 ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
