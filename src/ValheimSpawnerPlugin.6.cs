@@ -24,6 +24,13 @@ namespace SelnoVan.ValheimSpawner
             // A blank query matches every entry, and a non-blank one is trimmed before matching.
             if (string.IsNullOrWhiteSpace(_globalSearch)) return true;
             string q = _globalSearch.Trim();
+            return CreatureMatchesQuery(entry, q);
+        }
+        /// <summary>
+        /// The names a creature is searched by, the global search's and the creature list's alike.
+        /// </summary>
+        private static bool CreatureMatchesQuery(CreatureEntry entry, string q)
+        {
             return ContainsIgnoreCase(entry.PrefabName, q) || ContainsIgnoreCase(entry.EnglishName, q) || ContainsIgnoreCase(entry.RussianName, q) || ContainsIgnoreCase(entry.LocalizedName, q);
         }
         private bool MatchesGlobalItemSearch(ItemEntry entry)
@@ -31,6 +38,13 @@ namespace SelnoVan.ValheimSpawner
             if (entry == null) return false;
             if (string.IsNullOrWhiteSpace(_globalSearch)) return true;
             string q = _globalSearch.Trim();
+            return ItemMatchesQuery(entry, q);
+        }
+        /// <summary>
+        /// The names and type an item is searched by, the global search's and the item list's alike.
+        /// </summary>
+        private bool ItemMatchesQuery(ItemEntry entry, string q)
+        {
             // The Russian name comes from the lookup table and stays null when the prefab is not
             // listed.
             RussianItemNames.TryGetValue(entry.PrefabName, out string russian);

@@ -239,8 +239,8 @@ namespace SelnoVan.ValheimSpawner
 
         /// <summary>
         /// Category 0 is all, 1 regular and 2 bosses; biome 0 is all biomes, any other index must
-        /// be one of the entry's biomes. The search covers prefab, English, Russian, localized and
-        /// displayed names.
+        /// be one of the entry's biomes. The search covers prefab, English, Russian and localized
+        /// names.
         /// </summary>
         private bool MatchesFilters(CreatureEntry entry)
         {
@@ -254,9 +254,7 @@ namespace SelnoVan.ValheimSpawner
             }
             if (_creatureFavoritesOnly && !_favoriteCreatures.Contains(entry.PrefabName)) return false;
             if (string.IsNullOrWhiteSpace(_search)) return true;
-            string q = _search.Trim();
-            return ContainsIgnoreCase(entry.PrefabName, q) || ContainsIgnoreCase(entry.EnglishName, q) || ContainsIgnoreCase(entry.RussianName, q) ||
-                ContainsIgnoreCase(entry.LocalizedName, q) || ContainsIgnoreCase(GetCreatureDisplayName(entry), q);
+            return CreatureMatchesQuery(entry, _search.Trim());
         }
 
         /// <summary>
@@ -275,11 +273,7 @@ namespace SelnoVan.ValheimSpawner
             }
             if (_itemFavoritesOnly && !_favoriteItems.Contains(entry.PrefabName)) return false;
             if (string.IsNullOrWhiteSpace(_itemSearch)) return true;
-            string q = _itemSearch.Trim();
-            RussianItemNames.TryGetValue(entry.PrefabName, out string russian);
-            return ContainsIgnoreCase(entry.PrefabName, q) || ContainsIgnoreCase(entry.EnglishName, q) || ContainsIgnoreCase(entry.LocalizedName, q) ||
-                ContainsIgnoreCase(GetItemDisplayName(entry), q) || ContainsIgnoreCase(entry.ItemTypeLabel, q) ||
-                ContainsIgnoreCase(GetItemTypeDisplay(entry.ItemTypeLabel), q) || ContainsIgnoreCase(russian, q);
+            return ItemMatchesQuery(entry, _itemSearch.Trim());
         }
 
         private void ToggleCreatureFavorite(string prefabName)
