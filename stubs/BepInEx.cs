@@ -46,12 +46,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>
@@ -141,7 +136,6 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDescription Description { get; }
         public abstract Type SettingType { get; }
-        public abstract object BoxedValue { get; }
         public abstract object DefaultBoxedValue { get; }
 
         internal abstract string GetSerializedValue();
@@ -163,7 +157,6 @@ namespace BepInEx.Configuration
 
         public T DefaultValue { get; }
         public override Type SettingType => typeof(T);
-        public override object BoxedValue => _value;
         public override object DefaultBoxedValue => DefaultValue;
 
         /// <summary>The value; the file is written by ConfigFile.Save().</summary>

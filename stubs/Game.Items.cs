@@ -49,7 +49,6 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_food;
         }
 
         public SharedData m_shared = new SharedData();
@@ -117,7 +116,6 @@ public class ItemDrop : MonoBehaviour
             if (item.m_shared.m_maxQuality > 1) text.Append("\n$item_quality: ").Append(qualityLevel);
             if (item.m_shared.m_useDurability)
                 text.Append("\n$item_durability: ").Append(((int)item.m_durability).ToString()).Append('/').Append(((int)item.GetMaxDurability(qualityLevel)).ToString());
-            if (item.m_shared.m_food > 0f) text.Append("\n$item_food_health: ").Append(item.m_shared.m_food);
             return Localization.instance.Localize(text.ToString());
         }
     }
@@ -168,22 +166,17 @@ public class ItemDrop : MonoBehaviour
 /// <summary>A width × height grid of item stacks.</summary>
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = Math.Max(1, w); m_height = Math.Max(1, h); }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = Math.Max(1, w); m_height = Math.Max(1, h); }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public void Changed() => m_onChanged?.Invoke();
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -248,7 +241,6 @@ public class Inventory
             item.m_stack -= perSlot;
         }
         if (item.m_stack > 0 && FindEmptySlot(out Vector2i slot)) { item.m_gridPos = slot; m_inventory.Add(item); }
-        Changed();
         return true;
     }
 
@@ -271,32 +263,17 @@ public class Inventory
                 m_inventory.Add(part);
                 item.m_stack -= amount;
             }
-            Changed();
-            return true;
+                return true;
         }
         if (!allowMerge || there == item || !SameKind(there, item) || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
         there.m_stack += amount;
         item.m_stack -= amount;
-        Changed();
         return true;
-    }
-
-    /// <summary>Adds a new item of a prefab (by name, through ObjectDB); null when it does not fit.</summary>
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || drop.m_itemData == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab; item.m_stack = stack; item.m_quality = quality; item.m_variant = variant;
-        item.m_durability = item.GetMaxDurability(); item.m_crafterID = crafterID; item.m_crafterName = crafterName ?? string.Empty;
-        return AddItem(item) ? item : null;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
-        Changed();
         return true;
     }
 
@@ -305,11 +282,8 @@ public class Inventory
         if (item == null || amount < 1 || !m_inventory.Contains(item)) return false;
         item.m_stack -= Math.Min(amount, item.m_stack);
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
         return true;
     }
-
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
 }
 
 /// <summary>The game's inventory window: shown and hidden with the inventory button, and the item drag.</summary>
@@ -321,7 +295,6 @@ public class InventoryGui : MonoBehaviour
     private ItemDrop.ItemData m_dragItem;
     private Inventory m_dragInventory;
     private int m_dragAmount = 1;
-    private int m_craftingPanelUpdates;
 
     private void Awake() { instance = this; m_visible = false; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -378,7 +351,7 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
     }
 
-    public void UpdateCraftingPanel(bool focusView = false) => m_craftingPanelUpdates++;
+    public void UpdateCraftingPanel(bool focusView = false) { }
 }
 
 /// <summary>An inventory's grid in the window; its item tooltip.</summary>
@@ -398,13 +371,11 @@ public class UITooltip : MonoBehaviour
 {
     public string m_topic = string.Empty;
     public string m_text = string.Empty;
-    private RectTransform m_anchor;
 
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 anchorOffset = default)
     {
         m_topic = topic ?? string.Empty;
         m_text = text ?? string.Empty;
-        m_anchor = anchor;
     }
 }
 

@@ -548,14 +548,11 @@ public class ZDO
     public ZDOID m_uid;
     private int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     private long m_owner;
     internal bool m_valid = true;
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
 
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
@@ -564,36 +561,21 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, int value) => m_ints[hash] = value;
-    public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_strings[hash] = value ?? string.Empty;
-    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
 }
 
 public static class ZDOVars
@@ -704,16 +686,13 @@ public class ZNetScene : MonoBehaviour
 /// <summary>Makes its GameObject networked: Awake creates and registers the ZDO (this process owns it).</summary>
 public class ZNetView : MonoBehaviour
 {
-    /// <summary>While true, new views get no ZDO (for building prefab templates).</summary>
-    public static bool m_forceDisableInit;
     private ZDO m_zdo;
 
     private void Awake()
     {
         m_zdo = null; // a clone starts with the source's reference
-        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, ZNetScene.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
         ZNetScene.AddInstance(m_zdo, this);
     }
 
@@ -721,7 +700,6 @@ public class ZNetView : MonoBehaviour
     {
         if (m_zdo == null || !m_zdo.IsOwner()) return;
         m_zdo.SetPosition(transform.position);
-        m_zdo.SetRotation(transform.rotation);
     }
 
     private void OnDestroy() { if (m_zdo != null) ZNetScene.RemoveInstance(m_zdo, this); }

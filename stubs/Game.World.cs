@@ -87,14 +87,10 @@ public class EnvMan : MonoBehaviour
 public class RandomEvent
 {
     public string m_name = string.Empty;
-    public bool m_enabled = true;
     /// <summary>May start at random (a raid); otherwise only when forced.</summary>
     public bool m_random = true;
     public float m_duration = 60f;
-    public string m_startMessage = string.Empty;
-    public string m_endMessage = string.Empty;
     [NonSerialized] public float m_time;
-    [NonSerialized] public Vector3 m_pos;
 
     public RandomEvent Clone() { var copy = (RandomEvent)MemberwiseClone(); copy.m_time = 0f; return copy; }
 }
@@ -123,7 +119,6 @@ public class RandEventSystem : MonoBehaviour
 
     public void ResetRandomEvent()
     {
-        if (m_randomEvent != null) ShowMessage(m_randomEvent.m_endMessage);
         m_randomEvent = null;
         m_eventTimer = 0f;
     }
@@ -157,7 +152,7 @@ public class RandEventSystem : MonoBehaviour
         var result = new List<KeyValuePair<RandomEvent, Vector3>>();
         foreach (RandomEvent e in m_events)
         {
-            if (e == null || !e.m_enabled || !e.m_random) continue;
+            if (e == null || !e.m_random) continue;
             foreach (Player player in Player.GetAllPlayers())
                 if (player != null && !player.IsDead()) result.Add(new KeyValuePair<RandomEvent, Vector3>(e, player.transform.position));
         }
@@ -171,15 +166,12 @@ public class RandEventSystem : MonoBehaviour
         string name = GetForcedEvent();
         if (string.IsNullOrEmpty(name))
         {
-            if (m_forcedEvent != null) { ShowMessage(m_forcedEvent.m_endMessage); m_forcedEvent = null; }
+            m_forcedEvent = null;
             return;
         }
         if (m_forcedEvent != null && m_forcedEvent.m_name == name) { m_forcedEvent.m_time += dt; return; }
         RandomEvent template = GetEvent(name);
         m_forcedEvent = template?.Clone();
-        if (m_forcedEvent == null) return;
-        m_forcedEvent.m_pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-        ShowMessage(m_forcedEvent.m_startMessage);
     }
 
     /// <summary>Picks one of the possible events and starts it.</summary>
@@ -190,13 +182,6 @@ public class RandEventSystem : MonoBehaviour
         if (possible == null || possible.Count == 0) return;
         KeyValuePair<RandomEvent, Vector3> pick = possible[m_rng.Next(possible.Count)];
         m_randomEvent = pick.Key.Clone();
-        m_randomEvent.m_pos = pick.Value;
-        ShowMessage(m_randomEvent.m_startMessage);
-    }
-
-    private static void ShowMessage(string text)
-    {
-        if (!string.IsNullOrEmpty(text) && MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
     }
 }
 
@@ -204,7 +189,6 @@ public class ZoneLocation
 {
     public string m_prefabName = string.Empty;
     public string m_name = string.Empty;
-    public bool m_enable = true;
     public bool m_unique;
     public int m_quantity = 1;
     public float m_minDistance;
@@ -215,7 +199,6 @@ public struct LocationInstance
 {
     public ZoneLocation m_location;
     public Vector3 m_position;
-    public bool m_placed;
 }
 
 /// <summary>The world's locations: GenerateLocations places every enabled ZoneLocation (seeded, repeatable).</summary>
@@ -241,7 +224,7 @@ public class ZoneSystem : MonoBehaviour
         var rng = new System.Random(seed);
         foreach (ZoneLocation location in m_locations)
         {
-            if (location == null || !location.m_enable) continue;
+            if (location == null) continue;
             int wanted = location.m_unique ? 1 : Math.Max(0, location.m_quantity);
             for (int placed = 0, attempts = 0; placed < wanted && attempts < 1000; attempts++)
             {
@@ -259,7 +242,7 @@ public class ZoneSystem : MonoBehaviour
     {
         Vector2i zone = GetZone(position);
         if (location == null || m_locationInstances.ContainsKey(zone)) return false;
-        m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = position, m_placed = generated };
+        m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = position };
         m_locationsGenerated = true;
         return true;
     }
@@ -289,14 +272,13 @@ public class Localization
     }
 }
 
-/// <summary>On-screen messages: every centre (and top-left) message is kept, newest last.</summary>
+/// <summary>On-screen messages: every centre message is kept, newest last.</summary>
 public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
 
     public static MessageHud instance;
     public readonly List<string> m_centerMessages = new List<string>();
-    public readonly List<string> m_topLeftMessages = new List<string>();
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -305,7 +287,7 @@ public class MessageHud : MonoBehaviour
     {
         text = Localization.instance.Localize(text ?? string.Empty);
         if (amount > 1) text += " x" + amount;
-        (type == MessageType.Center ? m_centerMessages : m_topLeftMessages).Add(text);
+        if (type == MessageType.Center) m_centerMessages.Add(text);
     }
 
     /// <summary>The centre message on screen now (the latest), or empty.</summary>

@@ -12,11 +12,6 @@ namespace UnityEngine
         internal GUILayoutOption(string kind, float value) { Kind = kind; Value = value; }
     }
 
-    public class GUIStyleState
-    {
-        public Color textColor { get; set; } = Color.black;
-    }
-
     public class GUIStyle
     {
         public GUIStyle() { }
@@ -24,15 +19,11 @@ namespace UnityEngine
         {
             if (other == null) return;
             name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; normal = new GUIStyleState { textColor = other.normal.textColor };
         }
         public string name { get; set; } = string.Empty;
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
         public static GUIStyle none => new GUIStyle { name = "none" };
         /// <summary>A style by name from the current skin, as in GUILayout.BeginHorizontal("box").</summary>
         public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
@@ -40,16 +31,14 @@ namespace UnityEngine
 
     public sealed class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
+        public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
         public GUIStyle GetStyle(string styleName)
         {
-            foreach (GUIStyle style in new[] { label, button, box, textField, textArea, toggle, window })
+            foreach (GUIStyle style in new[] { label, button, box, toggle, window })
                 if (string.Equals(style.name, styleName, StringComparison.OrdinalIgnoreCase)) return style;
             Debug.LogWarning("Unable to find style '" + styleName + "' in skin");
             return GUIStyle.none;
@@ -70,7 +59,6 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static GUISkin skin
         {
             get { EngineHost.RequireGui(); return _skin ??= new GUISkin(); }
@@ -263,7 +251,7 @@ namespace UnityEngine
         private static void GuiCall(MonoBehaviour b)
         {
             GUI.enabled = true;
-            GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
+            GUI.color = GUI.backgroundColor = Color.white;
             NextControlName = string.Empty;
             _groupDepth = 0;
             Send(b, "OnGUI");
@@ -294,7 +282,7 @@ namespace UnityEngine
             NextControlName = FocusedControl = string.Empty;
             LastGuiQueueMatched = true;
             GUI.enabled = true;
-            GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
+            GUI.color = GUI.backgroundColor = Color.white;
             GUIUtility.systemCopyBuffer = string.Empty;
         }
     }

@@ -42,30 +42,14 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor { get; set; }
-        public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = new Color(1f, 1f, 1f, 1f),
-            highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            pressedColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 1f),
-            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
-        };
     }
 
-    /// <summary>Interactable only when its own flag and every enclosing CanvasGroup (up to one that ignores parent groups) allow it.</summary>
+    /// <summary>Interactable only when its own flag and every enclosing CanvasGroup allow it.</summary>
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public ColorBlock colors { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         public virtual bool IsInteractable()
@@ -76,7 +60,6 @@ namespace UnityEngine.UI
                 {
                     if (!group.enabled) continue;
                     if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) return true;
                 }
             return true;
         }
@@ -144,9 +127,6 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public RectTransform handleRect { get; set; }
-        public Direction direction { get; set; }
         public float value { get => _value; set => _value = Mathf.Clamp01(value); }
         private float _value;
         public float size { get => _size; set => _size = Mathf.Clamp01(value); }
@@ -160,7 +140,7 @@ namespace UnityEngine.UI
     /// when set; wheel and drag events move it too (clamped when movementType is Clamped). There is no momentum simulation.
     /// </summary>
     [DisallowMultipleComponent]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
@@ -178,11 +158,7 @@ namespace UnityEngine.UI
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
-        public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
         public Vector2 normalizedPosition
@@ -274,11 +250,6 @@ namespace UnityEngine.UI
             SetContentPosition(content.anchoredPosition + move + ClampOffset(move));
         }
 
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left) velocity = Vector2.zero;
-        }
-
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
@@ -305,10 +276,6 @@ namespace UnityEngine.UI
     {
         public struct Resources
         {
-            public Sprite standard;
-            public Sprite background;
-            public Sprite dropdown;
-            public Sprite mask;
         }
 
         /// <summary>"Scroll View" (Image, ScrollRect) with Viewport/Content and both scrollbars wired, laid out as Unity's menu item makes it.</summary>
@@ -316,13 +283,11 @@ namespace UnityEngine.UI
         {
             GameObject root = UiObject("Scroll View", null, new Vector2(200f, 200f), typeof(Image), typeof(ScrollRect));
             Image background = root.GetComponent<Image>();
-            background.sprite = resources.background;
             background.type = Image.Type.Sliced;
             background.color = new Color(1f, 1f, 1f, 0.392f);
 
             GameObject viewport = UiObject("Viewport", root.transform, Vector2.zero, typeof(Image));
             Stretch((RectTransform)viewport.transform, new Vector2(0f, 1f));
-            viewport.GetComponent<Image>().sprite = resources.mask;
 
             GameObject content = UiObject("Content", viewport.transform, new Vector2(0f, 300f));
             RectTransform contentRect = (RectTransform)content.transform;
@@ -330,14 +295,14 @@ namespace UnityEngine.UI
             contentRect.anchorMax = Vector2.one;
             contentRect.pivot = new Vector2(0f, 1f);
 
-            Scrollbar horizontalBar = CreateScrollbar("Scrollbar Horizontal", root.transform, resources, Scrollbar.Direction.LeftToRight);
+            Scrollbar horizontalBar = CreateScrollbar("Scrollbar Horizontal", root.transform);
             RectTransform hRect = (RectTransform)horizontalBar.transform;
             hRect.anchorMin = Vector2.zero;
             hRect.anchorMax = new Vector2(1f, 0f);
             hRect.pivot = Vector2.zero;
             hRect.sizeDelta = new Vector2(0f, 20f);
 
-            Scrollbar verticalBar = CreateScrollbar("Scrollbar Vertical", root.transform, resources, Scrollbar.Direction.BottomToTop);
+            Scrollbar verticalBar = CreateScrollbar("Scrollbar Vertical", root.transform);
             RectTransform vRect = (RectTransform)verticalBar.transform;
             vRect.anchorMin = new Vector2(1f, 0f);
             vRect.anchorMax = Vector2.one;
@@ -349,27 +314,20 @@ namespace UnityEngine.UI
             scroll.viewport = (RectTransform)viewport.transform;
             scroll.horizontalScrollbar = horizontalBar;
             scroll.verticalScrollbar = verticalBar;
-            scroll.horizontalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHideAndExpandViewport;
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHideAndExpandViewport;
-            scroll.horizontalScrollbarSpacing = -3f;
-            scroll.verticalScrollbarSpacing = -3f;
             return root;
         }
 
-        private static Scrollbar CreateScrollbar(string name, Transform parent, Resources resources, Scrollbar.Direction direction)
+        private static Scrollbar CreateScrollbar(string name, Transform parent)
         {
             GameObject bar = UiObject(name, parent, new Vector2(160f, 20f), typeof(Image), typeof(Scrollbar));
-            bar.GetComponent<Image>().sprite = resources.background;
             GameObject area = UiObject("Sliding Area", bar.transform, new Vector2(-20f, -20f));
             Stretch((RectTransform)area.transform, new Vector2(0.5f, 0.5f));
             ((RectTransform)area.transform).sizeDelta = new Vector2(-20f, -20f);
             GameObject handle = UiObject("Handle", area.transform, new Vector2(20f, 20f), typeof(Image));
             Image handleImage = handle.GetComponent<Image>();
-            handleImage.sprite = resources.standard;
             Scrollbar scrollbar = bar.GetComponent<Scrollbar>();
-            scrollbar.handleRect = (RectTransform)handle.transform;
             scrollbar.targetGraphic = handleImage;
-            scrollbar.direction = direction;
             return scrollbar;
         }
 

@@ -31,8 +31,6 @@ namespace UnityEngine
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
@@ -70,12 +68,8 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Normalize() { this = normalized; }
-        public static Vector3 Normalize(Vector3 v) => v.normalized;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -196,7 +190,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -215,7 +208,6 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Exp(float power) => (float)Math.Exp(power);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -279,9 +271,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Keyboard state from <see cref="EngineHost.PressKey"/>: a press is down (and held) for one frame, up the frame after. There is no mouse but the scroll wheel the host sets.</summary>
@@ -408,8 +397,6 @@ namespace UnityEngine
             EngineHost.RefreshTree(this);
         }
 
-        public bool CompareTag(string value) => tag == value;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
@@ -485,7 +472,6 @@ namespace UnityEngine
         internal override string GetName() => _gameObject != null ? _gameObject._name : _name;
         internal override void SetName(string value) { if (_gameObject != null) _gameObject._name = value ?? string.Empty; else _name = value ?? string.Empty; }
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string value) => _gameObject.CompareTag(value);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
@@ -675,7 +661,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class Camera : Behaviour
@@ -778,23 +763,15 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>No audio device here: PlayOneShot remembers the clip and counts the plays.</summary>
+    /// <summary>No audio device here: PlayOneShot does nothing.</summary>
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float volume { get; set; } = 1f;
         public bool ignoreListenerPause { get; set; }
-        public AudioClip lastOneShot { get; private set; }
-        public int oneShotCount { get; private set; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null) return;
-            lastOneShot = clip;
-            oneShotCount++;
-        }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     // ---------------------------------------------------------------- the host's side
@@ -822,11 +799,9 @@ namespace UnityEngine
         public static void RunFrame(float deltaSeconds)
         {
             if (deltaSeconds < 0f || float.IsNaN(deltaSeconds)) throw new ArgumentOutOfRangeException(nameof(deltaSeconds));
-            Time.unscaledDeltaTime = deltaSeconds;
             Time.unscaledTime += deltaSeconds;
-            Time.deltaTime = deltaSeconds * Time.timeScale;
+            Time.deltaTime = deltaSeconds;
             Time.time += Time.deltaTime;
-            Time.frameCount++;
             Input.Up.Clear();
             Input.Up.UnionWith(Input.Released);
             Input.Released.Clear();
@@ -857,9 +832,7 @@ namespace UnityEngine
             Objects.Clear();
             DestroyQueue.Clear();
             Thrown.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
-            Time.timeScale = 1f;
-            Time.frameCount = 0;
+            Time.time = Time.deltaTime = Time.unscaledTime = 0f;
             Input.Pending.Clear();
             Input.Down.Clear();
             Input.Released.Clear();
@@ -1096,14 +1069,12 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { if (call != null) Listeners.Add(call); }
-        public void RemoveListener(UnityAction call) => Listeners.Remove(call);
         public void Invoke() { foreach (UnityAction call in Listeners.ToList()) call(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { if (call != null) Listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => Listeners.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in Listeners.ToList()) call(arg0); }
     }
 }
@@ -1157,7 +1128,6 @@ namespace UnityEngine.EventSystems
 
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
