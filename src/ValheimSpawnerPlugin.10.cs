@@ -333,10 +333,12 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
             foreach (ZDOID character in frozen) _networkFrozenCharacters.Add(character);
             ApplySyncedWorldAdminState(forcedWeather, raidsDisabled);
             // PlayerReturn and PlayerReturnDismiss are answered for non-admins too, so a denied
-            // grant on those replies must not drop pending requests or suspend admin effects.
+            // grant on those replies must not suspend admin effects, and no denied grant drops
+            // those two while they are pending.
             if (!granted && kind != AdminAction.PlayerReturn && kind != AdminAction.PlayerReturnDismiss)
             {
-                _pendingActions.Clear();
+                foreach (int other in _pendingActions.Where(p => p.Value.Kind != AdminAction.PlayerReturn && p.Value.Kind != AdminAction.PlayerReturnDismiss).Select(p => p.Key).ToArray())
+                    _pendingActions.Remove(other);
                 SuspendAdminEffects();
                 _status = T("Administrator access required.", "Нужны права администратора сервера.");
             }

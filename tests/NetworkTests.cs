@@ -328,11 +328,11 @@ namespace ValheimSpawner.Tests
             });
         }
 
-        public void Reply(int id, int kind, bool granted, bool ok, string message)
+        public void Reply(int id, int kind, bool granted, bool ok, string message, Action<ZPackage> extra = null)
         {
             var p = new ZPackage();
             p.Write(185); p.Write(id); p.Write(kind); p.Write(granted); p.Write(ok); p.Write(message);
-            p.Write(0); p.Write(0); p.Write(""); p.Write(false);
+            p.Write(0); p.Write(0); p.Write(""); p.Write(false); extra?.Invoke(p);
             Rpc.Invoke("SN_Nexus_Reply185", p);
         }
 
@@ -388,6 +388,14 @@ namespace ValheimSpawner.Tests
                 p.Write(1); p.Write(boar.GetComponent<ZNetView>().GetZDO().m_uid);
             });
             Until(() => boar.GetComponent<Character>().IsDead());
+            // A denied poll reply that comes first leaves the pending return in place.
+            _server.Grant = false;
+            Run("click Return to previous position");
+            Until(() => _server.Requests.Count == 3);
+            int before = _server.Polls; Until(() => _server.Polls > before); Run("wait 0.1");
+            _server.Reply(_server.Requests[2].id, 22, false, true, "", p => p.Write(new Vector3(-20f, 1f, 5f)));
+            Until(() => Host.Player.transform.position.x == -20f);
+            _server.Grant = true; before = _server.Polls; Until(() => _server.Polls > before + 1);
 
             // A reconnect drops access until the new connection's poll is granted.
             // The open HUD closes when access goes with the connection.
