@@ -188,6 +188,10 @@ namespace SelnoVan.ValheimSpawner
             {
                 _legacyToolsOpen = false;
                 _mainTab = 0;
+                // As on a tab switch, the focus flags and IMGUI focus are cleared, so the spawn
+                // hotkeys work at once.
+                _searchHasFocus = _nameHasFocus = false;
+                GUI.FocusControl(string.Empty);
                 RebuildNativeHud();
             }
             GUILayout.EndHorizontal();

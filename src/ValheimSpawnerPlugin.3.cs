@@ -60,8 +60,17 @@ namespace SelnoVan.ValheimSpawner
                     (string.IsNullOrEmpty(record.CustomName) ? string.Empty : " [" + record.CustomName + "]"));
                 // Kit records have no Reuse button, because LoadHistoryControls restores only
                 // items and creatures.
+                // Reuse ends as the HUD's does: back in the HUD catalogue with the restored values,
+                // focus flags cleared as on Back.
                 if (record.Kind != "kit" && GUILayout.Button(T("Reuse", "Повторить"), GUILayout.Width(95f)))
+                {
                     LoadHistoryControls(record);
+                    _legacyToolsOpen = false;
+                    _nativeMode = 0;
+                    _searchHasFocus = _nameHasFocus = false;
+                    GUI.FocusControl(string.Empty);
+                    RebuildNativeHud();
+                }
                 GUILayout.EndHorizontal();
             }
             GUILayout.Label(T("Matching entries: ", "Найдено записей: ") + shown);

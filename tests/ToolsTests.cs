@@ -315,7 +315,7 @@ namespace ValheimSpawner.Tests
         public void TheLegacyToolsWindowOpensOverTheHudWithItsTabs()
         {
             StartEnglish();
-            Run("key F6", "click Weapons", "click Sword Iron", "click Add to inventory");
+            Run("key F6", "click Weapons", "click Sword Iron", "type Count 2", "click Add to inventory");
             string screen = Screen("click Tools", "click Legacy tools window");
             Assert.DoesNotContain("[Catalogue]", screen);
             Assert.Contains("SELNOVAN  /  Tools", screen);
@@ -330,7 +330,17 @@ namespace ValheimSpawner.Tests
             GUIUtility.systemCopyBuffer = "{";
             Assert.Contains("Kit import rejected: Invalid kit JSON", Screen("click Import Kit JSON"));
 
-            Assert.Contains("item | SwordIron ×1", Screen("click History"));
+            Assert.Contains("item | SwordIron ×2", Screen("click History"));
+            // Reuse ends in the HUD catalogue with the item and its count, ready to add.
+            screen = Screen("click Reuse");
+            Assert.DoesNotContain("SELNOVAN  /", screen);
+            Assert.Contains("Prefab ID: SwordIron\nCount\n<2>", screen);
+            Assert.Equal(4, Run("click Add to inventory", "world").Split("item SwordIron").Length - 1);
+            // Back after typing in the History search leaves the spawn keys working.
+            Run("click Creatures", "click Boar", "click Tools", "click Legacy tools window", "click History",
+                "type ValheimNexus.HistorySearch Boar", "click Back", "click Catalogue", "key F7", "wait 0.3");
+            Assert.Contains("creature Boar", Run("world"));
+            Run("click Tools", "click Legacy tools window", "click History");
             screen = Screen("click Clear History");
             Assert.Contains("Matching entries: 0", screen);
             Assert.Contains("\"History\":[]", File.ReadAllText(DataFile));
