@@ -186,13 +186,8 @@ namespace SelnoVan.ValheimSpawner
             }
             if (GUILayout.Button(T("Back", "Назад"), GUILayout.Width(115f), GUILayout.Height(26f)))
             {
-                _legacyToolsOpen = false;
                 _mainTab = 0;
-                // As on a tab switch, the focus flags and IMGUI focus are cleared, so the spawn
-                // hotkeys work at once.
-                _searchHasFocus = _nameHasFocus = false;
-                GUI.FocusControl(string.Empty);
-                RebuildNativeHud();
+                CloseLegacyTools();
             }
             GUILayout.EndHorizontal();
 
@@ -201,6 +196,18 @@ namespace SelnoVan.ValheimSpawner
 
             GUILayout.EndVertical();
             GUI.DragWindow(new Rect(0f, 0f, _windowRect.width, 24f));
+        }
+
+        /// <summary>
+        /// Leaves the legacy window for the HUD. As on a tab switch, the focus flags and IMGUI
+        /// focus are cleared, so the spawn hotkeys work at once.
+        /// </summary>
+        private void CloseLegacyTools()
+        {
+            _legacyToolsOpen = false;
+            _searchHasFocus = _nameHasFocus = false;
+            GUI.FocusControl(string.Empty);
+            RebuildNativeHud();
         }
 
         private void DrawMainTabButton(string title, int tab)

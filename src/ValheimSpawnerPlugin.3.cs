@@ -60,16 +60,12 @@ namespace SelnoVan.ValheimSpawner
                     (string.IsNullOrEmpty(record.CustomName) ? string.Empty : " [" + record.CustomName + "]"));
                 // Kit records have no Reuse button, because LoadHistoryControls restores only
                 // items and creatures.
-                // Reuse ends as the HUD's does: back in the HUD catalogue with the restored values,
-                // focus flags cleared as on Back.
+                // Reuse ends as the HUD's does: back in the HUD catalogue with the restored values.
                 if (record.Kind != "kit" && GUILayout.Button(T("Reuse", "Повторить"), GUILayout.Width(95f)))
                 {
                     LoadHistoryControls(record);
-                    _legacyToolsOpen = false;
                     _nativeMode = 0;
-                    _searchHasFocus = _nameHasFocus = false;
-                    GUI.FocusControl(string.Empty);
-                    RebuildNativeHud();
+                    CloseLegacyTools();
                 }
                 GUILayout.EndHorizontal();
             }
