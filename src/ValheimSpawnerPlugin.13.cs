@@ -355,8 +355,15 @@ namespace SelnoVan.ValheimSpawner
                     Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(item.m_dropPrefab.name)),
                     Convert.ToBase64String(data)
                 };
+                // The load limits the whole file, so Base64 growth past the limit fails here,
+                // before the item is removed.
+                string text = string.Join("\n", lines);
+                if (System.Text.Encoding.UTF8.GetByteCount(text) > MaxTrashSaveBytes)
+                {
+                    return false;
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(temp, string.Join("\n", lines), new System.Text.UTF8Encoding(false));
+                File.WriteAllText(temp, text, new System.Text.UTF8Encoding(false));
                 if (File.Exists(path))
                 {
                     File.Replace(temp, path, null);

@@ -478,7 +478,7 @@ namespace SelnoVan.ValheimSpawner
                 GUILayout.Label(T("Kit name:", "Имя набора:"), GUILayout.Width(110f));
                 GUI.SetNextControlName("ValheimNexus.KitRename");
                 _kitRenameInput = GUILayout.TextField(_kitRenameInput, 40, GUILayout.ExpandWidth(true));
-                _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimNexus.KitRename";
+                _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitRename";
                 if (GUILayout.Button(T("Save", "Сохранить"), GUILayout.Width(100f)))
                 {
                     string cleaned = NexusAdvancedData.CleanName(_kitRenameInput, 40);

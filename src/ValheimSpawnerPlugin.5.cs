@@ -35,22 +35,22 @@ namespace SelnoVan.ValheimSpawner
 	        GUILayout.Label(T("Count (1–9999):", "Количество (1–9999):"), GUILayout.Width(140f));
 	        GUI.SetNextControlName("ValheimNexus.KitPartCount");
 	        _kitPartCountInput = GUILayout.TextField(_kitPartCountInput, 4, GUILayout.Width(75f));
-	        // Each field overwrites _nameHasFocus, so after the draw it reflects only the
-	        // description area checked last.
-	        _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartCount";
+	        // Each field adds to _nameHasFocus (set by the kit name field above), so any focused
+	        // field of the editor counts as text input.
+	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartCount";
 	        GUILayout.Label(T("Quality (1–10):", "Качество (1–10):"), GUILayout.Width(145f));
 	        GUI.SetNextControlName("ValheimNexus.KitPartQuality");
 	        _kitPartQualityInput = GUILayout.TextField(_kitPartQualityInput, 2, GUILayout.Width(65f));
-	        _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartQuality";
+	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartQuality";
 	        GUILayout.EndHorizontal();
 	        GUILayout.Label(T("Custom name (empty = default):", "Своё имя (пустое = обычное):"));
 	        GUI.SetNextControlName("ValheimNexus.KitPartName");
 	        _kitPartNameInput = GUILayout.TextField(_kitPartNameInput, 40, GUILayout.ExpandWidth(true));
-	        _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartName";
+	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartName";
 	        GUILayout.Label(T("Custom description (empty = default):", "Своё описание (пустое = обычное):"));
 	        GUI.SetNextControlName("ValheimNexus.KitPartDescription");
 	        _kitPartDescriptionInput = GUILayout.TextArea(_kitPartDescriptionInput, 480, GUILayout.MinHeight(62f));
-	        _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartDescription";
+	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartDescription";
 	        GUILayout.BeginHorizontal();
 	        if (GUILayout.Button(T("Save Item", "Сохранить предмет"), GUILayout.Height(30f)))
 	        {
