@@ -312,8 +312,6 @@ public class TextInput : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
 }
 
 /// <summary>The game's console (F5).</summary>
