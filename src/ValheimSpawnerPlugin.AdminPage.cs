@@ -594,7 +594,7 @@ namespace SelnoVan.ValheimSpawner
             y += 38f;
             // All 9 rows are always drawn so the layout stays fixed. Rows past the loaded entries
             // show "—" and are disabled.
-            for (int row = 0; row < 9; row++)
+            for (int row = 0; row < LocationPageSize; row++)
             {
                 int visibleRow = row;
                 var entry = row < _adminLocations.Count ? _adminLocations[row] : null;
@@ -619,7 +619,7 @@ namespace SelnoVan.ValheimSpawner
             }
             // Ceiling division into pages of 9. For example, 19 locations gives (19 + 8) / 9 = 3
             // pages. Zero locations still counts as one page.
-            int pages = Math.Max(1, (_locationTotal + 9 - 1) / 9);
+            int pages = Math.Max(1, (_locationTotal + LocationPageSize - 1) / LocationPageSize);
             HudPlace(HudLabel(left, (_locationPage + 1) + " / " + pages, 16), 80f, y + 360f + 6f, 260f, 30f);
             // The arrows are disabled at the first and last page. MoveLocationPage clamps as well.
             HudButton(left, "◀", 0f, y + 360f, 64f, 34f, delegate { MoveLocationPage(-1); }).interactable = _locationPage > 0;
@@ -685,7 +685,7 @@ namespace SelnoVan.ValheimSpawner
                 // Jump to the page whose slot index equals the old total. With 18 entries that is
                 // page 18 / 9 = 2, which holds indices 18–26. This runs only after the request
                 // succeeds.
-                _locationPage = _locationTotal / 9;
+                _locationPage = _locationTotal / LocationPageSize;
                 RefreshLocationPage();
             });
         }
@@ -729,7 +729,7 @@ namespace SelnoVan.ValheimSpawner
 
         private void MoveLocationPage(int delta)
         {
-            int pages = Math.Max(1, (_locationTotal + 9 - 1) / 9);
+            int pages = Math.Max(1, (_locationTotal + LocationPageSize - 1) / LocationPageSize);
             // Clamp to 0..pages-1. If the page does not change, the list, selection and loaded
             // page are left as they are.
             int page = Mathf.Clamp(_locationPage + delta, 0, pages - 1);

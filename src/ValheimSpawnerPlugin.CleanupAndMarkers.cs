@@ -35,12 +35,12 @@ namespace SelnoVan.ValheimSpawner
             ZNetPeer peer = ZNet.instance == null ? null : ZNet.instance.GetServerPeer();
             // Orders are taken only by a client, only from the ready server peer on that exact
             // RPC, and only up to 16 KiB.
-            if (ZNet.instance == null || ZNet.instance.IsServer() || peer == null || peer.m_rpc != rpc || !peer.IsReady() || packet == null || packet.Size() > 16 * 1024) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer() || peer == null || peer.m_rpc != rpc || !peer.IsReady() || packet == null || packet.Size() > AdminRules.MaxPacketBytes) return;
             try
             {
                 // Packets that do not start with the expected marker are dropped without being
                 // read further.
-                if (packet.ReadInt() != 185) return;
+                if (packet.ReadInt() != AdminRules.Protocol) return;
                 Vector3 origin = packet.ReadVector3();
                 float radius = packet.ReadSingle(); bool tame = packet.ReadBool(); bool bosses = packet.ReadBool();
                 int count = packet.ReadInt();

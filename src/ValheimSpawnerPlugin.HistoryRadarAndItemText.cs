@@ -521,7 +521,7 @@ namespace SelnoVan.ValheimSpawner
                 // origin, radius, both flags, the count, and the ids. The count must match the
                 // number of ids that follow.
                 ZPackage package = new ZPackage();
-                package.Write(185);
+                package.Write(AdminRules.Protocol);
                 package.Write(origin); package.Write(radius); package.Write(creatures); package.Write(pickables);
                 package.Write(owner.Value.Count);
                 foreach (ZDOID uid in owner.Value) package.Write(uid);

@@ -31,7 +31,7 @@ namespace SelnoVan.ValheimSpawner
                 var count = response.ReadInt();
                 // The header is checked before anything is read from the rows, so a bad count can
                 // never drive the loop; at most 9 entries fit one location page.
-                if (receivedPage < 0 || receivedPage > 1000 || receivedTotal < 0 || count < 0 || count > 9)
+                if (receivedPage < 0 || receivedPage > 1000 || receivedTotal < 0 || count < 0 || count > LocationPageSize)
                 {
                     Logger.LogWarning("Rejected invalid Nexus location page header.");
                     return;
@@ -126,7 +126,7 @@ namespace SelnoVan.ValheimSpawner
             HudButton(body, T("Refresh", "Обновить"), 892, y, 142, 32, () => { _loadedAuditPage = -1; RequestAuditPage(); });
             _hudDynamic.Add(() => count.text = T("Entries: ", "Записей: ") + _auditTotal);
             y += 38;
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < AuditPageSize; ++i)
             {
                 // The loop index is copied so each click handler keeps its own row rather than the
                 // final value of i.
@@ -144,7 +144,7 @@ namespace SelnoVan.ValheimSpawner
             }
             // This is a ceiling division into pages of 8, with at least one page: 17 entries give
             // 3 pages, 0 entries give 1.
-            var pages = Math.Max(1, (_auditTotal + 8 - 1) / 8);
+            var pages = Math.Max(1, (_auditTotal + AuditPageSize - 1) / AuditPageSize);
             HudPlace(HudLabel(body, (_auditPage + 1) + " / " + pages, 16), 375, y + 336 + 2, 280, 30);
             HudButton(body, "◀", 0, y + 336, 64, 34, () => MoveAuditPage(-1)).interactable = _auditPage > 0;
             HudButton(body, "▶", 970, y + 336, 64, 34, () => MoveAuditPage(1)).interactable = _auditPage + 1 < pages;
@@ -159,7 +159,7 @@ namespace SelnoVan.ValheimSpawner
 
         private void MoveAuditPage(int delta)
         {
-            var pages = Math.Max(1, (_auditTotal + 8 - 1) / 8);
+            var pages = Math.Max(1, (_auditTotal + AuditPageSize - 1) / AuditPageSize);
             // The target page is clamped to 0..pages-1, so paging past either end does nothing.
             var next = Mathf.Clamp(_auditPage + delta, 0, pages - 1);
             if (next == _auditPage) return;
@@ -176,7 +176,7 @@ namespace SelnoVan.ValheimSpawner
             {
                 var received = response.ReadInt(); var total = response.ReadInt(); var count = response.ReadInt();
                 // A bad header drops the whole reply and keeps the current page as it is.
-                if (received < 0 || total < 0 || count < 0 || count > 8) return;
+                if (received < 0 || total < 0 || count < 0 || count > AuditPageSize) return;
                 var rows = new List<string>(count);
                 // A single null or over-700-character row rejects the whole page, unlike
                 // locations, which skip single entries.

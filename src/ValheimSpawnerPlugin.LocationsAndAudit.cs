@@ -111,7 +111,7 @@ namespace SelnoVan.ValheimSpawner
                 // A "C" record needs six fields, a valid N-format GUID, a valid name and an
                 // in-bounds position. A repeated id is skipped, so the first record with that id
                 // wins.
-                if (parts.Length == 6 && parts[0] == "C" && _customTeleportPoints.Count < 100 && Guid.TryParseExact(parts[1], "N", out var id) && TryDecodeLocationText(parts[2], 256, MaxLocationNameLength, out var savedName) && AdminRules.LocationNameInput(savedName, false) &&
+                if (parts.Length == 6 && parts[0] == "C" && _customTeleportPoints.Count < MaxSavedTeleportPoints && Guid.TryParseExact(parts[1], "N", out var id) && TryDecodeLocationText(parts[2], 256, MaxLocationNameLength, out var savedName) && AdminRules.LocationNameInput(savedName, false) &&
                     float.TryParse(parts[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x) && float.TryParse(parts[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y) && float.TryParse(parts[5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var z) && AdminRules.WorldPosition(x, y, z, 10500f) && _customTeleportPoints.All(point => point.Id != id.ToString("N")))
                 {
                     // The id is re-formatted in N form so later string comparisons on Id match the
@@ -131,7 +131,7 @@ namespace SelnoVan.ValheimSpawner
             var entries = new List<string> { "v1" };
             // Points that fail validation are dropped on save, so the stored setting only holds
             // records the loader will accept.
-            entries.AddRange(_customTeleportPoints.Take(100)
+            entries.AddRange(_customTeleportPoints.Take(MaxSavedTeleportPoints)
                 .Where(point => point != null && Guid.TryParseExact(point.Id, "N", out _) && AdminRules.LocationNameInput(point.Name, false) && AdminRules.WorldPosition(point.Position.x, point.Position.y, point.Position.z, 10500f))
                 .Select(point => "C," + point.Id + "," + EncodeLocationText(point.Name.Trim()) + "," + point.Position.x.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "," + point.Position.y.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "," + point.Position.z.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
             entries.AddRange(_locationNameOverrides
@@ -151,7 +151,7 @@ namespace SelnoVan.ValheimSpawner
             // client-supplied coordinate.
             if (!AdminRules.LocationNameInput(name, false) || !AdminRules.WorldPosition(origin.x, origin.y, origin.z, 10500f)) return false;
             // The 100-point cap matches the limit the loader enforces.
-            if (_customTeleportPoints.Count >= 100) { message = "Teleport point limit reached"; return false; }
+            if (_customTeleportPoints.Count >= MaxSavedTeleportPoints) { message = "Teleport point limit reached"; return false; }
             var cleanName = name.Trim();
             // New ids use N format, matching the "custom:" keys parsed by rename and delete.
             _customTeleportPoints.Add(new SavedTeleportPoint { Id = Guid.NewGuid().ToString("N"), Name = cleanName, Position = origin });
@@ -235,13 +235,13 @@ namespace SelnoVan.ValheimSpawner
             if (locations == null) { message = "locations-generating"; return false; }
             // Nine locations per page. For example, 19 locations give (19 + 8) / 9 = 3 pages. An
             // empty list still reports 1 page.
-            var pageCount = Math.Max(1, (locations.Count + 9 - 1) / 9);
+            var pageCount = Math.Max(1, (locations.Count + LocationPageSize - 1) / LocationPageSize);
             // An out-of-range page returns the last page instead of failing, so a client with a
             // stale count still gets data.
             if (page >= pageCount) page = pageCount - 1;
             // The page is copied to an array before the reply is built, so the reply writes
             // exactly the entries that were logged.
-            var entries = locations.Skip(page * 9).Take(9).ToArray();
+            var entries = locations.Skip(page * LocationPageSize).Take(LocationPageSize).ToArray();
             Logger.LogInfo("Nexus locations page prepared: page=" + page + ", total=" + locations.Count + ", returned=" + entries.Length + ".");
             reply = response =>
             {
@@ -313,10 +313,10 @@ namespace SelnoVan.ValheimSpawner
             if (page < 0 || page > AuditMaxEntries) return false;
             var total = _serverAuditEntries.Count;
             // Eight entries per page. For example, 17 entries give (17 + 7) / 8 = 3 pages.
-            var pageCount = Math.Max(1, (total + 8 - 1) / 8);
+            var pageCount = Math.Max(1, (total + AuditPageSize - 1) / AuditPageSize);
             if (page >= pageCount) page = pageCount - 1;
             // Reversed so page 0 holds the newest entries.
-            var entries = _serverAuditEntries.AsEnumerable().Reverse().Skip(page * 8).Take(8).ToArray();
+            var entries = _serverAuditEntries.AsEnumerable().Reverse().Skip(page * AuditPageSize).Take(AuditPageSize).ToArray();
             reply = response =>
             {
                 response.Write(page);
@@ -377,9 +377,9 @@ namespace SelnoVan.ValheimSpawner
         }
         private void AuditPeerChanges(ZNetPeer peer, int before, int after, float oldDamage, float damage, float oldXp, float xp)
         {
-            // Each bit below ExtendedNonWeaponQualityCap is compared, and every flipped bit
+            // Each of the ten mode bits is compared, and every flipped bit
             // produces its own audit entry.
-            for (var bit = 0; bit < ExtendedNonWeaponQualityCap; bit++)
+            for (var bit = 0; bit < 10; bit++)
             {
                 var mask = 1 << bit;
                 if ((before & mask) != (after & mask)) AppendAdminAudit(peer.m_playerName, peer.m_uid, AdminModeName(bit) + ((after & mask) != 0 ? " enabled" : " disabled"), "OK");

@@ -475,7 +475,7 @@ namespace SelnoVan.ValheimSpawner
 	        {
 	            // Pages hold 40 entries and are rounded up, with at least one: 81 results give 3
 	            // pages.
-	            pageLabel.text = T("Found: ", "Найдено: ") + _catalogTotal + "  ·  " + (_catalogPage + 1) + "/" + Math.Max(1, (_catalogTotal + 39) / 40);
+	            pageLabel.text = T("Found: ", "Найдено: ") + _catalogTotal + "  ·  " + (_catalogPage + 1) + "/" + Math.Max(1, (_catalogTotal + CatalogPageSize - 1) / CatalogPageSize);
 	        });
 	        HudButton(body, "▶", 1008f, 370f, 44f, 28f, () =>
 	        {

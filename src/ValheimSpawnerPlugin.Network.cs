@@ -166,7 +166,7 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
         if (_serverConnection == null || _pendingActions.Count >= 8) return false;
         int id = ++_nextRequestId;
         var packet = new ZPackage();
-        packet.Write(185);
+        packet.Write(AdminRules.Protocol);
         packet.Write(id);
         packet.Write((int)kind);
         write?.Invoke(packet);
@@ -184,12 +184,12 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
 
     private void ReceiveRequest(ZRpc rpc, ZPackage packet)
     {
-        if (ZNet.instance == null || !ZNet.instance.IsServer() || packet == null || packet.Size() > 16384) return;
+        if (ZNet.instance == null || !ZNet.instance.IsServer() || packet == null || packet.Size() > AdminRules.MaxPacketBytes) return;
         ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_rpc == rpc);
         if (peer == null || !peer.IsReady()) return;
         try
         {
-            if (packet.ReadInt() != 185) return;
+            if (packet.ReadInt() != AdminRules.Protocol) return;
             int id = packet.ReadInt();
             var kind = (AdminAction)packet.ReadInt();
             if (!_peerStates.TryGetValue(rpc, out PeerState state)) _peerStates[rpc] = state = new PeerState();
@@ -271,7 +271,7 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
     private void ReplyToRequest(ZRpc rpc, int id, AdminAction kind, bool granted, bool ok, string message, Action<ZPackage> replyExtra = null)
     {
         var reply = new ZPackage();
-        reply.Write(185);
+        reply.Write(AdminRules.Protocol);
         reply.Write(id);
         reply.Write((int)kind);
         reply.Write(granted);
@@ -292,10 +292,10 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
     {
         if (ZNet.instance == null || ZNet.instance.IsServer() || !ReferenceEquals(rpc, _serverConnection) ||
             !ReferenceEquals(rpc, ZNet.instance.GetServerPeer()?.m_rpc) ||
-            packet == null || packet.Size() > 16384) return;
+            packet == null || packet.Size() > AdminRules.MaxPacketBytes) return;
         try
         {
-            if (packet.ReadInt() != 185) return;
+            if (packet.ReadInt() != AdminRules.Protocol) return;
             int id = packet.ReadInt();
             var kind = (AdminAction)packet.ReadInt();
             // A reply is accepted only for a pending id from the same connection with the same
@@ -399,7 +399,7 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
         try
         {
             var packet = new ZPackage();
-            packet.Write(185);
+            packet.Write(AdminRules.Protocol);
             // This audit entry is sent outside SendRequest, so no pending entry is made and any
             // reply is discarded as unknown.
             packet.Write(++_nextRequestId);

@@ -38,14 +38,14 @@ namespace SelnoVan.ValheimSpawner
             // Six rows per page, using ceiling division. For example, 13 players gives (13 + 5) /
             // 6 = 3 pages. Max(1) keeps an empty list at one page, so the clamp below lands on
             // page 0 rather than -1.
-            int playerPages = Math.Max(1, (players.Count + 6 - 1) / 6);
-            int banPages = Math.Max(1, (banned.Count + 6 - 1) / 6);
+            int playerPages = Math.Max(1, (players.Count + AdminPlayerPageSize - 1) / AdminPlayerPageSize);
+            int banPages = Math.Max(1, (banned.Count + AdminPlayerPageSize - 1) / AdminPlayerPageSize);
             // The page sent back is the clamped one, so the client can correct its page number
             // when the list shrinks between requests.
             playerPage = Mathf.Clamp(playerPage, 0, playerPages - 1);
             banPage = Mathf.Clamp(banPage, 0, banPages - 1);
-            AdminOnlinePlayer[] playerRows = players.Skip(playerPage * 6).Take(6).ToArray();
-            AdminBanEntry[] banRows = banned.Skip(banPage * 6).Take(6).ToArray();
+            AdminOnlinePlayer[] playerRows = players.Skip(playerPage * AdminPlayerPageSize).Take(AdminPlayerPageSize).ToArray();
+            AdminBanEntry[] banRows = banned.Skip(banPage * AdminPlayerPageSize).Take(AdminPlayerPageSize).ToArray();
 
             // The reply layout is page, total count, row count, then the rows. The client must
             // read the fields in exactly this order and with the same types.
@@ -123,7 +123,7 @@ namespace SelnoVan.ValheimSpawner
                 _returnAvailable = _playerReturnAvailable = true;
                 ShowPlayerNotification(T("You were teleported by ", "Вас телепортировал администратор ") + CleanAuditPart(adminName, 80) + ".");
             }
-            else if (!SendTargetCommand(peer, 1, target, safe, adminName))
+            else if (!SendTargetCommand(peer, TargetCommandTeleport, target, safe, adminName))
             {
                 _adminReturnPositions.Remove(target); message = "Target teleport command could not be sent"; return false;
             }
@@ -196,7 +196,7 @@ namespace SelnoVan.ValheimSpawner
                     ? T("You were frozen by ", "Вас заморозил администратор ") + CleanAuditPart(adminName, 80) + "."
                     : T("Your movement was unfrozen by ", "Администратор разморозил вас: ") + CleanAuditPart(adminName, 80) + ".");
             }
-            else if (!SendTargetCommand(peer, frozen ? (byte)2 : (byte)3, target, Vector3.zero, adminName))
+            else if (!SendTargetCommand(peer, frozen ? TargetCommandFreeze : TargetCommandUnfreeze, target, Vector3.zero, adminName))
             {
                 if (frozen) _serverFrozenPlayers.Remove(target); else _serverFrozenPlayers.Add(target);
                 message = "Player command could not be sent"; return false;
@@ -234,7 +234,7 @@ namespace SelnoVan.ValheimSpawner
                 // Packet layout is tag 185, command byte, target uid, destination, then the admin
                 // name trimmed to 80 characters. ReceiveTargetCommand reads the same order and
                 // rejects names longer than 80.
-                packet.Write(185); packet.Write(command); packet.Write(targetUid); packet.Write(destination); packet.Write(CleanAuditPart(adminName, 80));
+                packet.Write(AdminRules.Protocol); packet.Write(command); packet.Write(targetUid); packet.Write(destination); packet.Write(CleanAuditPart(adminName, 80));
                 peer.m_rpc.Invoke(TargetCommandRpc, new object[] { packet });
                 return true;
             }
@@ -250,15 +250,15 @@ namespace SelnoVan.ValheimSpawner
             ZNetPeer server = ZNet.instance?.GetServerPeer();
             // Commands are only accepted on a client, only over the server peer's own connection,
             // and only for packets of at most 16384 bytes.
-            if (ZNet.instance == null || ZNet.instance.IsServer() || server == null || server.m_rpc != rpc || !server.IsReady() || packet == null || packet.Size() > 16384) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer() || server == null || server.m_rpc != rpc || !server.IsReady() || packet == null || packet.Size() > AdminRules.MaxPacketBytes) return;
             try
             {
-                if (packet.ReadInt() != 185) return;
+                if (packet.ReadInt() != AdminRules.Protocol) return;
                 byte command = packet.ReadByte(); long target = packet.ReadLong(); Vector3 destination = packet.ReadVector3(); string adminName = packet.ReadString();
                 // Command 1 teleports, 2 freezes and 3 unfreezes. Packets addressed to another
                 // player's uid are ignored.
-                if (target != ZNet.GetUID() || adminName == null || adminName.Length > 80 || command < 1 || command > 3) return;
-                if (command == 1)
+                if (target != ZNet.GetUID() || adminName == null || adminName.Length > 80 || command < TargetCommandTeleport || command > TargetCommandUnfreeze) return;
+                if (command == TargetCommandTeleport)
                 {
                     // Non-finite destinations are dropped before any movement. The return prompt
                     // only appears when the teleport actually started.
@@ -269,7 +269,7 @@ namespace SelnoVan.ValheimSpawner
                 }
                 else
                 {
-                    _targetLocalFrozen = command == 2;
+                    _targetLocalFrozen = command == TargetCommandFreeze;
                     ShowPlayerNotification(_targetLocalFrozen
                         ? T("You were frozen by ", "Вас заморозил администратор ") + adminName + "."
                         : T("Your movement was unfrozen by ", "Администратор разморозил вас: ") + adminName + ".");

@@ -44,7 +44,7 @@ namespace SelnoVan.ValheimSpawner
             y += 38f;
             // Always six rows per page. Empty rows are shown as a disabled "—" so the layout keeps
             // its shape.
-            for (int row = 0; row < 6; row++)
+            for (int row = 0; row < AdminPlayerPageSize; row++)
             {
                 int capturedRow = row;
                 AdminOnlinePlayer player = row < _adminOnlinePlayers.Count
@@ -87,12 +87,12 @@ namespace SelnoVan.ValheimSpawner
                         && player.Uid == _selectedAdminPlayerUid
                 );
             }
-            y += 6f * 38f + 2f;
+            y += AdminPlayerPageSize * 38f + 2f;
             // Ceiling division into 6-row pages, with at least one page. For example, 13 players
             // give 3 pages, and 0 players give 1.
             int onlineTotalPages = Math.Max(
                 1,
-                (_onlinePlayerTotal + 6 - 1) / 6
+                (_onlinePlayerTotal + AdminPlayerPageSize - 1) / AdminPlayerPageSize
             );
             Button previousOnlinePage = HudButton(
                 left,
@@ -333,7 +333,7 @@ namespace SelnoVan.ValheimSpawner
             // Same 6-per-page ceiling as the online list, so for example 7 bans give 2 pages.
             int totalBanPages = Math.Max(
                 1,
-                (_bannedPlayerTotal + 6 - 1) / 6
+                (_bannedPlayerTotal + AdminPlayerPageSize - 1) / AdminPlayerPageSize
             );
             Button previousBanPage = HudButton(
                 right,
@@ -366,7 +366,7 @@ namespace SelnoVan.ValheimSpawner
             nextBanPage.interactable = _bannedPlayerPage + 1
                 < totalBanPages;
             y += 28f;
-            for (int row = 0; row < 6; row++)
+            for (int row = 0; row < AdminPlayerPageSize; row++)
             {
                 int capturedRow = row;
                 AdminBanEntry entry = capturedRow < _adminBannedPlayers.Count
@@ -407,7 +407,7 @@ namespace SelnoVan.ValheimSpawner
                 right,
                 T("Unban selected", "Снять выбранный бан"),
                 0f,
-                y + 6 * 26 + 2f,
+                y + AdminPlayerPageSize * 26 + 2f,
                 434f,
                 32f,
                 () =>
@@ -473,7 +473,7 @@ namespace SelnoVan.ValheimSpawner
             int total = banned ? _bannedPlayerTotal : _onlinePlayerTotal;
             int pageCount = Math.Max(
                 1,
-                (total + 6 - 1) / 6
+                (total + AdminPlayerPageSize - 1) / AdminPlayerPageSize
             );
             int currentPage = banned
                 ? _bannedPlayerPage
@@ -541,7 +541,7 @@ namespace SelnoVan.ValheimSpawner
                         || onlineTotal < 0
                         || onlineTotal > 128
                         || onlineCount < 0
-                        || onlineCount > 6)
+                        || onlineCount > AdminPlayerPageSize)
                     {
                         Logger.LogWarning(
                             "Rejected invalid Nexus online player page."
@@ -584,7 +584,7 @@ namespace SelnoVan.ValheimSpawner
                         || bannedTotal < 0
                         || bannedTotal > 512
                         || bannedCount < 0
-                        || bannedCount > 6)
+                        || bannedCount > AdminPlayerPageSize)
                     {
                         Logger.LogWarning(
                             "Rejected invalid Nexus banned player page."

@@ -310,7 +310,7 @@ namespace SelnoVan.ValheimSpawner
                 // Only the low ten bits are honoured, so stray higher bits in a hand-edited config
                 // cannot switch anything on. Example: a stored 1057 (1024 + 33) loads as 33, which
                 // is infinite health plus fly.
-                int bits = _savedModes.Value & 1023;
+                int bits = _savedModes.Value & AdminRules.AllModeBits;
                 _infiniteHealth = (bits & 1) != 0;
                 _infiniteStamina = (bits & 2) != 0;
                 _infiniteEitr = (bits & 4) != 0;
@@ -439,7 +439,7 @@ namespace SelnoVan.ValheimSpawner
                 // The bound is 10, so the loop covers bits 0 through 9. That matches the ten mode
                 // flags in DesiredModeBits and the 1023 mask used when loading. A new mode bit
                 // past 512 needs the bound, the mask and both bit maps widened together.
-                for (int i = 0; i < ExtendedNonWeaponQualityCap; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     int mask = 1 << i;
                     if (((desired ^ _lastLocalAuditedModes) & mask) != 0)
