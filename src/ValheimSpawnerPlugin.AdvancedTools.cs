@@ -428,17 +428,17 @@ namespace SelnoVan.ValheimSpawner
             if (_selectedItem == null || _advanced.Kits.Count == 0) { _status = T("Select an item and create a kit first.", "Выбери предмет и сначала создай набор."); return; }
             _activeKitIndex = Mathf.Clamp(_activeKitIndex, 0, _advanced.Kits.Count - 1);
             NexusKit kit = _advanced.Kits[_activeKitIndex];
-            if (kit == null || kit.Items == null || kit.Items.Count >= 100) { _status = T("Kit limit: 100 item rows.", "Ограничение набора: 100 строк предметов."); return; }
+            if (kit == null || kit.Items == null || kit.Items.Count >= NexusKitWorkshop.MaxParts) { _status = T("Kit limit: 100 item rows.", "Ограничение набора: 100 строк предметов."); return; }
             int amount;
             if (!TryParseItemAmount(_itemCountInput, out amount)) { _status = T("Enter a valid count first.", "Сначала введи корректное количество."); return; }
-            string name = NexusAdvancedData.CleanName(_itemCustomName, 40);
-            string description = NexusAdvancedData.CleanDescription(_itemCustomDescription, 480);
+            string name = NexusAdvancedData.CleanName(_itemCustomName, NexusKitWorkshop.MaxNameLength);
+            string description = NexusAdvancedData.CleanDescription(_itemCustomDescription, NexusKitWorkshop.MaxDescriptionLength);
             // Custom text is only allowed on items whose max stack is 1; ApplySelectedKit enforces
             // the same rule.
             if ((name.Length > 0 || description.Length > 0) && _selectedItem.MaxStack > 1) { _status = T("Custom names require max stack 1.", "Своё имя требует размера стака 1."); return; }
             // Count is kept in 1..9999 and quality in 1..MaxQuality, the same ranges
             // ApplySelectedKit accepts.
-            NexusKitPart part = new NexusKitPart { PrefabId = _selectedItem.PrefabName, Count = Mathf.Clamp(amount, 1, 9999), Quality = Mathf.Clamp(_itemQuality, 1, _selectedItem.MaxQuality), CustomName = name, CustomDescription = description };
+            NexusKitPart part = new NexusKitPart { PrefabId = _selectedItem.PrefabName, Count = Mathf.Clamp(amount, 1, NexusKitWorkshop.MaxCount), Quality = Mathf.Clamp(_itemQuality, 1, _selectedItem.MaxQuality), CustomName = name, CustomDescription = description };
             kit.Items.Add(part);
             if (SaveNexusAdvanced())
                 _status = T("Item added to kit: ", "Предмет добавлен в набор: ") + kit.Name;
@@ -456,7 +456,7 @@ namespace SelnoVan.ValheimSpawner
             _nameHasFocus = GUI.GetNameOfFocusedControl() == "ValheimSpawner.KitName";
             if (GUILayout.Button(T("New Kit", "Создать набор"), GUILayout.Width(130f)))
             {
-                string name = NexusAdvancedData.CleanName(_newKitName, 40);
+                string name = NexusAdvancedData.CleanName(_newKitName, NexusKitWorkshop.MaxNameLength);
                 if (name.Length == 0) { _status = T("Enter a kit name.", "Введи название набора."); }
                 else if (_advanced.Kits.Count >= 25) { _status = T("Kit limit reached (25).", "Лимит наборов: 25."); }
                 else
@@ -473,7 +473,7 @@ namespace SelnoVan.ValheimSpawner
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("◀", GUILayout.Width(34f))) _activeKitIndex = (_activeKitIndex + _advanced.Kits.Count - 1) % _advanced.Kits.Count;
             NexusKit kit = _advanced.Kits[_activeKitIndex];
-            GUILayout.Label(kit.Name + " (" + kit.Items.Count + "/" + 100 + ")");
+            GUILayout.Label(kit.Name + " (" + kit.Items.Count + "/" + NexusKitWorkshop.MaxParts + ")");
             if (GUILayout.Button("▶", GUILayout.Width(34f))) _activeKitIndex = (_activeKitIndex + 1) % _advanced.Kits.Count;
             if (GUILayout.Button(T("Delete Kit", "Удалить набор"), GUILayout.Width(110f)))
             {
@@ -538,7 +538,7 @@ namespace SelnoVan.ValheimSpawner
             for (int i = 0; i < kit.Items.Count; i++)
             {
                 NexusKitPart part = kit.Items[i];
-                if (part == null || part.Count < 1 || part.Count > 9999) { _status = T("Invalid kit item amount.", "Недопустимое количество в наборе."); return; }
+                if (part == null || part.Count < 1 || part.Count > NexusKitWorkshop.MaxCount) { _status = T("Invalid kit item amount.", "Недопустимое количество в наборе."); return; }
                 requested += part.Count;
                 // Running total across parts. Example: three parts of 400 fail on the third, at
                 // 1,200.
@@ -554,7 +554,7 @@ namespace SelnoVan.ValheimSpawner
             for (int i = 0; i < resolved.Count; i++)
             {
                 NexusKitPart part = kit.Items[i];
-                InventoryAddResult add = AddItemBatches(inventory, resolved[i], part.Count, Mathf.Clamp(part.Quality, 1, resolved[i].MaxQuality), NexusAdvancedData.CleanName(part.CustomName, 40), NexusAdvancedData.CleanDescription(part.CustomDescription, 480));
+                InventoryAddResult add = AddItemBatches(inventory, resolved[i], part.Count, Mathf.Clamp(part.Quality, 1, resolved[i].MaxQuality), NexusAdvancedData.CleanName(part.CustomName, NexusKitWorkshop.MaxNameLength), NexusAdvancedData.CleanDescription(part.CustomDescription, NexusKitWorkshop.MaxDescriptionLength));
                 added += add.Added;
                 // Stop at the first short part. History records only the units actually added, for
                 // example 150 of 200 requested.

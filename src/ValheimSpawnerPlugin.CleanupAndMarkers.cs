@@ -477,11 +477,11 @@ namespace SelnoVan.ValheimSpawner
                 GUILayout.BeginHorizontal("box");
                 GUILayout.Label(T("Kit name:", "Имя набора:"), GUILayout.Width(110f));
                 GUI.SetNextControlName("ValheimNexus.KitRename");
-                _kitRenameInput = GUILayout.TextField(_kitRenameInput, 40, GUILayout.ExpandWidth(true));
+                _kitRenameInput = GUILayout.TextField(_kitRenameInput, NexusKitWorkshop.MaxNameLength, GUILayout.ExpandWidth(true));
                 _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitRename";
                 if (GUILayout.Button(T("Save", "Сохранить"), GUILayout.Width(100f)))
                 {
-                    string cleaned = NexusAdvancedData.CleanName(_kitRenameInput, 40);
+                    string cleaned = NexusAdvancedData.CleanName(_kitRenameInput, NexusKitWorkshop.MaxNameLength);
                     if (string.IsNullOrEmpty(cleaned)) _status = T("Enter a valid kit name.", "Введи корректное имя набора.");
                     else if (_advancedSaveBlocked) _status = T("Saving is blocked.", "Сохранение заблокировано.");
                     else

@@ -188,7 +188,7 @@ namespace SelnoVan.ValheimSpawner
 
         private void CreateNativeKit()
         {
-            var name = NexusAdvancedData.CleanName(_newKitName, 40);
+            var name = NexusAdvancedData.CleanName(_newKitName, NexusKitWorkshop.MaxNameLength);
             if (name.Length == 0) { _status = T("Enter a kit name.", "Введите название набора."); return; }
             // At most 25 kits are allowed, and nothing is created while saving is blocked.
             if (_advancedSaveBlocked || _advanced.Kits.Count >= 25) { _status = T("Kit limit reached or saving is blocked.", "Достигнут лимит наборов или сохранение заблокировано."); return; }
@@ -217,7 +217,7 @@ namespace SelnoVan.ValheimSpawner
         private void RenameNativeKit()
         {
             if (_advanced.Kits.Count == 0 || _advancedSaveBlocked) return;
-            var name = NexusAdvancedData.CleanName(_kitRenameInput, 40);
+            var name = NexusAdvancedData.CleanName(_kitRenameInput, NexusKitWorkshop.MaxNameLength);
             if (name.Length == 0) { _status = T("Enter a valid kit name.", "Введите корректное имя набора."); return; }
             var kit = _advanced.Kits[Mathf.Clamp(_activeKitIndex, 0, _advanced.Kits.Count - 1)];
             var old = kit.Name; kit.Name = name;
@@ -247,7 +247,7 @@ namespace SelnoVan.ValheimSpawner
             // NumberStyles.None rejects signs, spaces and separators, so only plain digits parse;
             // count must be 1..9999.
             if (!int.TryParse(_kitPartCountInput, NumberStyles.None, CultureInfo.InvariantCulture, out var count) ||
-                count < 1 || count > 9999 ||
+                count < 1 || count > NexusKitWorkshop.MaxCount ||
                 !int.TryParse(_kitPartQualityInput, NumberStyles.None, CultureInfo.InvariantCulture, out var quality) ||
                 quality < 1 || quality > ExtendedNonWeaponQualityCap) { _status = T("Enter a valid count and quality.", "Введите допустимые количество и качество."); return; }
             var old = kit.Items[_editingKitPart];
@@ -259,7 +259,7 @@ namespace SelnoVan.ValheimSpawner
             var oldName = old.CustomName; var oldDescription = old.CustomDescription;
             // The fields are changed in place so that Validate checks the kit with the edit
             // applied; every failure path below puts all four values back.
-            old.Count = count; old.Quality = quality; old.CustomName = NexusAdvancedData.CleanName(_kitPartNameInput, 40); old.CustomDescription = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, 480);
+            old.Count = count; old.Quality = quality; old.CustomName = NexusAdvancedData.CleanName(_kitPartNameInput, NexusKitWorkshop.MaxNameLength); old.CustomDescription = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, NexusKitWorkshop.MaxDescriptionLength);
             var entry = FindItemById(old.PrefabId);
             // A custom name or description is only allowed on items that do not stack, since
             // stacked copies would share one label.
@@ -304,12 +304,12 @@ namespace SelnoVan.ValheimSpawner
                 // first: a stack of 15000 becomes 9999 + 5001.
                 while (stack > 0)
                 {
-                    var part = captured.FirstOrDefault(p => p.Count < 9999 && p.PrefabId == entry.PrefabName && p.Quality == quality && p.CustomName == parts && p.CustomDescription == partDescription);
+                    var part = captured.FirstOrDefault(p => p.Count < NexusKitWorkshop.MaxCount && p.PrefabId == entry.PrefabName && p.Quality == quality && p.CustomName == parts && p.CustomDescription == partDescription);
                     if (part == null) { part = new NexusKitPart { PrefabId = entry.PrefabName, Count = 0, Quality = quality, CustomName = parts, CustomDescription = partDescription }; captured.Add(part); }
-                    var moved = Math.Min(9999 - part.Count, stack); part.Count += moved; stack -= moved;
+                    var moved = Math.Min(NexusKitWorkshop.MaxCount - part.Count, stack); part.Count += moved; stack -= moved;
                     // This is checked inside the split loop so that very large stacks cannot grow
                     // the list without limit.
-                    if (captured.Count > 100) { _status = T("Inventory has over 100 distinct item rows; current kit was not changed.", "В инвентаре больше 100 строк; набор не изменён."); return; }
+                    if (captured.Count > NexusKitWorkshop.MaxParts) { _status = T("Inventory has over 100 distinct item rows; current kit was not changed.", "В инвентаре больше 100 строк; набор не изменён."); return; }
                 }
             }
             var kit = _advanced.Kits[Mathf.Clamp(_activeKitIndex, 0, _advanced.Kits.Count - 1)];

@@ -45,11 +45,11 @@ namespace SelnoVan.ValheimSpawner
 	        GUILayout.EndHorizontal();
 	        GUILayout.Label(T("Custom name (empty = default):", "Своё имя (пустое = обычное):"));
 	        GUI.SetNextControlName("ValheimNexus.KitPartName");
-	        _kitPartNameInput = GUILayout.TextField(_kitPartNameInput, 40, GUILayout.ExpandWidth(true));
+	        _kitPartNameInput = GUILayout.TextField(_kitPartNameInput, NexusKitWorkshop.MaxNameLength, GUILayout.ExpandWidth(true));
 	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartName";
 	        GUILayout.Label(T("Custom description (empty = default):", "Своё описание (пустое = обычное):"));
 	        GUI.SetNextControlName("ValheimNexus.KitPartDescription");
-	        _kitPartDescriptionInput = GUILayout.TextArea(_kitPartDescriptionInput, 480, GUILayout.MinHeight(62f));
+	        _kitPartDescriptionInput = GUILayout.TextArea(_kitPartDescriptionInput, NexusKitWorkshop.MaxDescriptionLength, GUILayout.MinHeight(62f));
 	        _nameHasFocus |= GUI.GetNameOfFocusedControl() == "ValheimNexus.KitPartDescription";
 	        GUILayout.BeginHorizontal();
 	        if (GUILayout.Button(T("Save Item", "Сохранить предмет"), GUILayout.Height(30f)))
@@ -59,13 +59,13 @@ namespace SelnoVan.ValheimSpawner
 	            // count is held to 1–9999 and quality to 1 through ExtendedNonWeaponQualityCap,
 	            // which can differ from the 1–10 shown in the label.
 	            if (!int.TryParse(_kitPartCountInput, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out count) ||
-	                count < 1 || count > 9999 || !int.TryParse(_kitPartQualityInput, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out quality) || quality < 1 || quality > ExtendedNonWeaponQualityCap)
+	                count < 1 || count > NexusKitWorkshop.MaxCount || !int.TryParse(_kitPartQualityInput, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out quality) || quality < 1 || quality > ExtendedNonWeaponQualityCap)
 	                _status = T("Invalid count or quality.", "Недопустимое количество или качество.");
 	            else if (_advancedSaveBlocked) _status = T("Saving is blocked.", "Сохранение заблокировано.");
 	            else
 	            {
-	                var cleanName = NexusAdvancedData.CleanName(_kitPartNameInput, 40);
-	                var description = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, 480);
+	                var cleanName = NexusAdvancedData.CleanName(_kitPartNameInput, NexusKitWorkshop.MaxNameLength);
+	                var description = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, NexusKitWorkshop.MaxDescriptionLength);
 	                var item = FindItemById(part.PrefabId);
 	                // A custom name or description is refused on a stackable item (MaxStack > 1),
 	                // and quality may not pass the item's own MaxQuality; an id with no catalogue

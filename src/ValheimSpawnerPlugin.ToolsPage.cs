@@ -221,7 +221,7 @@ namespace SelnoVan.ValheimSpawner
 
         private void BuildKitsPage(Transform body)
         {
-            HudInput(body, _newKitName, 0f, 48f, 270f, 34f, 40,
+            HudInput(body, _newKitName, 0f, 48f, 270f, 34f, NexusKitWorkshop.MaxNameLength,
                 delegate(string value) { _newKitName = value; }, T("New kit name", "Название нового набора"), false);
             HudButton(body, T("Create kit", "Создать набор"), 278f, 48f, 140f, 34f, CreateNativeKit);
             NexusKit selected = null;
@@ -253,7 +253,7 @@ namespace SelnoVan.ValheimSpawner
             UI.Button delete = HudButton(body, T("Delete kit", "Удалить набор"), 830f, 92f, 222f, 36f, DeleteNativeKit);
             delete.interactable = selected != null;
 
-            HudInput(body, _kitRenameInput, 0f, 138f, 330f, 34f, 40,
+            HudInput(body, _kitRenameInput, 0f, 138f, 330f, 34f, NexusKitWorkshop.MaxNameLength,
                 delegate(string value) { _kitRenameInput = value; }, T("Kit name", "Название набора"), false);
             UI.Button rename = HudButton(body, T("Rename", "Переименовать"), 340f, 138f, 180f, 34f, RenameNativeKit);
             rename.interactable = selected != null;
@@ -301,7 +301,7 @@ namespace SelnoVan.ValheimSpawner
             if (_editingKitPart >= 0 && _editingKitPart < selected.Items.Count)
             {
                 HudPlace(HudLabel(panel, T("Count", "Количество"), 17), 0f, 4f, 120f, 28f);
-                HudIntegerInput(panel, 130f, 0f, 110f, 1, 9999, delegate
+                HudIntegerInput(panel, 130f, 0f, 110f, 1, NexusKitWorkshop.MaxCount, delegate
                 {
                     // Text that will not parse as a whole number is shown as 1 in the count field.
                     return int.TryParse(_kitPartCountInput, out int value) ? value : 1;
