@@ -456,11 +456,7 @@ namespace SelnoVan.ValheimSpawner
                     "Set selected skill",
                     "Установить выбранный навык"),
                     0f, y, 434f, 36f, delegate {
-                        // Snapshot the choice and target at click time, so RaiseSkills gets the
-                        // values that were visible when the button was pressed.
-                        Skills.SkillType choice = _skillChoice;
-                        int target = _skillTarget;
-                        RaiseSkills(false, choice, target);
+                        SetSkillLevels(false, _skillChoice, _skillTarget);
                     });
                 y += 46f;
                 HudButton(left,
@@ -468,7 +464,7 @@ namespace SelnoVan.ValheimSpawner
                     0f, y, 434f, 36f, delegate {
                         // The first argument true applies the level to all skills. The passed
                         // choice goes along only to fill the parameter.
-                        RaiseSkills(true, _skillChoice, 100);
+                        SetSkillLevels(true, _skillChoice, 100);
                     });
                 y += 48f;
                 HudParagraph(left, T(
@@ -513,10 +509,10 @@ namespace SelnoVan.ValheimSpawner
             if (_adminSection == 3)
             {
                 HudSection(left, T("MAINTENANCE", "ОБСЛУЖИВАНИЕ"), ref y);
-                HudButton(left, T("Heal myself", "Восстановить здоровье"), 0f, y, 434f, 36f, new Action(HealSelf));
+                HudButton(left, T("Heal myself", "Восстановить здоровье"), 0f, y, 434f, 36f, HealSelf);
                 y += 46f;
-                HudButton(left, T("Repair inventory", "Починить инвентарь"), 0f, y, 434f, 36f, new Action(RepairInventory));
-                y += 46f; HudButton(left, T("Fill stacks", "Заполнить стаки"), 0f, y, 434f, 36f, new Action(MaximizeInventoryStacks));
+                HudButton(left, T("Repair inventory", "Починить инвентарь"), 0f, y, 434f, 36f, RepairInventory);
+                y += 46f; HudButton(left, T("Fill stacks", "Заполнить стаки"), 0f, y, 434f, 36f, MaximizeInventoryStacks);
                 y += 52f; BuildTrashControls(left, ref y);
                 left = right;
                 y = 0f; HudSection(left, T("NEARBY CREATURE CLEANUP", "ОЧИСТКА СУЩЕСТВ РЯДОМ"), ref y);
@@ -525,7 +521,7 @@ namespace SelnoVan.ValheimSpawner
                 HudParagraph(left, T("Radius: ", "Радиус: ") + GetKillRadius().ToString("0") + T(" m. Players are excluded.", " м. Игроки исключены."), ref y, 52f);
                 HudToggle(left, T("Include tamed creatures", "Включить приручённых"), 0f, y, 434f, delegate { return _killIncludeTamed; }, delegate(bool v) { _killIncludeTamed = v; SaveAdminPreferences(); }); y += 42f;
                 HudToggle(left, T("Include bosses", "Включить боссов"), 0f, y, 434f, delegate { return _killIncludeBosses; }, delegate(bool v) { _killIncludeBosses = v; SaveAdminPreferences(); }); y += 42f;
-                HudButton(left, T("Kill nearby creatures", "Убить существ поблизости"), 0f, y, 434f, 36f, new Action(() => KillNearbyCreatures())); y += 48f;
+                HudButton(left, T("Kill nearby creatures", "Убить существ поблизости"), 0f, y, 434f, 36f, KillNearbyCreatures); y += 48f;
             }
             if (_adminSection == 4)
                 BuildLocationsAdminPage(left, right);
@@ -575,8 +571,8 @@ namespace SelnoVan.ValheimSpawner
         {
             float y = 0f;
             HudSection(left, T("UNIQUE WORLD LOCATIONS", "УНИКАЛЬНЫЕ ЛОКАЦИИ МИРА"), ref y);
-            var count = HudLabel(left, T("Loading locations…", "Загрузка локаций…"), 15);
-            HudPlace(count, 0f, y, 274f, 32f);
+            var countLabel = HudLabel(left, T("Loading locations…", "Загрузка локаций…"), 15);
+            HudPlace(countLabel, 0f, y, 274f, 32f);
             HudButton(left, T("Refresh", "Обновить"), 294f, y, 140f, 32f, delegate {
                 // Setting -1 forces the next request to reload the current page even if it is
                 // already loaded.
@@ -586,7 +582,7 @@ namespace SelnoVan.ValheimSpawner
             _hudDynamic.Add(delegate {
                 // The label has three states: loading while _loadedLocationPage is -1, then either
                 // the total or a "none found" message.
-                count.text = _loadedLocationPage < 0 ? T("Loading locations…", "Загрузка локаций…") : _locationTotal > 0 ? T("Unique locations: ", "Уникальных локаций: ") + _locationTotal : T("No unique locations found", "Уникальные локации не найдены");
+                countLabel.text = _loadedLocationPage < 0 ? T("Loading locations…", "Загрузка локаций…") : _locationTotal > 0 ? T("Unique locations: ", "Уникальных локаций: ") + _locationTotal : T("No unique locations found", "Уникальные локации не найдены");
             });
             y += 38f;
             HudInput(left, _newLocationName, 0f, y, 288f, 32f, MaxLocationNameLength, delegate(string value) { _newLocationName = value; }, T("Point name", "Имя точки"));

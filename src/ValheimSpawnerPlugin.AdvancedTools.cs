@@ -542,7 +542,7 @@ namespace SelnoVan.ValheimSpawner
                 requested += part.Count;
                 // Running total across parts. Example: three parts of 400 fail on the third, at
                 // 1,200.
-                if (requested > AuditMaxEntries) { _status = T("Kit exceeds 1,000 items per action.", "Набор превышает 1 000 предметов за одно действие."); return; }
+                if (requested > 1000) { _status = T("Kit exceeds 1,000 items per action.", "Набор превышает 1 000 предметов за одно действие."); return; }
                 ItemEntry entry = FindItemById(part.PrefabId);
                 if (entry == null) { _status = T("Missing prefab: ", "Нет префаба: ") + part.PrefabId; return; }
                 if ((!string.IsNullOrEmpty(part.CustomName) || !string.IsNullOrEmpty(part.CustomDescription)) && entry.MaxStack > 1) { _status = T("Named stack is unsupported: ", "Именованный стак не поддерживается: ") + part.PrefabId; return; }

@@ -77,14 +77,14 @@ namespace SelnoVan.ValheimSpawner
             }
             if (_mainTab == 0)
             {
-                List<CreatureEntry> filteredCreatures = _entries.Where(new Func<CreatureEntry, bool>(MatchesFilters)).ToList();
+                List<CreatureEntry> filteredCreatures = _entries.Where(MatchesFilters).ToList();
                 // Keep the page within the filtered range, where the last page is (count - 1) /
                 // 40. For example, 81 entries give pages 0..2, and 0 entries give page 0.
                 _catalogPage = Mathf.Clamp(_catalogPage, 0, Math.Max(0, (filteredCreatures.Count - 1) / CatalogPageSize));
-                List<CreatureEntry> creatureEntries = filteredCreatures.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize).ToList();
-                for (int i = 0; i < creatureEntries.Count; i++)
+                List<CreatureEntry> pageCreatures = filteredCreatures.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize).ToList();
+                for (int i = 0; i < pageCreatures.Count; i++)
                 {
-                    CreatureEntry entry = creatureEntries[i];
+                    CreatureEntry entry = pageCreatures[i];
                     Button button = HudButton(_nativeList.content, GetCreatureDisplayName(entry) + "\n" + entry.PrefabName + " · " + T(entry.BiomeLabel, TranslateBiomeList(entry.Biomes)), 0f, i * CatalogRowStride, 974f, 46f, delegate
                     {
                         _selected = entry;
@@ -93,32 +93,30 @@ namespace SelnoVan.ValheimSpawner
                     button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
                     // Compares references, so only the very entry that was selected gets
                     // highlighted.
-                    HudHighlight(button, (object)entry == (object)_selected);
+                    HudHighlight(button, entry == _selected);
                     HudButton(_nativeList.content, _favoriteCreatures.Contains(entry.PrefabName) ? "★" : "☆", 980f, i * CatalogRowStride, 42f, 46f, delegate
                     {
                         ToggleCreatureFavorite(entry.PrefabName);
                         _listDirty = true;
                     }, true);
                 }
-                CatalogueEmpty(creatureEntries.Count, filteredCreatures.Count);
+                FinishCatalogueList(pageCreatures.Count, filteredCreatures.Count);
                 return;
             }
             if (_mainTab == 6)
             {
                 // The global tab merges creatures and items into one list, sorted by display name
                 // in the current culture with case ignored.
-                List<object> entries = _entries.Where(new Func<CreatureEntry, bool>((CreatureEntry e)
-                    => MatchesGlobalCreatureSearch(e) && (!_globalFavoritesOnly || _favoriteCreatures.Contains(e.PrefabName)))).Cast<object>()
-                    .Concat(_itemEntries.Where(new Func<ItemEntry, bool>((ItemEntry e)
-                        => MatchesGlobalItemSearch(e) && (!_globalFavoritesOnly || _favoriteItems.Contains(e.PrefabName)))).Cast<object>()).OrderBy(new Func<object, string>((object e)
-                            => e is CreatureEntry ce ? GetCreatureDisplayName(ce) : GetItemDisplayName((ItemEntry)e)), StringComparer.CurrentCultureIgnoreCase).ToList();
+                List<object> entries = _entries.Where((CreatureEntry e)
+                    => MatchesGlobalCreatureSearch(e) && (!_globalFavoritesOnly || _favoriteCreatures.Contains(e.PrefabName))).Cast<object>()
+                    .Concat(_itemEntries.Where((ItemEntry e)
+                        => MatchesGlobalItemSearch(e) && (!_globalFavoritesOnly || _favoriteItems.Contains(e.PrefabName))).Cast<object>()).OrderBy((object e)
+                            => e is CreatureEntry ce ? GetCreatureDisplayName(ce) : GetItemDisplayName((ItemEntry)e), StringComparer.CurrentCultureIgnoreCase).ToList();
                 _catalogPage = Mathf.Clamp(_catalogPage, 0, Math.Max(0, (entries.Count - 1) / CatalogPageSize));
-                List<object> list = (from e in entries.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize)
-                                     select e).ToList();
+                List<object> list = entries.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize).ToList();
                 for (int i = 0; i < list.Count; i++)
                 {
-                    object obj = list[i];
-                    if (obj is CreatureEntry creature)
+                    if (list[i] is CreatureEntry creature)
                     {
                         Button button = HudButton(_nativeList.content, T("Creature · ", "Существо · ") + GetCreatureDisplayName(creature) + "\n" + creature.PrefabName, 0f, i * CatalogRowStride, 974f, 46f, delegate
                         {
@@ -128,7 +126,7 @@ namespace SelnoVan.ValheimSpawner
                             RebuildNativeHud();
                         }, true);
                         button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-                        HudHighlight(button, (object)creature == (object)_selected);
+                        HudHighlight(button, creature == _selected);
                         HudButton(_nativeList.content, _favoriteCreatures.Contains(creature.PrefabName) ? "★" : "☆", 980f, i * CatalogRowStride, 42f, 46f, delegate
                         {
                             ToggleCreatureFavorite(creature.PrefabName);
@@ -148,7 +146,7 @@ namespace SelnoVan.ValheimSpawner
                             RebuildNativeHud();
                         }, true);
                         button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-                        HudHighlight(button, (object)item == (object)_selectedItem);
+                        HudHighlight(button, item == _selectedItem);
                         HudButton(_nativeList.content, _favoriteItems.Contains(item.PrefabName) ? "★" : "☆", 980f, i * CatalogRowStride, 42f, 46f, delegate
                         {
                             ToggleItemFavorite(item.PrefabName);
@@ -156,17 +154,16 @@ namespace SelnoVan.ValheimSpawner
                         }, true);
                     }
                 }
-                CatalogueEmpty(list.Count, entries.Count);
+                FinishCatalogueList(list.Count, entries.Count);
                 return;
             }
             ItemCategory category = GetItemCategoryForTab(_mainTab);
-            IEnumerable<ItemEntry> source = _itemEntries.Where(new Func<ItemEntry, bool>((ItemEntry e) => IsItemVisibleInPanel(e, category)));
-            List<ItemEntry> itemEntries = source.ToList();
+            List<ItemEntry> itemEntries = _itemEntries.Where((ItemEntry e) => IsItemVisibleInPanel(e, category)).ToList();
             _catalogPage = Mathf.Clamp(_catalogPage, 0, Math.Max(0, (itemEntries.Count - 1) / CatalogPageSize));
-            List<ItemEntry> entriesForItems = itemEntries.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize).ToList();
-            for (int i = 0; i < entriesForItems.Count; i++)
+            List<ItemEntry> pageItems = itemEntries.Skip(_catalogPage * CatalogPageSize).Take(CatalogPageSize).ToList();
+            for (int i = 0; i < pageItems.Count; i++)
             {
-                ItemEntry entry = entriesForItems[i];
+                ItemEntry entry = pageItems[i];
                 Button button = HudButton(_nativeList.content, GetItemDisplayName(entry) + "\n" + entry.PrefabName, 0f, i * CatalogRowStride, 974f, 46f, delegate
                 {
                     _selectedItem = entry;
@@ -174,16 +171,16 @@ namespace SelnoVan.ValheimSpawner
                     RebuildNativeHud();
                 }, true);
                 button.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-                HudHighlight(button, (object)entry == (object)_selectedItem);
+                HudHighlight(button, entry == _selectedItem);
                 HudButton(_nativeList.content, _favoriteItems.Contains(entry.PrefabName) ? "★" : "☆", 980f, i * CatalogRowStride, 42f, 46f, delegate
                 {
                     ToggleItemFavorite(entry.PrefabName);
                     _listDirty = true;
                 }, true);
             }
-            CatalogueEmpty(entriesForItems.Count, itemEntries.Count);
+            FinishCatalogueList(pageItems.Count, itemEntries.Count);
         }
-        private void CatalogueEmpty(int pageCount, int total)
+        private void FinishCatalogueList(int rowCount, int total)
         {
             _catalogTotal = total;
             if (total == 0)
@@ -192,7 +189,7 @@ namespace SelnoVan.ValheimSpawner
             }
             // At least 60 high, so the "Nothing found" label (y 8, height 46) fits. A full page is
             // 40 × 50 = 2000.
-            _nativeList.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Math.Max(60, pageCount * CatalogRowStride));
+            _nativeList.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Math.Max(60, rowCount * CatalogRowStride));
             // Forces layout so the new content height applies before the scroll position is
             // restored.
             Canvas.ForceUpdateCanvases();
@@ -200,10 +197,10 @@ namespace SelnoVan.ValheimSpawner
         }
         private void BuildCatalogueDetails(Transform body, bool creatures)
         {
-            string prefab = creatures
+            string displayName = creatures
                 ? (_selected == null ? "" : GetCreatureDisplayName(_selected))
                 : (_selectedItem == null ? "" : GetItemDisplayName(_selectedItem));
-            HudPlace(HudLabel(body, string.IsNullOrEmpty(prefab) ? T("Select from the list", "Выберите из списка") : prefab, 20, HudGold), 0f, 0f, BodyWidth, 28f);
+            HudPlace(HudLabel(body, string.IsNullOrEmpty(displayName) ? T("Select from the list", "Выберите из списка") : displayName, 20, HudGold), 0f, 0f, BodyWidth, 28f);
             string prefabName = creatures ? _selected?.PrefabName : _selectedItem?.PrefabName;
             HudPlace(HudLabel(body, "Prefab ID: " + (prefabName ?? "—"), 15, null), 0f, 32f, BodyWidth, 24f);
             HudPlace(HudLabel(body, T("Count", "Количество"), 17, null), 0f, 72f, 130f, 28f);
@@ -211,11 +208,11 @@ namespace SelnoVan.ValheimSpawner
             {
                 if (creatures)
                 {
-                    if (int.TryParse(value, out int value2))
+                    if (int.TryParse(value, out int parsedCount))
                     {
                         // Counts are kept between 1 and 50. Text that does not parse leaves the
                         // previous count unchanged.
-                        _count = Mathf.Clamp(value2, 1, 50);
+                        _count = Mathf.Clamp(parsedCount, 1, 50);
                     }
                 }
                 else

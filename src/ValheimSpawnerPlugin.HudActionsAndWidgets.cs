@@ -119,12 +119,12 @@ namespace SelnoVan.ValheimSpawner
         {
             var y = 0f;
             HudSection(body, T("SHARED SERVER ADMIN LOG", "ОБЩИЙ ЖУРНАЛ АДМИНИСТРАТОРОВ"), ref y);
-            var count = HudLabel(body, T("Loading…", "Загрузка…"), 15);
-            HudPlace(count, 0, y, 740, 30);
+            var countLabel = HudLabel(body, T("Loading…", "Загрузка…"), 15);
+            HudPlace(countLabel, 0, y, 740, 30);
             // Setting the loaded page to -1 forces a fresh fetch even when the current page is
             // already shown.
             HudButton(body, T("Refresh", "Обновить"), 892, y, 142, 32, () => { _loadedAuditPage = -1; RequestAuditPage(); });
-            _hudDynamic.Add(() => count.text = T("Entries: ", "Записей: ") + _auditTotal);
+            _hudDynamic.Add(() => countLabel.text = T("Entries: ", "Записей: ") + _auditTotal);
             y += 38;
             for (int i = 0; i < AuditPageSize; ++i)
             {
@@ -250,22 +250,22 @@ namespace SelnoVan.ValheimSpawner
                 count < 1 || count > NexusKitWorkshop.MaxCount ||
                 !int.TryParse(_kitPartQualityInput, NumberStyles.None, CultureInfo.InvariantCulture, out var quality) ||
                 quality < 1 || quality > ExtendedNonWeaponQualityCap) { _status = T("Enter a valid count and quality.", "Введите допустимые количество и качество."); return; }
-            var old = kit.Items[_editingKitPart];
-            int oldCount = old.Count, oldQuality = old.Quality;
-            var referenced = FindItemById(old.PrefabId);
+            var part = kit.Items[_editingKitPart];
+            int oldCount = part.Count, oldQuality = part.Quality;
+            var referenced = FindItemById(part.PrefabId);
             // When the item is unknown or reports a quality below 1, the limit falls back to 1.
-            var buildLimit = Math.Max(1, referenced?.MaxQuality ?? 1);
-            if (quality > buildLimit) { _status = T("Quality exceeds the item limit.", "Качество превышает максимум предмета."); return; }
-            var oldName = old.CustomName; var oldDescription = old.CustomDescription;
+            var maxQuality = Math.Max(1, referenced?.MaxQuality ?? 1);
+            if (quality > maxQuality) { _status = T("Quality exceeds the item limit.", "Качество превышает максимум предмета."); return; }
+            var oldName = part.CustomName; var oldDescription = part.CustomDescription;
             // The fields are changed in place so that Validate checks the kit with the edit
             // applied; every failure path below puts all four values back.
-            old.Count = count; old.Quality = quality; old.CustomName = NexusAdvancedData.CleanName(_kitPartNameInput, NexusKitWorkshop.MaxNameLength); old.CustomDescription = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, NexusKitWorkshop.MaxDescriptionLength);
-            var entry = FindItemById(old.PrefabId);
+            part.Count = count; part.Quality = quality; part.CustomName = NexusAdvancedData.CleanName(_kitPartNameInput, NexusKitWorkshop.MaxNameLength); part.CustomDescription = NexusAdvancedData.CleanDescription(_kitPartDescriptionInput, NexusKitWorkshop.MaxDescriptionLength);
+            var entry = FindItemById(part.PrefabId);
             // A custom name or description is only allowed on items that do not stack, since
             // stacked copies would share one label.
-            if (entry != null && entry.MaxStack > 1 && (old.CustomName.Length > 0 || old.CustomDescription.Length > 0)) { old.Count = oldCount; old.Quality = oldQuality; old.CustomName = oldName; old.CustomDescription = oldDescription; _status = T("Custom names and descriptions require max stack 1.", "Свои имя и описание доступны для предметов со стаком 1."); return; }
-            if (!NexusKitWorkshop.Validate(kit, out var workshopError)) { old.Count = oldCount; old.Quality = oldQuality; old.CustomName = oldName; old.CustomDescription = oldDescription; _status = workshopError; return; }
-            if (!SaveNexusAdvanced()) { old.Count = oldCount; old.Quality = oldQuality; old.CustomName = oldName; old.CustomDescription = oldDescription; return; }
+            if (entry != null && entry.MaxStack > 1 && (part.CustomName.Length > 0 || part.CustomDescription.Length > 0)) { part.Count = oldCount; part.Quality = oldQuality; part.CustomName = oldName; part.CustomDescription = oldDescription; _status = T("Custom names and descriptions require max stack 1.", "Свои имя и описание доступны для предметов со стаком 1."); return; }
+            if (!NexusKitWorkshop.Validate(kit, out var workshopError)) { part.Count = oldCount; part.Quality = oldQuality; part.CustomName = oldName; part.CustomDescription = oldDescription; _status = workshopError; return; }
+            if (!SaveNexusAdvanced()) { part.Count = oldCount; part.Quality = oldQuality; part.CustomName = oldName; part.CustomDescription = oldDescription; return; }
             _editingKitPart = -1; _status = T("Kit item updated.", "Предмет набора обновлён."); RebuildNativeHud();
         }
 
@@ -278,15 +278,14 @@ namespace SelnoVan.ValheimSpawner
             var captured = new List<NexusKitPart>();
             // The list is copied so equipped items missing from the inventory list can be added
             // without changing the game's collection.
-            var itemsEnumerable = GetInventoryItems(inventory).Cast<object>().ToList();
+            var items = GetInventoryItems(inventory).Cast<object>().ToList();
             foreach (var fieldName in new[] { "m_rightItem", "m_leftItem", "m_ammoItem", "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem", "m_utilityItem", "m_trinketItem" })
             {
                 var equipped = ReadMember(Player.m_localPlayer, fieldName);
                 // Equipped items are compared by reference so an item already in the inventory is
                 // not counted twice.
-                if (equipped != null && !itemsEnumerable.Any(i => i == equipped)) itemsEnumerable.Add(equipped);
+                if (equipped != null && !items.Any(i => i == equipped)) items.Add(equipped);
             }
-            var items = itemsEnumerable;
             foreach (var item in items)
             {
                 var stack = ReadIntMember(item, "m_stack", 1);
@@ -299,13 +298,13 @@ namespace SelnoVan.ValheimSpawner
                 if (entry == null) { _status = T("Refresh catalogues before capturing: ", "Обновите каталоги перед сохранением: ") + prefab.name; return; }
                 var quality = ReadIntMember(item, "m_quality", 1);
                 if (quality < 1 || quality > entry.MaxQuality) { _status = T("Unsupported item quality; current kit was not changed: ", "Качество не поддерживается; набор не изменён: ") + prefab.name; return; }
-                var parts = ReadEffectiveItemNameForKit(item); var partDescription = ReadEffectiveItemDescriptionForKit(item);
+                var partName = ReadEffectiveItemNameForKit(item); var partDescription = ReadEffectiveItemDescriptionForKit(item);
                 // Stacks are split into parts of at most 9999, and matching parts are merged
                 // first: a stack of 15000 becomes 9999 + 5001.
                 while (stack > 0)
                 {
-                    var part = captured.FirstOrDefault(p => p.Count < NexusKitWorkshop.MaxCount && p.PrefabId == entry.PrefabName && p.Quality == quality && p.CustomName == parts && p.CustomDescription == partDescription);
-                    if (part == null) { part = new NexusKitPart { PrefabId = entry.PrefabName, Count = 0, Quality = quality, CustomName = parts, CustomDescription = partDescription }; captured.Add(part); }
+                    var part = captured.FirstOrDefault(p => p.Count < NexusKitWorkshop.MaxCount && p.PrefabId == entry.PrefabName && p.Quality == quality && p.CustomName == partName && p.CustomDescription == partDescription);
+                    if (part == null) { part = new NexusKitPart { PrefabId = entry.PrefabName, Count = 0, Quality = quality, CustomName = partName, CustomDescription = partDescription }; captured.Add(part); }
                     var moved = Math.Min(NexusKitWorkshop.MaxCount - part.Count, stack); part.Count += moved; stack -= moved;
                     // This is checked inside the split loop so that very large stacks cannot grow
                     // the list without limit.
@@ -359,10 +358,10 @@ namespace SelnoVan.ValheimSpawner
             var obj = GUIManager.Instance.CreateButton(title, parent, HudTopLeft, HudTopLeft, Vector2.zero, width, height); obj.name = "Nexus_Button"; var button = obj.GetComponent<Button>(); button.onClick = new Button.ButtonClickedEvent();
             foreach (var behaviour in obj.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                var tag = behaviour.GetType().Name;
+                var typeName = behaviour.GetType().Name;
                 // The built-in click sound components are turned off because the handler below
                 // plays its own sound only after the admin check passes.
-                if (tag == "ButtonSfx" || tag == "ButtonSound" || tag == "UIButtonSfx") behaviour.enabled = false;
+                if (typeName == "ButtonSfx" || typeName == "ButtonSound" || typeName == "UIButtonSfx") behaviour.enabled = false;
             }
             var label = button.GetComponentInChildren<Text>(); label.fontSize = 16; label.supportRichText = false; label.raycastTarget = false; if (button.targetGraphic != null) button.targetGraphic.raycastTarget = true;
             // Exceptions from actions are logged and shown as status text instead of escaping the

@@ -127,12 +127,11 @@ namespace SelnoVan.ValheimSpawner
                 return;
             }
             // Sorting is overridden only while the inventory is visible, so the panel draws above
-            // it. Otherwise the canvas goes back to its inherited order. AuditMaxEntries is used
-            // here as the sorting order value.
+            // it. Otherwise the canvas goes back to its inherited order.
             _nativeCanvas.overrideSorting = inventoryVisible;
             if (inventoryVisible)
             {
-                _nativeCanvas.sortingOrder = AuditMaxEntries;
+                _nativeCanvas.sortingOrder = 1000;
             }
         }
 
@@ -434,11 +433,11 @@ namespace SelnoVan.ValheimSpawner
             // These entries line up with the kind dropdown by index. Index 0 means every kind, so
             // its empty string is never compared.
             string[] kinds = { "", "item", "creature", "kit" };
-            string text = _historyFilter ?? "";
+            string filter = _historyFilter ?? "";
             NexusHistoryRecord[] matches = _advanced.History.Where(r =>
                 r != null && (_historyKindFilter == 0 || r.Kind == kinds[_historyKindFilter]) &&
-                (string.IsNullOrWhiteSpace(text) || ContainsIgnoreCase(r.PrefabId, text) ||
-                 ContainsIgnoreCase(r.CustomName, text) || ContainsIgnoreCase(r.CustomDescription, text))).ToArray();
+                (string.IsNullOrWhiteSpace(filter) || ContainsIgnoreCase(r.PrefabId, filter) ||
+                 ContainsIgnoreCase(r.CustomName, filter) || ContainsIgnoreCase(r.CustomDescription, filter))).ToArray();
             // Eight records per page, rounded up, with at least one page even when there are no
             // matches. For example, 17 matches give 3 pages.
             int pages = Math.Max(1, (matches.Length + 7) / 8);
@@ -484,8 +483,7 @@ namespace SelnoVan.ValheimSpawner
                 string previousSnapshotUtc = _advanced.SnapshotUtc;
                 _advanced.Snapshot = BuildCatalogueSnapshot();
                 _advanced.SnapshotUtc = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss 'UTC'");
-                bool saved = SaveNexusAdvanced();
-                if (!saved)
+                if (!SaveNexusAdvanced())
                 {
                     _advanced.Snapshot = previousSnapshot;
                     _advanced.SnapshotUtc = previousSnapshotUtc;

@@ -502,14 +502,14 @@ namespace SelnoVan.ValheimSpawner
             return string.IsNullOrEmpty(localized) || localized == token ? skill.ToString() : localized;
         }
 
-        private void RaiseSkills(bool all, Skills.SkillType choice, int target)
+        private void SetSkillLevels(bool all, Skills.SkillType choice, int target)
         {
             // The target is validated before authorisation, so a rejected value never triggers an
             // approval request.
             if (!AdminRules.Skill(target)) return;
             // When approval is needed, the same call is replayed later with identical arguments,
             // so all inputs are captured in the lambda.
-            if (!AuthorizeLocal(() => RaiseSkills(all, choice, target),
+            if (!AuthorizeLocal(() => SetSkillLevels(all, choice, target),
                 (all ? "set all skills to " : "set " + choice + " to ") +
                 target.ToString(CultureInfo.InvariantCulture))) return;
 
