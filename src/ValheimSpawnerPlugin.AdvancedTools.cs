@@ -77,9 +77,9 @@ namespace SelnoVan.ValheimSpawner
                 }
 
                 NexusAdvancedData legacyData;
-                string localReason;
+                string legacyReason;
                 string legacyJson = _advancedDataConfig.Value;
-                if (!string.IsNullOrWhiteSpace(legacyJson) && NexusAdvancedData.TryLoad(legacyJson, out legacyData, out localReason))
+                if (!string.IsNullOrWhiteSpace(legacyJson) && NexusAdvancedData.TryLoad(legacyJson, out legacyData, out legacyReason))
                 {
                     _advanced = legacyData;
                     // The corrupt primary still exists and no .bak is readable. Writes stay
@@ -183,8 +183,8 @@ namespace SelnoVan.ValheimSpawner
                 string data = _advanced.Save();
                 NexusAdvancedData parsed;
                 string reason;
-                // Round-trip the serialized text before touching disk. Content that JsonUtility
-                // would drop on reload fails this check, so nothing is written.
+                // Round-trip the serialized text before touching disk. Content that the JSON
+                // round trip would drop fails this check, so nothing is written.
                 if (!NexusAdvancedData.TryLoad(data, out parsed, out reason) || !_advanced.SamePersistedContent(parsed))
                     throw new System.IO.InvalidDataException("State JSON serialization failed verification: " + reason);
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_advancedDataPath));
@@ -478,8 +478,8 @@ namespace SelnoVan.ValheimSpawner
             if (GUILayout.Button(T("Delete Kit", "Удалить набор"), GUILayout.Width(110f)))
             {
                 _advanced.Kits.RemoveAt(_activeKitIndex);
-                // After deleting the last kit, Clamp(0, 0, -1) gives -1. Line 407 returns before
-                // that index is used.
+                // After deleting the last kit, Clamp(0, 0, -1) gives -1. The Kits.Count == 0 check
+                // above returns before that index is used.
                 _activeKitIndex = Mathf.Clamp(_activeKitIndex, 0, _advanced.Kits.Count - 1);
                 SaveNexusAdvanced();
                 // Close the horizontal group before the early return so IMGUI layout groups stay

@@ -374,13 +374,13 @@ namespace SelnoVan.ValheimSpawner
             // The first line shows the localized name, so the raw m_name is localized before it is
             // matched. Without an active instance, the raw name is used.
             string displayedName = _activeInstance == null ? originalName : _activeInstance.LocalizeName(originalName, originalName);
-            int firstLine = __result.IndexOf('\n');
-            string firstWithoutLevel = firstLine >= 0 ? __result.Substring(0, firstLine) : __result;
+            int firstLineEnd = __result.IndexOf('\n');
+            string firstLineText = firstLineEnd >= 0 ? __result.Substring(0, firstLineEnd) : __result;
             // When the first line does not start with the displayed name, the whole first line is
             // dropped and only the custom name is shown on it.
-            string levelOrStatus = !string.IsNullOrEmpty(displayedName) && firstWithoutLevel.StartsWith(displayedName, StringComparison.Ordinal)
-                ? firstWithoutLevel.Substring(displayedName.Length) : string.Empty;
-            __result = custom + levelOrStatus + (firstLine >= 0 ? __result.Substring(firstLine) : string.Empty);
+            string levelOrStatus = !string.IsNullOrEmpty(displayedName) && firstLineText.StartsWith(displayedName, StringComparison.Ordinal)
+                ? firstLineText.Substring(displayedName.Length) : string.Empty;
+            __result = custom + levelOrStatus + (firstLineEnd >= 0 ? __result.Substring(firstLineEnd) : string.Empty);
         }
 
         /// <summary>
@@ -462,10 +462,10 @@ namespace SelnoVan.ValheimSpawner
         {
             message = "Invalid cleanup parameters";
             if (ZNet.instance == null || !ZNet.instance.IsServer() || !FinitePosition(origin)) return false;
-            // The fields are read in a fixed order: radius, creatures flag, pickables flag, id
+            // The fields are read in a fixed order: radius, tamed flag, bosses flag, id
             // count, then that many ZDOIDs. The sender must write them in exactly this order, or
             // every later value is misread.
-            float radius = packet.ReadSingle(); bool creatures = packet.ReadBool(); bool pickables = packet.ReadBool();
+            float radius = packet.ReadSingle(); bool includeTamed = packet.ReadBool(); bool includeBosses = packet.ReadBool();
             int requested = packet.ReadInt();
             // The radius must be a finite value from 5 to 100 metres. The id count is rejected
             // above MaxStackBatchesPerAction, so a packet can never make this loop read an
@@ -473,28 +473,28 @@ namespace SelnoVan.ValheimSpawner
             if (!AdminRules.Finite(radius) || radius < 5f || radius > 100f || requested < 0 || requested > MaxStackBatchesPerAction) return false;
             // A HashSet drops duplicate ids, both within the packet and between packet ids and
             // characters found nearby, so no object is dispatched twice.
-            HashSet<ZDOID> stacks = new HashSet<ZDOID>();
-            for (int i = 0; i < requested; i++) stacks.Add(packet.ReadZDOID());
+            HashSet<ZDOID> candidates = new HashSet<ZDOID>();
+            for (int i = 0; i < requested; i++) candidates.Add(packet.ReadZDOID());
             // The squared distance is compared with radius squared to avoid a square root. For
             // example, radius 10 accepts sqrMagnitude up to 100.
             foreach (var character in Character.GetAllCharacters())
                 if (character != null && (character.transform.position - origin).sqrMagnitude <= radius * radius)
                 {
-                    ZNetView nv = character.GetComponent<ZNetView>();
+                    ZNetView view = character.GetComponent<ZNetView>();
                     // Nearby characters are added only while the set is below
                     // MaxStackBatchesPerAction. Ids from the packet are always added first, so
                     // they are never crowded out by characters.
-                    if (nv != null && nv.IsValid() && stacks.Count < MaxStackBatchesPerAction) stacks.Add(nv.GetZDO().m_uid);
+                    if (view != null && view.IsValid() && candidates.Count < MaxStackBatchesPerAction) candidates.Add(view.GetZDO().m_uid);
                 }
             Dictionary<long, List<ZDOID>> byOwner = new Dictionary<long, List<ZDOID>>();
             int skipped = 0;
-            foreach (ZDOID uid in stacks)
+            foreach (ZDOID uid in candidates)
             {
-                ZDO z = ZDOMan.instance?.GetZDO(uid);
+                ZDO zdo = ZDOMan.instance?.GetZDO(uid);
                 // CanCleanup receives the same origin, radius and flags, so the server filters
                 // each object again rather than relying on the client's list.
-                if (!CanCleanup(z, origin, radius, creatures, pickables)) { skipped++; continue; }
-                long owner = z.GetOwner();
+                if (!CanCleanup(zdo, origin, radius, includeTamed, includeBosses)) { skipped++; continue; }
+                long owner = zdo.GetOwner();
                 // An owner of 0 has no peer to send to, so the object is counted as excluded
                 // instead of dispatched.
                 if (owner == 0L) { skipped++; continue; }
@@ -505,31 +505,31 @@ namespace SelnoVan.ValheimSpawner
                 owned.Add(uid);
             }
             int dispatched = 0;
-            foreach (var owner in byOwner)
+            foreach (var ownerGroup in byOwner)
             {
                 // Objects owned by this server are cleaned in place through ApplyOwnerCleanup. Its
                 // return value, not the list size, is added to the dispatched count.
-                if (owner.Key == ZNet.GetUID())
+                if (ownerGroup.Key == ZNet.GetUID())
                 {
-                    dispatched += ApplyOwnerCleanup(owner.Value, origin, radius, creatures, pickables); continue;
+                    dispatched += ApplyOwnerCleanup(ownerGroup.Value, origin, radius, includeTamed, includeBosses); continue;
                 }
                 // Only a peer that is ready and has a connected socket is used. Otherwise all of
                 // that owner's objects are counted as excluded.
-                ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_uid == owner.Key && p.IsReady() && p.m_socket != null && p.m_socket.IsConnected());
-                if (peer == null) { skipped += owner.Value.Count; continue; }
+                ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_uid == ownerGroup.Key && p.IsReady() && p.m_socket != null && p.m_socket.IsConnected());
+                if (peer == null) { skipped += ownerGroup.Value.Count; continue; }
                 // The receiver of CleanupOwnerRpc reads in this write order: the leading int, then
                 // origin, radius, both flags, the count, and the ids. The count must match the
                 // number of ids that follow.
                 ZPackage package = new ZPackage();
                 package.Write(AdminRules.Protocol);
-                package.Write(origin); package.Write(radius); package.Write(creatures); package.Write(pickables);
-                package.Write(owner.Value.Count);
-                foreach (ZDOID uid in owner.Value) package.Write(uid);
+                package.Write(origin); package.Write(radius); package.Write(includeTamed); package.Write(includeBosses);
+                package.Write(ownerGroup.Value.Count);
+                foreach (ZDOID uid in ownerGroup.Value) package.Write(uid);
                 // For remote owners, dispatched counts what was sent, not what the owner actually
                 // removed.
-                peer.m_rpc.Invoke(CleanupOwnerRpc, package); dispatched += owner.Value.Count;
+                peer.m_rpc.Invoke(CleanupOwnerRpc, package); dispatched += ownerGroup.Value.Count;
             }
-            Logger.LogInfo("Nexus cleanup: candidates=" + stacks.Count + ", dispatched=" + dispatched + ", excluded=" + skipped);
+            Logger.LogInfo("Nexus cleanup: candidates=" + candidates.Count + ", dispatched=" + dispatched + ", excluded=" + skipped);
             message = "cleanup|" + dispatched + "|" + skipped;
             return true;
         }
