@@ -203,40 +203,40 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
                 if (kind != AdminAction.Poll) ReplyToRequest(rpc, id, kind, AuthenticatedAdmin(rpc) != null, false, "busy");
                 return;
             }
-            var admin = AuthenticatedAdmin(rpc) != null;
+            var isAdmin = AuthenticatedAdmin(rpc) != null;
             bool ok = false;
-            string message = admin ? "" : "Administrator access required";
+            string message = isAdmin ? "" : "Administrator access required";
             Action<ZPackage> replyExtra = null;
             if (kind == AdminAction.Poll)
             {
                 int requestedModes = packet.ReadInt();
                 float damage = packet.ReadSingle();
-                float skill = packet.ReadSingle();
+                float xp = packet.ReadSingle();
                 // A poll with out-of-range modes or multipliers is dropped without a reply; the
                 // client then sees a timeout rather than a denial.
-                if (!AdminRules.Modes(requestedModes, damage, skill)) return;
+                if (!AdminRules.Modes(requestedModes, damage, xp)) return;
                 int oldModes = state.Modes;
                 float oldDamage = state.Damage;
-                float oldSkill = state.Xp;
+                float oldXp = state.Xp;
                 // LastSeen of zero marks the first poll from this peer, which sets the baseline
                 // and is not audited as a change.
                 if (state.LastSeen > 0.0f && (oldModes != requestedModes ||
-                    Math.Abs(oldDamage - damage) > 0.001f || Math.Abs(oldSkill - skill) > 0.001f))
-                    AuditPeerChanges(peer, oldModes, requestedModes, oldDamage, damage, oldSkill, skill);
+                    Math.Abs(oldDamage - damage) > 0.001f || Math.Abs(oldXp - xp) > 0.001f))
+                    AuditPeerChanges(peer, oldModes, requestedModes, oldDamage, damage, oldXp, xp);
                 // Non-admins may poll, but their requested modes are stored as zero so they can
                 // never appear as ghosts.
-                state.Modes = admin ? requestedModes : 0;
+                state.Modes = isAdmin ? requestedModes : 0;
                 state.Damage = damage;
-                state.Xp = skill;
+                state.Xp = xp;
                 state.LastSeen = Time.unscaledTime;
                 RefreshServerGhosts();
-                ok = admin;
+                ok = isAdmin;
             }
-            else if (admin)
+            else if (isAdmin)
             {
-                ZDO ownerZDO = ZDOMan.instance?.GetZDO(peer.m_characterID);
+                ZDO characterZdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
                 string auditDetail;
-                ok = ExecuteServerAction(kind, packet, ownerZDO?.GetPosition() ?? peer.GetRefPos(),
+                ok = ExecuteServerAction(kind, packet, characterZdo?.GetPosition() ?? peer.GetRefPos(),
                                          peer.m_uid, out message, out auditDetail, out replyExtra);
                 // Location, audit and roster pages are read-only queries and are not audited;
                 // every other action is audited whether it succeeded or failed.
@@ -255,12 +255,12 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
             }
             else if (kind == AdminAction.PlayerReturn || kind == AdminAction.PlayerReturnDismiss)
             {
-                ZDO ownerZDO = ZDOMan.instance?.GetZDO(peer.m_characterID);
+                ZDO characterZdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
                 string auditDetail;
-                ok = ExecuteServerAction(kind, packet, ownerZDO?.GetPosition() ?? peer.GetRefPos(),
+                ok = ExecuteServerAction(kind, packet, characterZdo?.GetPosition() ?? peer.GetRefPos(),
                                          peer.m_uid, out message, out auditDetail, out replyExtra);
             }
-            ReplyToRequest(rpc, id, kind, admin, ok, message, replyExtra);
+            ReplyToRequest(rpc, id, kind, isAdmin, ok, message, replyExtra);
         }
         catch (Exception e)
         {
@@ -431,8 +431,7 @@ public sealed partial class ValheimSpawnerPlugin : BaseUnityPlugin
             int hour = packet.ReadInt();
             int minute = packet.ReadInt();
             if (!AdminRules.Clock(hour, minute) || EnvMan.instance == null) return false;
-            var skipping = ReadMember(EnvMan.instance, "m_skipTime");
-            bool busy = skipping is bool value && value;
+            bool busy = ReadMember(EnvMan.instance, "m_skipTime") is bool value && value;
             // Setting the time during a sleep skip is refused, since the skip is still moving the
             // clock.
             if (busy) { message = "Wait for the current sleep/time skip to finish"; return false; }

@@ -92,10 +92,10 @@ namespace SelnoVan.ValheimSpawner
 
         private bool ExecuteTeleportToPlayer(ZPackage request, Vector3 origin, long adminUid, out string message, out string detail, out Action<ZPackage> reply)
         {
-            long target = request.ReadLong(); message = "Online player not found"; detail = "teleport to player"; reply = null;
+            long targetUid = request.ReadLong(); message = "Online player not found"; detail = "teleport to player"; reply = null;
             // Admins cannot target themselves. The admin's reported position must also be inside
             // the 10500 world bound, because it may be stored as a return point.
-            if (target == adminUid || !AdminRules.WorldPosition(origin.x, origin.y, origin.z, 10500f) || !TryGetOnlineTarget(target, out ZNetPeer _, out bool _, out Vector3 destination, out string targetName)) return false;
+            if (targetUid == adminUid || !AdminRules.WorldPosition(origin.x, origin.y, origin.z, 10500f) || !TryGetOnlineTarget(targetUid, out ZNetPeer _, out bool _, out Vector3 destination, out string targetName)) return false;
             // A return point is only saved if none exists. Jumping between several players
             // therefore keeps the spot the admin first left.
             if (!_adminReturnPositions.ContainsKey(adminUid)) _adminReturnPositions[adminUid] = origin;
@@ -108,24 +108,24 @@ namespace SelnoVan.ValheimSpawner
 
         private bool ExecuteTeleportPlayerHere(ZPackage request, Vector3 origin, long adminUid, out string message, out string detail)
         {
-            long target = request.ReadLong(); message = "Online player not found"; detail = "teleport player to administrator";
-            if (target == adminUid || !AdminRules.WorldPosition(origin.x, origin.y, origin.z, 10500f) || !TryGetOnlineTarget(target, out ZNetPeer peer, out bool localServerPlayer, out Vector3 previous, out string targetName)) return false;
+            long targetUid = request.ReadLong(); message = "Online player not found"; detail = "teleport player to administrator";
+            if (targetUid == adminUid || !AdminRules.WorldPosition(origin.x, origin.y, origin.z, 10500f) || !TryGetOnlineTarget(targetUid, out ZNetPeer peer, out bool localServerPlayer, out Vector3 previous, out string targetName)) return false;
             // Saved before teleporting so the target can come back later. It is removed again on
             // every failure path, so no stale return point is left behind.
-            _adminReturnPositions[target] = previous;
+            _adminReturnPositions[targetUid] = previous;
             Vector3 safe = origin + Vector3.up * 1.5f;
             string adminName = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "server administrator";
             if (localServerPlayer)
             {
-                if (!TeleportLocalPlayer(safe)) { _adminReturnPositions.Remove(target); message = "Target teleport could not start"; return false; }
+                if (!TeleportLocalPlayer(safe)) { _adminReturnPositions.Remove(targetUid); message = "Target teleport could not start"; return false; }
                 // Both flags are set, because HasPlayerReturnPoint accepts either one and the
                 // return and dismiss paths clear both.
                 _returnAvailable = _playerReturnAvailable = true;
                 ShowPlayerNotification(T("You were teleported by ", "Вас телепортировал администратор ") + CleanAuditPart(adminName, 80) + ".");
             }
-            else if (!SendTargetCommand(peer, TargetCommandTeleport, target, safe, adminName))
+            else if (!SendTargetCommand(peer, TargetCommandTeleport, targetUid, safe, adminName))
             {
-                _adminReturnPositions.Remove(target); message = "Target teleport command could not be sent"; return false;
+                _adminReturnPositions.Remove(targetUid); message = "Target teleport command could not be sent"; return false;
             }
             detail = "teleport player " + CleanAuditPart(targetName, 80) + " to administrator"; message = string.Empty;
             return true;
@@ -133,27 +133,27 @@ namespace SelnoVan.ValheimSpawner
 
         private bool ExecuteKickPlayer(ZPackage request, long adminUid, out string message, out string detail)
         {
-            long target = request.ReadLong(); message = "Online player not found"; detail = "kick player";
-            ZNetPeer peer = FindOnlinePeer(target);
+            long targetUid = request.ReadLong(); message = "Online player not found"; detail = "kick player";
+            ZNetPeer peer = FindOnlinePeer(targetUid);
             // Kick and ban act on the socket host name. A peer with no host name cannot be acted
             // on and is reported as not found.
             if (peer == null || peer.m_uid == adminUid || string.IsNullOrWhiteSpace(peer.m_socket.GetHostName())) return false;
             string name = CleanAuditPart(peer.m_playerName, 80);
             // The player is dropped from the frozen set so that a frozen state does not linger
             // after the disconnect.
-            ZNet.instance.Kick(peer.m_socket.GetHostName()); _serverFrozenPlayers.Remove(target);
+            ZNet.instance.Kick(peer.m_socket.GetHostName()); _serverFrozenPlayers.Remove(targetUid);
             detail = "kick " + name; message = string.Empty;
             return true;
         }
 
         private bool ExecuteBanPlayer(ZPackage request, long adminUid, out string message, out string detail)
         {
-            long target = request.ReadLong(); bool permanent = request.ReadBool(); int hours = request.ReadInt();
+            long targetUid = request.ReadLong(); bool permanent = request.ReadBool(); int hours = request.ReadInt();
             message = "Online player not found"; detail = "ban player";
             // Permanent bans must carry 0 hours. Timed bans need 1 to MaxTimedBanHours hours. Any
             // other combination is refused before anything changes.
             if ((!permanent && (hours < 1 || hours > MaxTimedBanHours)) || (permanent && hours != 0)) return false;
-            ZNetPeer peer = FindOnlinePeer(target);
+            ZNetPeer peer = FindOnlinePeer(targetUid);
             if (peer == null || peer.m_uid == adminUid || string.IsNullOrWhiteSpace(peer.m_socket.GetHostName())) return false;
             string hostName = peer.m_socket.GetHostName(); string name = CleanAuditPart(peer.m_playerName, 80);
             ZNet.instance.Ban(hostName);
@@ -161,7 +161,7 @@ namespace SelnoVan.ValheimSpawner
             // later.
             if (permanent) _timedBans.Remove(hostName);
             else _timedBans[hostName] = DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds();
-            SaveTimedBans(); _serverFrozenPlayers.Remove(target);
+            SaveTimedBans(); _serverFrozenPlayers.Remove(targetUid);
             detail = permanent ? "permanent ban " + name : "timed ban " + name + " for " + hours + " hours"; message = string.Empty;
             return true;
         }
@@ -181,11 +181,11 @@ namespace SelnoVan.ValheimSpawner
 
         private bool ExecuteFreezePlayer(ZPackage request, long adminUid, out string message, out string detail)
         {
-            long target = request.ReadLong(); bool frozen = request.ReadBool(); message = "Online player not found"; detail = frozen ? "freeze player" : "unfreeze player";
-            if (target == adminUid || !TryGetOnlineTarget(target, out ZNetPeer peer, out bool localServerPlayer, out Vector3 _, out string targetName)) return false;
+            long targetUid = request.ReadLong(); bool frozen = request.ReadBool(); message = "Online player not found"; detail = frozen ? "freeze player" : "unfreeze player";
+            if (targetUid == adminUid || !TryGetOnlineTarget(targetUid, out ZNetPeer peer, out bool localServerPlayer, out Vector3 _, out string targetName)) return false;
             // The server set is updated first, so frozen-character lookups take effect
-            // immediately. Line 160 reverses this if the command cannot be delivered.
-            if (frozen) _serverFrozenPlayers.Add(target); else _serverFrozenPlayers.Remove(target);
+            // immediately. The else branch below reverses this if the command cannot be delivered.
+            if (frozen) _serverFrozenPlayers.Add(targetUid); else _serverFrozenPlayers.Remove(targetUid);
             string adminName = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "server administrator";
             if (localServerPlayer)
             {
@@ -196,9 +196,9 @@ namespace SelnoVan.ValheimSpawner
                     ? T("You were frozen by ", "Вас заморозил администратор ") + CleanAuditPart(adminName, 80) + "."
                     : T("Your movement was unfrozen by ", "Администратор разморозил вас: ") + CleanAuditPart(adminName, 80) + ".");
             }
-            else if (!SendTargetCommand(peer, frozen ? TargetCommandFreeze : TargetCommandUnfreeze, target, Vector3.zero, adminName))
+            else if (!SendTargetCommand(peer, frozen ? TargetCommandFreeze : TargetCommandUnfreeze, targetUid, Vector3.zero, adminName))
             {
-                if (frozen) _serverFrozenPlayers.Remove(target); else _serverFrozenPlayers.Add(target);
+                if (frozen) _serverFrozenPlayers.Remove(targetUid); else _serverFrozenPlayers.Add(targetUid);
                 message = "Player command could not be sent"; return false;
             }
             detail = (frozen ? "freeze " : "unfreeze ") + CleanAuditPart(targetName, 80); message = string.Empty;
@@ -254,10 +254,10 @@ namespace SelnoVan.ValheimSpawner
             try
             {
                 if (packet.ReadInt() != AdminRules.Protocol) return;
-                byte command = packet.ReadByte(); long target = packet.ReadLong(); Vector3 destination = packet.ReadVector3(); string adminName = packet.ReadString();
+                byte command = packet.ReadByte(); long targetUid = packet.ReadLong(); Vector3 destination = packet.ReadVector3(); string adminName = packet.ReadString();
                 // Command 1 teleports, 2 freezes and 3 unfreezes. Packets addressed to another
                 // player's uid are ignored.
-                if (target != ZNet.GetUID() || adminName == null || adminName.Length > 80 || command < TargetCommandTeleport || command > TargetCommandUnfreeze) return;
+                if (targetUid != ZNet.GetUID() || adminName == null || adminName.Length > 80 || command < TargetCommandTeleport || command > TargetCommandUnfreeze) return;
                 if (command == TargetCommandTeleport)
                 {
                     // Non-finite destinations are dropped before any movement. The return prompt
@@ -378,15 +378,15 @@ namespace SelnoVan.ValheimSpawner
         private void InstallInventoryTrashPatch()
         {
             if (_harmony == null) return;
-            Type gui = FindType("InventoryGui");
-            MethodInfo dropSource = gui == null ? null : AccessTools.Method(gui, "OnDropOutside");
-            MethodInfo replacement = typeof(ValheimSpawnerPlugin).GetMethod(nameof(InventoryDropButtonPrefix), BindingFlags.NonPublic | BindingFlags.Static);
-            if (dropSource == null || replacement == null) { Logger.LogWarning("Inventory trash integration unavailable: InventoryGui.OnDropOutside was not found."); return; }
-            try { _harmony.Patch(dropSource, prefix: new HarmonyMethod(replacement)); Logger.LogInfo("Inventory trash integration installed."); }
+            Type inventoryGuiType = FindType("InventoryGui");
+            MethodInfo dropOutside = inventoryGuiType == null ? null : AccessTools.Method(inventoryGuiType, "OnDropOutside");
+            MethodInfo dropPrefix = typeof(ValheimSpawnerPlugin).GetMethod(nameof(InventoryDropButtonPrefix), BindingFlags.NonPublic | BindingFlags.Static);
+            if (dropOutside == null || dropPrefix == null) { Logger.LogWarning("Inventory trash integration unavailable: InventoryGui.OnDropOutside was not found."); return; }
+            try { _harmony.Patch(dropOutside, prefix: new HarmonyMethod(dropPrefix)); Logger.LogInfo("Inventory trash integration installed."); }
             catch (Exception exception) { Logger.LogWarning("Inventory trash integration failed: " + exception.Message); }
 
             // Keep the drag icon rendered above the open Nexus HUD.
-            MethodInfo dragSetup = AccessTools.Method(gui, "SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) });
+            MethodInfo dragSetup = AccessTools.Method(inventoryGuiType, "SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) });
             MethodInfo raiseDragCanvas = typeof(ValheimSpawnerPlugin).GetMethod(
                 nameof(InventoryDragSetupPostfix), BindingFlags.NonPublic | BindingFlags.Static);
             if (dragSetup != null && raiseDragCanvas != null)
@@ -490,27 +490,23 @@ namespace SelnoVan.ValheimSpawner
             Inventory from = ReadMember(gui, "m_dragInventory") as Inventory;
             int amount = ReadIntMember(gui, "m_dragAmount", 0);
             Inventory playerInventory = GetPlayerInventory() as Inventory;
-            Inventory fromInventory = from;
             if (item == null || from == null) { _status = T("No item is being dragged.", "Сейчас предмет не перетаскивается."); return false; }
             if (playerInventory == null || from != playerInventory) { _status = T("Only items from your own inventory can go into this trash slot.", "В корзину можно отправлять только предметы из своего инвентаря."); return false; }
             // Only whole stacks are accepted. The trash holds exactly one stack, and the next item
             // replaces it.
             if (amount != item.m_stack || amount < 1) { _status = T("Drag the whole stack into the trash slot.", "Перетащите в корзину весь стак целиком."); return false; }
             if (!HasAdminAccess) { _status = T("Administrator access required.", "Нужны права администратора сервера."); return false; }
-            ItemDrop.ItemData trashedItem = item;
-            Inventory trashedFrom = from;
-            int trashedAmount = amount;
-            // Item, source inventory, amount and grid position are captured before the move, so
-            // the audit record and a later restore refer to the stack that was dragged.
+            // The grid position and the audit text are captured before the move, so a later
+            // restore and the audit record refer to the stack that was dragged.
             Vector2i trashedGridPos = item.m_gridPos;
             string itemName = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared?.m_name;
-            string action = "trash inventory item " + (itemName ?? "item") + " x" + amount;
+            string auditDetail = "trash inventory item " + (itemName ?? "item") + " x" + amount;
             // Move the exact object Valheim is dragging. Do not rediscover it from currently equipped,
             // worn, active, or prefab-name matches, which could trash the wrong copy of a duplicate item.
             if (!HasAdminAccess) { _status = T("Administrator access required.", "Нужны права администратора сервера."); return false; }
-            if (!MoveDraggedItemToTrash(gui, fromInventory, trashedItem, trashedAmount, trashedGridPos)) return false;
+            if (!MoveDraggedItemToTrash(gui, from, item, amount, trashedGridPos)) return false;
             // The action is only recorded after the move succeeded.
-            RecordLocalAdminAction(action);
+            RecordLocalAdminAction(auditDetail);
             return true;
         }
 

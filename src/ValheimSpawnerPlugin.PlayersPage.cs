@@ -22,8 +22,8 @@ namespace SelnoVan.ValheimSpawner
         {
             float y = 0f;
             HudSection(left, T("ONLINE PLAYERS", "ИГРОКИ В СЕТИ"), ref y);
-            Text onlineCount = HudLabel(left, T("Loading…", "Загрузка…"), 15);
-            HudPlace(onlineCount, 0f, y, 280f, 30f);
+            Text onlineCountLabel = HudLabel(left, T("Loading…", "Загрузка…"), 15);
+            HudPlace(onlineCountLabel, 0f, y, 280f, 30f);
             HudButton(
                 left,
                 T("Refresh", "Обновить"),
@@ -36,7 +36,7 @@ namespace SelnoVan.ValheimSpawner
             );
             _hudDynamic.Add(() =>
             {
-                onlineCount.text = _loadedOnlinePlayerPage < 0
+                onlineCountLabel.text = _loadedOnlinePlayerPage < 0
                     ? T("Loading…", "Загрузка…")
                     : T("Online players: ", "Игроков онлайн: ")
                         + _onlinePlayerTotal;

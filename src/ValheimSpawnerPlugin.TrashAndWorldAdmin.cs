@@ -11,8 +11,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using APIButton = UnityEngine.UI.Button;
-using APIText = UnityEngine.UI.Text;
 
 namespace SelnoVan.ValheimSpawner
 {
@@ -644,20 +642,20 @@ namespace SelnoVan.ValheimSpawner
         /// </summary>
         private void InstallWorldAdminPatches()
         {
-            MethodInfo choices = AccessTools.Method(typeof(RandEventSystem), "GetPossibleRandomEvents");
-            MethodInfo forced = AccessTools.Method(typeof(RandEventSystem), "UpdateForcedEvents");
-            MethodInfo random = AccessTools.Method(typeof(RandEventSystem), "StartRandomEvent");
-            if (choices != null)
+            MethodInfo getPossibleEvents = AccessTools.Method(typeof(RandEventSystem), "GetPossibleRandomEvents");
+            MethodInfo updateForcedEvents = AccessTools.Method(typeof(RandEventSystem), "UpdateForcedEvents");
+            MethodInfo startRandomEvent = AccessTools.Method(typeof(RandEventSystem), "StartRandomEvent");
+            if (getPossibleEvents != null)
             {
-                _harmony.Patch(choices, postfix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(FilterSuppressedRaidChoices)));
+                _harmony.Patch(getPossibleEvents, postfix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(FilterSuppressedRaidChoices)));
             }
-            if (forced != null)
+            if (updateForcedEvents != null)
             {
-                _harmony.Patch(forced, prefix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(SuppressForcedRaidUpdate)));
+                _harmony.Patch(updateForcedEvents, prefix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(SuppressForcedRaidUpdate)));
             }
-            if (random != null)
+            if (startRandomEvent != null)
             {
-                _harmony.Patch(random, prefix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(SuppressRandomRaidStart)));
+                _harmony.Patch(startRandomEvent, prefix: new HarmonyMethod(typeof(ValheimSpawnerPlugin), nameof(SuppressRandomRaidStart)));
             }
         }
 
@@ -801,13 +799,12 @@ namespace SelnoVan.ValheimSpawner
 
         private IEnumerable<string> WeatherChoices()
         {
-            IEnumerable<string> names = EnvMan.instance?.m_environments?
+            List<string> list = EnvMan.instance?.m_environments?
                 .Where(e => e != null && !string.IsNullOrWhiteSpace(e.m_name))
                 .Select(e => e.m_name)
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                 .ToList() ?? new List<string>();
-            var list = names.ToList();
             // The empty entry stays first, so dynamic weather heads the choices.
             list.Insert(0, string.Empty); // Valheim's dynamic weather option.
             return list;
@@ -869,17 +866,17 @@ namespace SelnoVan.ValheimSpawner
             {
                 return;
             }
-            RandEventSystem events = RandEventSystem.instance;
-            if (events == null)
+            RandEventSystem eventSystem = RandEventSystem.instance;
+            if (eventSystem == null)
             {
                 return;
             }
             try
             {
                 // Revoke the current forced raid, not just the random scheduler.
-                AccessTools.Method(typeof(RandEventSystem), "SetForcedEvent", new[] { typeof(string) })?.Invoke(events, new object[] { string.Empty });
+                AccessTools.Method(typeof(RandEventSystem), "SetForcedEvent", new[] { typeof(string) })?.Invoke(eventSystem, new object[] { string.Empty });
                 // Clears the random event scheduler state after the forced event has been revoked.
-                events.ResetRandomEvent();
+                eventSystem.ResetRandomEvent();
             }
             catch (Exception ex)
             {
