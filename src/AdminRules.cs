@@ -87,10 +87,10 @@ namespace SelnoVan.ValheimSpawner
         internal static double NextTime(double now, long dayLength, int hour, int minute)
         {
             if (!Finite(now) || now < 0 || dayLength < 1) throw new ArgumentOutOfRangeException("now");
-            double c = Math.Floor(now / dayLength) * dayLength + RawFraction(hour, minute) * dayLength;
+            double candidate = Math.Floor(now / dayLength) * dayLength + RawFraction(hour, minute) * dayLength;
             // A target that is earlier today rolls to the same time on the following day. An exact
             // match with now is returned unchanged.
-            return c < now ? c + dayLength : c;
+            return candidate < now ? candidate + dayLength : candidate;
         }
     }
     internal sealed class AdminRequestGate
@@ -313,14 +313,14 @@ Aspect_TentaRoot|Aspect of the Tentaroot|Аспект тентакорня|Boss|
                 string clean = line.Trim();
                 // Lines starting with '#' are treated as comments.
                 if (clean.Length == 0 || clean.StartsWith("#", StringComparison.Ordinal)) continue;
-                string[] p = clean.Split('|');
+                string[] fields = clean.Split('|');
                 // Rows with fewer than five fields are skipped silently. Extra fields are ignored.
-                if (p.Length < 5) continue;
-                CreatureCategory category = p[3].Equals("Boss", StringComparison.OrdinalIgnoreCase)
+                if (fields.Length < 5) continue;
+                CreatureCategory category = fields[3].Equals("Boss", StringComparison.OrdinalIgnoreCase)
                     ? CreatureCategory.Boss : CreatureCategory.Regular;
                 // Indexer assignment means a later row with the same prefab, in any letter case,
                 // replaces the earlier one instead of throwing.
-                map[p[0].Trim()] = new CreatureMetadata(p[1].Trim(), p[2].Trim(), category, p[4].Trim());
+                map[fields[0].Trim()] = new CreatureMetadata(fields[1].Trim(), fields[2].Trim(), category, fields[4].Trim());
             }
             return map;
         }

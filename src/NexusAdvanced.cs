@@ -87,22 +87,22 @@ namespace SelnoVan.ValheimSpawner
         public bool SamePersistedContent(NexusAdvancedData other)
         {
             if (other == null) return false;
-            return Same(Kits, other.Kits, SameKit) && Same(History, other.History, SameRecord) &&
-                Same(Snapshot, other.Snapshot, (a, b) => Text(a.Id, b.Id) && Text(a.Signature, b.Signature)) &&
-                Text(SnapshotUtc, other.SnapshotUtc);
+            return SameList(Kits, other.Kits, SameKit) && SameList(History, other.History, SameRecord) &&
+                SameList(Snapshot, other.Snapshot, (a, b) => SameText(a.Id, b.Id) && SameText(a.Signature, b.Signature)) &&
+                SameText(SnapshotUtc, other.SnapshotUtc);
         }
 
         private static bool SameKit(NexusKit a, NexusKit b) =>
-            Text(a.Name, b.Name) && Same(a.Items, b.Items, (p, q) => Text(p.PrefabId, q.PrefabId) && p.Count == q.Count &&
-                p.Quality == q.Quality && Text(p.CustomName, q.CustomName) && Text(p.CustomDescription, q.CustomDescription));
+            SameText(a.Name, b.Name) && SameList(a.Items, b.Items, (p, q) => SameText(p.PrefabId, q.PrefabId) && p.Count == q.Count &&
+                p.Quality == q.Quality && SameText(p.CustomName, q.CustomName) && SameText(p.CustomDescription, q.CustomDescription));
 
         private static bool SameRecord(NexusHistoryRecord a, NexusHistoryRecord b) =>
-            Text(a.Kind, b.Kind) && Text(a.PrefabId, b.PrefabId) && Text(a.CustomName, b.CustomName) &&
-            Text(a.CustomDescription, b.CustomDescription) && Text(a.Utc, b.Utc) && a.Count == b.Count && a.Quality == b.Quality && a.Level == b.Level;
+            SameText(a.Kind, b.Kind) && SameText(a.PrefabId, b.PrefabId) && SameText(a.CustomName, b.CustomName) &&
+            SameText(a.CustomDescription, b.CustomDescription) && SameText(a.Utc, b.Utc) && a.Count == b.Count && a.Quality == b.Quality && a.Level == b.Level;
 
-        private static bool Text(string a, string b) => string.Equals(a ?? string.Empty, b ?? string.Empty, StringComparison.Ordinal);
+        private static bool SameText(string a, string b) => string.Equals(a ?? string.Empty, b ?? string.Empty, StringComparison.Ordinal);
 
-        private static bool Same<T>(List<T> a, List<T> b, Func<T, T, bool> equal) where T : class
+        private static bool SameList<T>(List<T> a, List<T> b, Func<T, T, bool> equal) where T : class
         {
             int countA = a == null ? 0 : a.Count, countB = b == null ? 0 : b.Count;
             if (countA != countB) return false;

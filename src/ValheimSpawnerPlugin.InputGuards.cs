@@ -26,14 +26,14 @@ namespace SelnoVan.ValheimSpawner
         private void PatchBooleanInputMethod(Type type, string name)
         {
             if (type == null) return;
-            MethodInfo m = typeof(ValheimSpawnerPlugin).GetMethod(nameof(BlockBooleanInputPrefix), BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo prefix = typeof(ValheimSpawnerPlugin).GetMethod(nameof(BlockBooleanInputPrefix), BindingFlags.Static | BindingFlags.NonPublic);
             var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (MethodInfo method in methods)
             {
                 // The prefix writes a bool through __result, so only bool-returning overloads can
                 // take it.
                 if (method.Name != name || method.ReturnType != typeof(bool)) continue;
-                try { _harmony.Patch(method, prefix: new HarmonyMethod(m)); }
+                try { _harmony.Patch(method, prefix: new HarmonyMethod(prefix)); }
                 catch (Exception ex) { Logger.LogDebug("Could not block " + type.Name + "." + name + ": " + ex.Message); }
             }
         }

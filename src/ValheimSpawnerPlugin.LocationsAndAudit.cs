@@ -283,8 +283,8 @@ namespace SelnoVan.ValheimSpawner
             // started.
             if (!_adminReturnPositions.ContainsKey(adminUid)) _adminReturnPositions[adminUid] = origin;
             // The target is lifted 2 units above the stored location position.
-            var surface = location.Position + Vector3.up * 2f;
-            reply = response => response.Write(surface);
+            var destination = location.Position + Vector3.up * 2f;
+            reply = response => response.Write(destination);
             detail = "teleport " + location.Name + " [" + location.Prefab + "]";
             message = string.Empty;
             return true;
